@@ -1,0 +1,4 @@
+namespace Brimetia.Shared.Sim;
+
+/// <summary>Rectangular ambiance zone. Pure data.</summary>
+public sealed record DressingZone(string Room, string Ambiance, int X, int Y, int W, int H);

@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Brimetia.Client;
+
+public partial class WorldView : Node2D
+{
+}
