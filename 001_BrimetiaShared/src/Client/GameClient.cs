@@ -361,17 +361,17 @@ public sealed class GameClient : IDisposable
     public void DialogueDone(int token) => SendMain(w => { w.Put((byte)MsgType.DialogueDone); w.Put(token); });
 
     public void ChooseDialogue(int token, int option)
-        => SendMain(w => { w.Put((byte)MsgType.ChooseDialogue); w.Put(token); w.Put((byte)option); });
+        => SendMain(w => { w.Put((byte)MsgType.DialogueChoose); w.Put(token); w.Put((byte)option); });
 
     public void ChooseHunt(string huntId) => SendMain(w => { w.Put((byte)MsgType.ChooseHunt); w.Put(huntId); });
 
     public void DecideStage(StageDecision decision)
-        => SendMain(w => { w.Put((byte)MsgType.DecideStage); w.Put((byte)decision); });
+        => SendMain(w => { w.Put((byte)MsgType.StageDecide); w.Put((byte)decision); });
 
     public void PickUp(int groundId) => SendMain(w => { w.Put((byte)MsgType.PickUp); w.Put(groundId); });
 
     public void DecidePuits(PuitsDecision decision)
-        => SendMain(w => { w.Put((byte)MsgType.Puits); w.Put((byte)decision); });
+        => SendMain(w => { w.Put((byte)MsgType.PuitsDecide); w.Put((byte)decision); });
 
     /// <summary>
     /// Réservé aux transitions de guide (une commande par message). Les entrées continues
@@ -487,7 +487,7 @@ public sealed class GameClient : IDisposable
         // the next one. The count always fits in the byte written below.
         if (_sentHistory.Count > 4) _sentHistory.RemoveAt(0);
         _writer.Reset();
-        _writer.Put((byte)MsgType.Input);
+        _writer.Put((byte)MsgType.Inputs);
         _writer.Put((byte)_sentHistory.Count);
         foreach (var record in _sentHistory) record.Write(_writer);
         _peer?.Send(_writer, DeliveryMethod.Unreliable);
@@ -585,7 +585,7 @@ public sealed class GameClient : IDisposable
                 // Ground is updated before the event so handlers see the new state. Other
                 // operations leave it unchanged.
                 if (groundLoot.Op == GroundLootOp.Added) Ground[groundLoot.Id] = groundLoot;
-                else if (groundLoot.Op is GroundLootOp.Removed or GroundLootOp.Expired) Ground.Remove(groundLoot.Id);
+                else if (groundLoot.Op is GroundLootOp.Picked or GroundLootOp.Gone) Ground.Remove(groundLoot.Id);
                 GroundLoot?.Invoke(groundLoot);
                 break;
             case MsgType.PuitsState:

@@ -130,10 +130,10 @@ public sealed record ContentDefs(IncarnationDef[] Incarnations, MonsterDef[] Mon
         foreach (var h in rows)
         {
             // The discovery hunt id is reserved and may not appear in the table.
-            if (h.Id == DiscoveryHunt.Id) errors.Add($"la chasse de découverte n'est pas au tableau des chasses");
+            if (h.Id == HuntDef.Discovery) errors.Add($"la chasse de découverte n'est pas au tableau des chasses");
             if (string.IsNullOrWhiteSpace(h.Map)) errors.Add($"chasse {h.Id} : carte manquante");
             // Requires must name either the discovery hunt or another row of the table.
-            if (h.Requires != DiscoveryHunt.Id && rows.All(o => o.Id != h.Requires)) errors.Add($"chasse {h.Id} : chasse requise inconnue {h.Requires}");
+            if (h.Requires != HuntDef.Discovery && rows.All(o => o.Id != h.Requires)) errors.Add($"chasse {h.Id} : chasse requise inconnue {h.Requires}");
             if (h.Generation is { } gen)
             {
                 // Les erreurs propres à la génération.
@@ -157,7 +157,7 @@ public sealed record ContentDefs(IncarnationDef[] Incarnations, MonsterDef[] Mon
             // id, where FirstOrDefault yields null. Revisiting an id means a cycle. Each hunt
             // walks its own chain, so if A requires B and B requires A, both A and B report a
             // loop.
-            for (HuntDef? cur = h; cur is not null && cur.Requires != DiscoveryHunt.Id; cur = rows.FirstOrDefault(o => o.Id == cur.Requires))
+            for (HuntDef? cur = h; cur is not null && cur.Requires != HuntDef.Discovery; cur = rows.FirstOrDefault(o => o.Id == cur.Requires))
                 if (!seen.Add(cur.Id)) { errors.Add($"chasse {h.Id} : boucle de déblocage"); break; }
         }
     }

@@ -4,8 +4,6 @@ using Brimetia.Shared.Data;
 
 namespace Brimetia.Shared.Content;
 
-public sealed record RoomMonster(string Name, int Population);
-
 public sealed record RoomGroup(string Name, RoomMonster[] Monsters);
 
 public sealed record RoomSituation(string Id, string Decision, RoomGroup[] Groups);

@@ -38,7 +38,7 @@ public sealed class CrownMapMsg
     {
         // The opcode byte is written here, but Read does not consume it, so the caller must read
         // it before calling Read.
-        w.Put((byte)NetOp.CrownMap);
+        w.Put((byte)MsgType.CrownMap);
         w.Put(Crowns);
         w.Put(Held);
         w.Put(Contested);
@@ -83,27 +83,27 @@ public sealed class CrownMapMsg
     public static CrownMapMsg Read(NetDataReader r)
     {
         var m = new CrownMapMsg { Crowns = r.GetInt(), Held = r.GetInt(), Contested = r.GetInt(), Here = r.GetString() };
-        int count = Math.Min(r.GetUShort(), 64);
+        int count = Math.Min((int)r.GetUShort(), 64);
         m.Names = new (int, string)[count];
         for (int i = 0; i < count; i++) m.Names[i] = (r.GetInt(), r.GetString());
-        count = Math.Min(r.GetUShort(), 512);
+        count = Math.Min((int)r.GetUShort(), 512);
         m.Zones = new CrownZoneInfo[count];
         for (int i = 0; i < count; i++)
             m.Zones[i] = new CrownZoneInfo(r.GetString(), r.GetString(), r.GetByte(), r.GetByte(), r.GetByte(), r.GetBool(), r.GetByte(), r.GetByte());
         m.Known = r.GetStringArray();
-        count = Math.Min(r.GetUShort(), 1024);
+        count = Math.Min((int)r.GetUShort(), 1024);
         m.Sites = new CrownSiteInfo[count];
         for (int i = 0; i < count; i++)
             m.Sites[i] = new CrownSiteInfo(r.GetString(), r.GetString(), r.GetString(), r.GetString(),
                 r.GetBool(), r.GetStringArray(), r.GetInt(), r.GetInt(), r.GetBool(), r.GetByte());
-        count = Math.Min(r.GetUShort(), 1024);
+        count = Math.Min((int)r.GetUShort(), 1024);
         m.Rails = new CrownRailInfo[count];
         for (int i = 0; i < count; i++) m.Rails[i] = new CrownRailInfo(r.GetString(), r.GetString(), r.GetString(), r.GetBool(), r.GetByte(), r.GetFloat());
-        count = Math.Min(r.GetUShort(), 1024);
+        count = Math.Min((int)r.GetUShort(), 1024);
         m.Convoys = new CrownConvoyInfo[count];
         for (int i = 0; i < count; i++)
             m.Convoys[i] = new CrownConvoyInfo(r.GetString(), r.GetBool(), r.GetString(), r.GetString(), r.GetByte(), r.GetString(), r.GetInt(), r.GetString());
-        count = Math.Min(r.GetUShort(), 1024);
+        count = Math.Min((int)r.GetUShort(), 1024);
         m.Wrecks = new CrownWreckInfo[count];
         for (int i = 0; i < count; i++)
             m.Wrecks[i] = new CrownWreckInfo(r.GetString(), r.GetString(), r.GetBool(), r.GetString(), r.GetInt(), r.GetFloat());

@@ -41,6 +41,8 @@ public enum EntityKind : byte
     RepairSlot = 30,
     Convoy = 31,
     Wreck = 32,
+    Dragging = 33,
+    FlyingBody = 34,
 }
 
 /// <summary>

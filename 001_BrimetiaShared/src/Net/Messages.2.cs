@@ -23,7 +23,7 @@ public struct ProjectileSpawnMsg
     /// </summary>
     public readonly void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.ProjectileSpawn);
+        w.Put((byte)MsgType.ProjectileSpawn);
         w.Put(Id);
         w.Put((byte)Kind);
         w.Put(OwnerId);
@@ -62,7 +62,7 @@ public struct HitMsg
 
     public readonly void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Hit);
+        w.Put((byte)MsgType.Hit);
         w.Put(TargetId);
         w.Put(Amount);
     }
@@ -86,7 +86,7 @@ public struct HealMsg
 
     public readonly void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Heal);
+        w.Put((byte)MsgType.Heal);
         w.Put(TargetId);
         w.Put(Amount);
         w.Put(Regen);
@@ -109,7 +109,7 @@ public struct PowerBurstMsg
     public readonly void Write(LiteNetLib.Utils.NetDataWriter w)
     {
         // Centre and radius go as full floats.
-        w.Put((byte)MessageType.PowerBurst);
+        w.Put((byte)MsgType.PowerBurst);
         w.Put(OwnerId);
         w.Put(X);
         w.Put(Y);
@@ -140,7 +140,7 @@ public sealed class DeathReport
 
     public void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Death);
+        w.Put((byte)MsgType.Died);
         w.Put(Cause);
         w.Put(Kills);
         w.Put(DamageDealt);
@@ -173,7 +173,7 @@ public struct SpeechMsg
 
     public readonly void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Speech);
+        w.Put((byte)MsgType.Speech);
         w.Put(EntityId);
         w.Put(Shout);
         // Length is not capped here.
@@ -199,7 +199,7 @@ public sealed class DialogueMsg
 
     public void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Dialogue);
+        w.Put((byte)MsgType.Dialogue);
         w.Put(Speaker);
         w.PutArray(Lines);
         w.Put(Action);

@@ -17,7 +17,7 @@ public sealed class OpenPanelMsg
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)ServerMsg.OpenPanel);
+        w.Put((byte)MsgType.OpenPanel);
         w.Put((byte)Kind);
         w.Put(Incarnation.ToString());
         w.Put(Title);

@@ -11,7 +11,7 @@ public sealed class PortalStatesMsg
     public PortalState[] Portals = [];
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)ServerMsg.PortalStates);
+        w.Put((byte)MsgType.PortalStates);
         // Unlike the other lists here, this count is an int, not a ushort.
         w.Put(Portals.Length);
         foreach (var (id, open, note) in Portals) { w.Put(id); w.Put(open); w.Put(note); }

@@ -11,6 +11,6 @@ public sealed class PuitsLandingMsg
     /// Three ints (Floor, NextFloor, Best), then the Next string. Read takes them in the same
     /// order.
     /// </summary>
-    public void Write(NetDataWriter w) { w.Put((byte)ServerMsg.PuitsLanding); w.Put(Floor); w.Put(NextFloor); w.Put(Best); w.Put(Next); }
+    public void Write(NetDataWriter w) { w.Put((byte)MsgType.PuitsLanding); w.Put(Floor); w.Put(NextFloor); w.Put(Best); w.Put(Next); }
     public static PuitsLandingMsg Read(NetDataReader r) => new() { Floor = r.GetInt(), NextFloor = r.GetInt(), Best = r.GetInt(), Next = r.GetString() };
 }

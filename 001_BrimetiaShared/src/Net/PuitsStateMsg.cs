@@ -12,7 +12,7 @@ public sealed class PuitsStateMsg
     public float   PickupRange;
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)ServerMsg.PuitsState);
+        w.Put((byte)MsgType.PuitsState);
         // Stairs go as two floats, X then Y. The rest must stay in the same order as Read's
         // initializer.
         w.Put(Floor); w.Put(Floors); w.Put(Stairs.X); w.Put(Stairs.Y);

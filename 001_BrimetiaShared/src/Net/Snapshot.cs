@@ -43,7 +43,7 @@ public sealed class Snapshot
 
     public void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Snapshot);
+        w.Put((byte)MsgType.Snapshot);
         w.Put(ServerTick);
         w.Put(LastProcessedInput);
         // Health rounds up, so anything with a fraction of health left never shows 0. MaxHealth

@@ -10,7 +10,7 @@ public sealed class StageChoiceMsg
     public (string Item, string Name, int Qty)[] Items = [];
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)ServerMsg.StageChoice); w.Put(Elite); w.Put(Boss);
+        w.Put((byte)MsgType.StageChoice); w.Put(Elite); w.Put(Boss);
         // Each kit entry is item, name, then qty. Read rebuilds the tuples in that order, so
         // reordering either side shifts every later field.
         w.Put((ushort)Items.Length); foreach (var (item, name, qty) in Items) { w.Put(item); w.Put(name); w.Put(qty); }

@@ -17,7 +17,7 @@ public sealed class StageClearedMsg
     /// </summary>
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)ServerMsg.StageCleared);
+        w.Put((byte)MsgType.StageCleared);
         w.Put(At.X); w.Put(At.Y);
         w.Put(Seconds);
         w.Put((ushort)Dissipated.Length);
@@ -44,6 +44,6 @@ public sealed class RecallStateMsg
     /// <summary>
     /// Tag, then the phase as one byte, then seconds, so RecallPhase values must fit in a byte.
     /// </summary>
-    public void Write(NetDataWriter w) { w.Put((byte)ServerMsg.RecallState); w.Put((byte)Phase); w.Put(Seconds); }
+    public void Write(NetDataWriter w) { w.Put((byte)MsgType.RecallState); w.Put((byte)Phase); w.Put(Seconds); }
     public static RecallStateMsg Read(NetDataReader r) => new() { Phase = (RecallPhase)r.GetByte(), Seconds = r.GetFloat() };
 }

@@ -19,7 +19,7 @@ public sealed class WarFrontMsg
     public int          TowerCost, RepairCost;
     public void Write(NetDataWriter w)
     {
-        w.Put((byte)ServerMsg.WarStatus);
+        w.Put((byte)MsgType.WarFront);
         // Read's initializer takes these seven header values in exactly this order; -1 in the hour
         // fields means unknown or none.
         w.Put(Held); w.Put(Crowns); w.Put(Contested); w.Put(Gauge); w.Put(TrendPerHour); w.Put(HoursUntilFall); w.Put(EpicHoursLeft);
@@ -53,6 +53,6 @@ public sealed class WarAlertMsg
     /// <summary>
     /// Text is sent already translated, so the client shows it as given. Level travels as one byte.
     /// </summary>
-    public void Write(NetDataWriter w) { w.Put((byte)ServerMsg.WarAlert); w.Put((byte)Level); w.Put(Text); }
+    public void Write(NetDataWriter w) { w.Put((byte)MsgType.WarAlert); w.Put((byte)Level); w.Put(Text); }
     public static WarAlertMsg Read(NetDataReader r) => new() { Level = (WarAlertLevel)r.GetByte(), Text = r.GetString() };
 }

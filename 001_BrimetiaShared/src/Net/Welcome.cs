@@ -35,7 +35,7 @@ public sealed class WelcomeMsg
 
     public void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.Welcome);
+        w.Put((byte)MsgType.Welcome);
         // Version must follow the type byte directly, because Read checks it before any other
         // field.
         w.Put(Protocol.Version);
@@ -96,7 +96,7 @@ public sealed class BodyStatsMsg
     /// </summary>
     public void Write(LiteNetLib.Utils.NetDataWriter w)
     {
-        w.Put((byte)MessageType.BodyStats);
+        w.Put((byte)MsgType.BodyStats);
         w.Put(MoveSpeed); w.Put(AutoAttackRange);
         w.Put(PowerRange); w.Put(PowerCooldown); w.Put(PowerName);
         w.Put(PowerItem); w.Put(HealItem); w.Put(GuardItem);

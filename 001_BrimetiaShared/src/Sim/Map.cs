@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Numerics;
 using System.Text.Json;
+using Brimetia.Shared.Tiled;
 
 namespace Brimetia.Shared.Sim;
 

@@ -8,17 +8,19 @@ namespace Brimetia.Shared.Sim;
 /// can run the exact same selection the server runs authoritatively. Targeting
 /// is deterministic given (positions, state, priority), so client and server
 /// agree and the client can draw a lock indicator without a round trip.
+///
+/// The byte value crosses the network, so new priorities go after 3.
 /// </summary>
 public enum TargetPriority : byte
 {
     /// <summary>Closest enemy. The default.</summary>
-    Nearest,
+    Nearest = 0,
     /// <summary>Lowest remaining health as a fraction of its maximum.</summary>
-    LowestHealth,
+    LowestHealth = 1,
     /// <summary>Highest movement speed.</summary>
-    Fastest,
+    Fastest = 2,
     /// <summary>Prefer ranged enemies (shooters/casters) over melee enemies.</summary>
-    Ranged,
+    Ranged = 3,
 }
 
 public static class TargetPriorityExt
