@@ -122,7 +122,7 @@ public partial class CrownDisk : Control
     {
         CrownMapMsg m = Map!;
         float Weight(int n) =>
-            m.Names.Any(x => x.Crown == n) ? ExplorableWeight : 1f;
+            m.Names.Any(x => x.Number == n) ? ExplorableWeight : 1f;
 
         float r = Radius, city = CityRadius;
         if (ArtGeometry)
@@ -228,7 +228,7 @@ public partial class CrownDisk : Control
             DrawArc(c, outer, 0, Mathf.Tau, 96, new Color(1, 1, 1, 0.18f), 1f / _zoom, true);
             // The crown number is written only when the band is at least 12 screen pixels thick,
             // and only for crowns without named zones, whose sub-zones speak for themselves.
-            if ((outer - inner) * _zoom >= 12f && !Map.Names.Any(x => x.Crown == crown))
+            if ((outer - inner) * _zoom >= 12f && !Map.Names.Any(x => x.Number == crown))
                 labels.Add((c - new Vector2(0, (inner + outer) / 2f), crown.ToString(), 11, new Color(1, 1, 1, 0.55f)));
         }
 

@@ -216,6 +216,10 @@ internal static class InvUi
 	/// <summary>Inventory identity of a stack line: definition plus tracked fields.</summary>
 	public static string Key(ItemLine i) => $"{i.DefId}:{i.ArtifactId}:{i.BodyId}";
 
+	/// <summary>Grid cell of a stack line: border from its rarity, a portrait for a body line.</summary>
+	public static GridEntry Entry(ItemLine i) => new(Key(i), i.DefId, i.Name, i.Quantity,
+		RarityColor(i.Rarity ?? "", i.ArtifactId != null), false, i.Bound, i.BodyId != null, i);
+
 	/// <summary>Queues every child of a node for freeing.</summary>
 	public static void Clear(Node n)
 	{
@@ -255,7 +259,7 @@ internal static class InvUi
 		box.AddThemeStyleboxOverride("panel", CellStyle(new Color(0.12f, 0.12f, 0.16f, 1f), Gold));
 		// Artwork comes first, then a still body portrait for bodies, and initials only when
 		// neither exists.
-		Control? art = Icon(defId) ?? (body
+		Control? art = (Control?)Icon(defId) ?? (body
 			? new Portrait(Portrait.Look.Body, defId) { CustomMinimumSize = new Vector2(52, 52), Still = true }
 			: null);
 		if (art != null)

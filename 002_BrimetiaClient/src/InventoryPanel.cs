@@ -121,9 +121,9 @@ public partial class InventoryPanel : PanelContainer
             left.CustomMinimumSize = new Vector2(300, 0);
 
             var welcome = _client.Welcome;
-            var look = welcome is null ? Portrait.Look.Self
+            var look = welcome is null ? Portrait.Look.Body
                      : welcome.Spirit ? Portrait.Look.Spirit
-                     : welcome.Rescue ? Portrait.Look.Rescue : Portrait.Look.Self;
+                     : welcome.Rescue ? Portrait.Look.Rescue : Portrait.Look.Body;
             _board = new MountBoard(welcome is null ? "" : welcome.Rescue ? "Corps de secours" : welcome.BodyName, look, BodyTemplate);
             // Picking on one side clears the other, so only one selection is ever visible.
             _board.Picked += v => { _localGrid?.Select(null); Pick("slot", v.Slot); };
@@ -267,7 +267,7 @@ public partial class InventoryPanel : PanelContainer
             _board.SetInventory(inv, _side == "slot" ? _key : null);
             // Le coffre de montage n'accueille que des artefacts.
             _localGrid.SetEntries(
-                inv.Chest.Items.Where(i => i.Kind == "artifact").Select(InvUi.Entry).ToList(),
+                inv.Chest.Items.Where(i => i.ArtifactId != null).Select(InvUi.Entry).ToList(),
                 _side == "local" ? _key : null);
             _localGrid.Title = $"Artefacts du coffre personnel · {inv.Chest.Used} / {inv.Chest.Capacity}";
             _footerText.Text = "";

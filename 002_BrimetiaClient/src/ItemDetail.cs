@@ -1,3 +1,4 @@
+using Brimetia.Shared.Net;
 using Godot;
 
 namespace Brimetia.Client;
@@ -68,6 +69,20 @@ public partial class ItemDetail : PanelContainer
         _name.Modulate = nameColor;
         _kind.Text = kind;
         _text.Text = text;
+    }
+
+    /// <summary>
+    /// A stack line: its name and quantity in its rarity colour, what it is (slot and calibre of an
+    /// artifact, a body, or a resource and its weight), where it lies, and its effects as the text.
+    /// </summary>
+    public void Show(ItemLine line, string? where = null)
+    {
+        var kind = line.ArtifactId != null ? $"artefact {InvUi.SlotName(line.SlotKind ?? "")} · calibre {line.Calibre}"
+            : line.BodyId != null ? "corps" : $"ressource · poids {line.Weight}";
+        if (line.VolumeBonus > 0) kind += $" · +{line.VolumeBonus} de volume";
+        if (where != null) kind += " · " + where;
+        Show(line.DefId, line.BodyId != null, line.Quantity > 1 ? $"{line.Name} ×{line.Quantity}" : line.Name,
+            InvUi.RarityColor(line.Rarity ?? "", line.ArtifactId != null), kind, line.Effects ?? "");
     }
 
     /// <summary>

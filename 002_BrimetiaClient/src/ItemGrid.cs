@@ -33,7 +33,7 @@ public partial class ItemGrid : VBoxContainer
     internal System.Func<InvUi.DragItem, bool> CanAccept { get; set; }
     internal event System.Action<InvUi.DragItem> Dropped;
 
-    public ItemGrid((string Name, System.Func<GridEntry, bool> Filter)[] tabs, int minRows = 3)
+    public ItemGrid((string Name, System.Func<GridEntry, bool> Filter)[] tabs, int minRows = 3, int columns = 3)
     {
         _tabs = tabs;
         _minRows = minRows;
@@ -67,7 +67,7 @@ public partial class ItemGrid : VBoxContainer
 
         _scroll = new ScrollContainer { SizeFlagsVertical = SizeFlags.ExpandFill,
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
-        _grid = new GridContainer { Columns = 3, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _grid = new GridContainer { Columns = columns, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         _grid.AddThemeConstantOverride("h_separation", 6);
         _grid.AddThemeConstantOverride("v_separation", 6);
         _scroll.AddChild(_grid);
@@ -136,7 +136,7 @@ public partial class ItemGrid : VBoxContainer
         bool selected = e.Key == _selected;
         var b = new Button { CustomMinimumSize = new Vector2(60, 60), FocusMode = FocusModeEnum.None, TooltipText = e.Name };
         InvUi.Style(b, new Color(0.12f, 0.12f, 0.16f), selected ? InvUi.Gold : e.Border with { A = 0.55f });
-        Control art = InvUi.Icon(e.DefId, 40) ?? (e.Body ? new Portrait(Portrait.Look.Body, e.DefId) { CustomMinimumSize = new Vector2(52, 52), Still = true } : null);
+        Control? art = (Control?)InvUi.Icon(e.DefId, 40) ?? (e.Body ? new Portrait(Portrait.Look.Body, e.DefId) { CustomMinimumSize = new Vector2(52, 52), Still = true } : null);
         if (art != null)
         {
             if (e.Dim) art.Modulate = new Color(1, 1, 1, 0.4f);

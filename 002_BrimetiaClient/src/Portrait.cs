@@ -70,7 +70,7 @@ public partial class Portrait : Control
                 Tiles.DrawFloor(this, new Rect2(origin.X + c * tile, origin.Y + r * tile, tile, tile), c, r);
         // A translucent wash dims the floor so the creature stands out.
         DrawRect(new Rect2(Vector2.Zero, area), new Color(0.05f, 0.05f, 0.08f, 0.45f));
-        _sheet.Draw(this, new Vector2(area.X / 2f, area.Y * 0.62f), 0, Time.GetTicksMsec() / 1000.0, pixel);
+        _sheet.Draw(this, new Vector2(area.X / 2f, area.Y * 0.62f), 0, Time.GetTicksMsec() / 1000.0, pixel, Colors.White);
     }
 
     public enum Look { Body, Rescue, Spirit }

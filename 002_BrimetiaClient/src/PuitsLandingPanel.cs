@@ -66,7 +66,7 @@ public partial class PuitsLandingPanel : PanelContainer
 		descend.AddThemeColorOverride("font_color", new Color(1f, 0.7f, 0.5f, 1f));
 		descend.Pressed += () => Decide(PuitsDecision.Descend);
 		var lift = Big("Remonter avec ton sac");
-		lift.Pressed += () => Decide(PuitsDecision.Lift);
+		lift.Pressed += () => Decide(PuitsDecision.Ascend);
 		KeyHint.Bind(descend, Key.Key1);
 		KeyHint.Bind(lift, Key.Key2);
 		rows.AddChild(descend);

@@ -130,7 +130,7 @@ public partial class StageChoicePanel : PanelContainer
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
         };
         boss.AddThemeColorOverride("font_color", new Color(1f, 0.6f, 0.5f));
-        boss.Pressed += () => Decide(StageDecision.FightBoss);
+        boss.Pressed += () => Decide(StageDecision.FaceBoss);
         // The keys are fixed, so take is always 1 and boss is always 2.
         KeyHint.Bind(take, Key.Key1);
         KeyHint.Bind(boss, Key.Key2);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Brimetia.Shared.Sim;
+using Brimetia.Shared.Tiled;
 using Godot;
 
 namespace Brimetia.Client;
@@ -31,7 +32,7 @@ public sealed class TiledRenderer
 
     public bool MissingTexture => _sets.Any(s => s.tex is null && s.set.Name != "collisions");
 
-    public void Draw(CanvasItem canvas, bool above)
+    public void Draw(CanvasItem canvas, bool above = false)
     {
         int ts = _map.TileSize;
         foreach (var layer in _map.Layers)

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Brimetia.Shared.Net;
 using Godot;
 using Color = Godot.Color;
@@ -7,19 +6,11 @@ namespace Brimetia.Client;
 
 public partial class WorldView : Node2D
 {
-    private double _clock;
-    private const float SlowMotion = 0.4f;
-
-    /// <summary>
-    /// Maps entity id to the clock value of its last hit; the body flashes white for 0.12 after it.
-    /// </summary>
-    private readonly Dictionary<int, double> _hurtAt = new();
-
     private void DrawObjective(EntityKind kind, Vector2 p, int id, float hp)
     {
         if (IsDefenseKind(kind)) { DrawDefenseStructure(kind, p, id, hp); return; }
-        if (kind is EntityKind.Convoy or EntityKind.ConvoyShip) { DrawConvoy(kind, p, id); return; }
-        var ship = kind == EntityKind.FlagShip;
+        if (kind == EntityKind.Convoy) { DrawConvoy(kind, p, id); return; }
+        var ship = kind == EntityKind.ChaosSource;
         // Offsetting the phase by id keeps neighbouring objectives from pulsing in step.
         float phase = (float)_clock + id * 0.7f;
         // glow stays within 0..1; flagships pulse slower, 2.4 against 3.2 per clock unit.
@@ -43,7 +34,7 @@ public partial class WorldView : Node2D
                       p + new Vector2(r*.6f,-r*.9f), p + new Vector2(r*.45f,0) };
         DrawColoredPolygon(hull, body);
         // Repeating the first point closes the outline, since a polyline does not join its ends.
-        DrawPolyline(new[] { .. hull, hull[0] }, lit with { A = 0.6f + 0.4f * glow }, 1.5f);
+        DrawPolyline([.. hull, hull[0]], lit with { A = 0.6f + 0.4f * glow }, 1.5f);
         DrawCircle(p - new Vector2(0, r * 0.7f), r * (ship ? 0.28f : 0.2f) * (0.8f + 0.4f * glow), lit);
     }
 }

@@ -20,7 +20,7 @@ public partial class WorldView : Node2D
     {
         switch (m.Kind)
         {
-            case PanelKind.BodyPicker:
+            case PanelKind.Bodies:
                 _bodies?.QueueFree();
                 Sfx.Play("altar_open");
                 // Spirit is true only when Welcome exists and its Spirit flag is true.
@@ -34,7 +34,7 @@ public partial class WorldView : Node2D
                 _bodies.TreeExited += () => _bodies = null;
                 _hudRoot.AddChild(_bodies);
                 break;
-            case PanelKind.HuntBoard:
+            case PanelKind.Hunts:
                 _hunts?.QueueFree();
                 Sfx.Play("altar_open");
                 _hunts = new HuntBoardPanel(m) { Theme = _theme };
@@ -56,18 +56,18 @@ public partial class WorldView : Node2D
                 _hudRoot.AddChild(_workshop);
                 break;
             default:
-                // Every other panel kind, including DeceasedBody and PlayerChest, opens as a
-                // home-chest inventory.
+                // Every other panel kind, including Mount and Deposit, opens as a city
+                // inventory.
                 if (_furniture != null) return;  // un coffre déjà ouvert ne se relance pas
                 Sfx.Play("chest_latch");
                 Sfx.Play("chest_creak", 0.15);
                 // Guid.Empty and an empty title are passed as null.
                 _furniture = new InventoryPanel(_client,
-                    InventoryPanel.Mode.HomeChest,
+                    InventoryPanel.Mode.City,
                     m.Incarnation != Guid.Empty ? m.Incarnation : null, null,
-                    m.Kind == PanelKind.DeceasedBody,
+                    m.Kind == PanelKind.Mount,
                     m.Title.Length > 0 ? m.Title : null,
-                    m.Kind == PanelKind.PlayerChest,
+                    m.Kind == PanelKind.Deposit,
                     m.Note)
                 { Theme = _theme, BodyTemplate = BodyKinds.TemplateOf(_ownKind) };
                 // Clearing the field on close is what lets the next chest message open a panel.
@@ -142,6 +142,25 @@ public partial class WorldView : Node2D
         });
         // The sound is only local feedback; the server decides what the interaction does.
         _client.Interact(o.Id);
+    }
+
+    /// <summary>Chaque trame : ce qui est à portée et le bouton d'action, la fin des avis,
+    /// de la bannière et des bulles, et le panneau du front.</summary>
+    void UpdateCity(double delta)
+    {
+        _near = NearestInteractable();
+        _nearBuild = NearestBuildSlot();
+        // Same priority as the button's press: a usable object first, else the build spot.
+        string label = _near is { } o ? ActionLabel(o) : _nearBuild is { } b ? BuildLabel(b.Kind) : null;
+        _action.Visible = label != null && !Busy;
+        if (label != null) _action.Text = label;
+        if (_toast.Visible && _clock >= _toastUntil) _toast.Visible = false;
+        // The banner holds until _bannerUntil, then fades out over FadeSeconds.
+        _banner.Modulate = _banner.Modulate with { A = Mathf.Clamp((float)((_bannerUntil - _clock) / FadeSeconds) + 1f, 0f, 1f) };
+        foreach (var bubble in _bubbles) if (go(bubble)) _bubbles.Remove(bubble.Key);
+        UpdateWarPanel();
+        _overlay.QueueRedraw();
+        _markers.QueueRedraw();
     }
 
     /// <summary>L'objet interactif le plus proche du coureur, dans le rayon d'action.</summary>

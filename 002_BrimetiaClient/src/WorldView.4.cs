@@ -24,7 +24,7 @@ public partial class WorldView : Node2D
     private readonly List<(Vector2 At, string Text, double Born, Color Color)> _floating = [];
     private readonly List<EntityState> _frame = [];
 
-    private readonly Dictionary<EntityKind, (SpriteSheet Attack, SpriteSheet Seizure)> _bodyLooks = [];
+    private readonly Dictionary<EntityKind, (SpriteSheet Idle, SpriteSheet Walk)> _bodyLooks = [];
     private readonly Dictionary<EntityKind, SpriteSheet> _familyWalk = [];
     private readonly Dictionary<int, Vector2> _telegraphs = [];
 
@@ -32,25 +32,28 @@ public partial class WorldView : Node2D
 
     private readonly Dictionary<int, double> _guarded = [];
 
-    private readonly List<(int Id, double At, bool Ally)> _heals = [];
+    private readonly List<(int Id, double Born, bool Regen)> _heals = [];
 
-    private readonly Dictionary<EntityKind, (SpriteSheet Fall, SpriteSheet Stand)> _hurtDie = [];
+    private readonly Dictionary<EntityKind, (SpriteSheet Hurt, SpriteSheet Die)> _hurtDie = [];
+    /// <summary>
+    /// Maps entity id to the clock value of its last hit; the body flashes white for 0.12 after it.
+    /// </summary>
     private readonly Dictionary<int, double> _hurtAt = [];
 
-    private readonly Dictionary<int, (EntityKind Kind, Vector2 Pos, Vector2 Face)> _lastSeen = [];
-    private readonly List<(EntityKind Kind, Vector2 Pos, Vector2 Face, double At, float Rate)> _dying = [];
-    private readonly Dictionary<int, (Vector2 Dir, double At)> _attackFacing = [];
+    private readonly Dictionary<int, (EntityKind Kind, Vector2 Pos, Vector2 Facing)> _lastSeen = [];
+    private readonly List<(EntityKind Kind, Vector2 Pos, Vector2 Facing, double Born, float Speed)> _dying = [];
+    private readonly Dictionary<int, (Vector2 Facing, double Until)> _attackFacing = [];
     /// <summary>
     /// With no facing known yet, the own body faces down and to the right.
     /// </summary>
     private Vector2 _ownFacing = new Vector2(1, 1);
 
-    private readonly Dictionary<int, (Vector2 A, Vector2 B, double T)> _motion = [];
+    private readonly Dictionary<int, (Vector2 LastPos, Vector2 Facing, double MovedAt)> _motion = [];
 
     private readonly Dictionary<int, double> _spawnedAt = [];
 
     // One-shot animations at a fixed world point.
-    private readonly List<(FxSheet Sheet, int Id, int Frame, float Px, Vector2 Pos, double At, Color Tint, float Size)> _effects = [];
+    private readonly List<(FxSheet Sheet, int From, int To, float Frame, Vector2 Pos, double Born, Color Tint, float Scale)> _effects = [];
 
     private readonly Dictionary<string, Texture2D> _lootIcons = [];
     private readonly Dictionary<int, double> _lootBorn = [];
@@ -74,7 +77,7 @@ public partial class WorldView : Node2D
         // A hit tints the wagon for 0.12 seconds after the last recorded hurt time.
         bool hurt = _hurtAt.TryGetValue(id, out double h) && _clock - h < 0.12;
         DrawCircle(p + new Vector2(0, 3), 12, new Color(0, 0, 0, 0.3f));
-        if (kind == EntityKind.WagonConvoy)
+        if (kind == EntityKind.Convoy)
         {
             Color wood = hurt ? new Color(1f, 0.7f, 0.6f) : new Color(0.5f, 0.34f, 0.2f);
             DrawRect(new Rect2(p + new Vector2(-13, -14), new Vector2(26, 12)), wood);

@@ -1,6 +1,5 @@
 using Brimetia.Shared.Client;
 using Brimetia.Shared.Sim;
-using Brimetia.Shared.Items;
 using Brimetia.Shared.Net;
 using Godot;
 
@@ -41,16 +40,14 @@ public partial class WorldView : Node2D
         // Les bêtes d'expédition : chaque page a ses lignes de marche, de coup et de mort.
         foreach (var (kind, page, size) in new (EntityKind K, string Page, int Px)[]
         {
-            (EntityKind.Woodrunt, "fouineur", 32), (EntityKind.Stonebiter, "briseur", 32),
-            (EntityKind.IronGuard, "porte_fer", 32), (EntityKind.StoneCrusher, "brise_roc", 48),
-            (EntityKind.Wayfinder, "guetteur", 32), (EntityKind.Archer, "archer", 32),
-            (EntityKind.Weaver, "tisseuse", 32), (EntityKind.Oracle, "oracle", 32),
-            (EntityKind.BrambleStalk, "souche", 48) })
+            (EntityKind.OrkScout, "fouineur", 32), (EntityKind.OrkBreaker, "briseur", 32),
+            (EntityKind.OrkIronbearer, "porte_fer", 32), (EntityKind.OrkChief, "brise_roc", 48),
+            (EntityKind.ElfWatcher, "guetteur", 32), (EntityKind.ElfArcher, "archer", 32),
+            (EntityKind.ElfWeaver, "tisseuse", 32), (EntityKind.ElfOracle, "oracle", 32) })
         {
-            // The BrambleStalk passes 36 as the fourth sheet argument, other 48 px pages pass 32,
-            // and 32 px pages pass nothing. The walk, hurt and die sheets of one kind always share
-            // the same size and argument.
-            int? step = kind == EntityKind.BrambleStalk ? 36 : size == 48 ? 32 : null;
+            // The 48 px page passes 32 as the fourth sheet argument, and 32 px pages pass nothing.
+            // The walk, hurt and die sheets of one kind always share the same size and argument.
+            int? step = size == 48 ? 32 : null;
             _familyWalk[kind] = new SpriteSheet(page + "_walk", 0.12f, size, step);
             _hurtDie[kind] = (new SpriteSheet(page + "_dmg", 0.08f, size, step),
                 new SpriteSheet(page + "_die", 0.07f, size, step));
@@ -61,10 +58,10 @@ public partial class WorldView : Node2D
         _spiritWalk = new SpriteSheet("spirit_walk", 0.12f, 32);
         _golem = new SpriteSheet("golem_idle", 0.2f, 32);
         _spawnSmoke = new SpriteSheet("spawn_smoke", 0.09f, 32);
-        _hurtDie[EntityKind.Hero] = (new SpriteSheet("hero_dmg", 0.08f, 32),
+        _hurtDie[EntityKind.Player] = (new SpriteSheet("hero_dmg", 0.08f, 32),
             new SpriteSheet("hero_die", 0.05f, 32));
         foreach (var kind in new EntityKind[] {
-            EntityKind.Tireur, EntityKind.Pilonneur, EntityKind.Grimpeur, EntityKind.Pourfendeur })
+            EntityKind.BodyPisteur, EntityKind.BodyGardien, EntityKind.BodyVeilleur, EntityKind.BodySangAncien })
         {
             // Each body kind loads a page named after its template, so kinds that share a template
             // share art.
@@ -74,25 +71,25 @@ public partial class WorldView : Node2D
             _hurtDie[kind] = (new SpriteSheet(page + "_dmg", 0.08f, 32),
                 new SpriteSheet(page + "_die", 0.05f, 32));
         }
-        // Spirits and templates reuse the hero's hurt and die sheets; these are the very same
+        // Spirits and rescue bodies reuse the hero's hurt and die sheets; these are the very same
         // instances, not copies.
-        _hurtDie[EntityKind.Spirit] = _hurtDie[EntityKind.Hero];
-        _hurtDie[EntityKind.Template] = _hurtDie[EntityKind.Hero];
-        _hurtDie[EntityKind.Rampant] = (new SpriteSheet("rampant_dmg", 0.08f, 32, 20),
+        _hurtDie[EntityKind.Spirit] = _hurtDie[EntityKind.Player];
+        _hurtDie[EntityKind.RescueBody] = _hurtDie[EntityKind.Player];
+        _hurtDie[EntityKind.MonsterMelee] = (new SpriteSheet("rampant_dmg", 0.08f, 32, 20),
             new SpriteSheet("rampant_die", 0.07f, 32, 20));
-        _hurtDie[EntityKind.Fileur] = (new SpriteSheet("fileur_dmg", 0.08f, 32, 20),
+        _hurtDie[EntityKind.MonsterFast] = (new SpriteSheet("fileur_dmg", 0.08f, 32, 20),
             new SpriteSheet("fileur_die", 0.07f, 32, 20));
-        _hurtDie[EntityKind.Cracheur] = (new SpriteSheet("cracheur_dmg", 0.08f, 32, 20),
+        _hurtDie[EntityKind.MonsterRanged] = (new SpriteSheet("cracheur_dmg", 0.08f, 32, 20),
             new SpriteSheet("cracheur_die", 0.07f, 32, 20));
-        _hurtDie[EntityKind.Gardien] = (new SpriteSheet("gardien_dmg", 0.08f, 40, 29),
+        _hurtDie[EntityKind.ChaosGuardian] = (new SpriteSheet("gardien_dmg", 0.08f, 40, 29),
             new SpriteSheet("gardien_die", 0.08f, 40, 29));
-        _hurtDie[EntityKind.Loup] = (new SpriteSheet("loup_dmg", 0.08f, 32),
+        _hurtDie[EntityKind.MonsterWolf] = (new SpriteSheet("loup_dmg", 0.08f, 32),
             new SpriteSheet("loup_die", 0.08f, 32));
-        _hurtDie[EntityKind.Traqueur] = (new SpriteSheet("traqueur_dmg", 0.08f, 32),
+        _hurtDie[EntityKind.MonsterStalker] = (new SpriteSheet("traqueur_dmg", 0.08f, 32),
             new SpriteSheet("traqueur_die", 0.08f, 32));
-        _hurtDie[EntityKind.Alpha] = (new SpriteSheet("alpha_dmg", 0.08f, 32),
+        _hurtDie[EntityKind.MonsterAlpha] = (new SpriteSheet("alpha_dmg", 0.08f, 32),
             new SpriteSheet("alpha_die", 0.08f, 32));
-        _hurtDie[EntityKind.Matriarche] = (new SpriteSheet("matriarche_dmg", 0.1f, 40),
+        _hurtDie[EntityKind.MonsterMatriarch] = (new SpriteSheet("matriarche_dmg", 0.1f, 40),
             new SpriteSheet("matriarche_die", 0.06f, 40));
         _arrow = new ProjectileSprite("arrow");
         _etherMissile = new ProjectileSprite("ether_missile");
@@ -242,28 +239,27 @@ public partial class WorldView : Node2D
     /// </summary>
     private static float ScaleOf(EntityKind kind) => kind switch
     {
-        EntityKind.Matriarche => 3.2f,
-        EntityKind.Oracle => 3.6f,
+        EntityKind.MonsterMatriarch => 3.2f,
+        EntityKind.ElfOracle => 3.6f,
         _ when IsBossKind(kind) => 2.8f,  // les patrons de chasse
         _ => 2f,
     };
 
     /// <summary>Les patrons de chasse.</summary>
-    private static bool IsBossKind(EntityKind kind) => kind is EntityKind.Gardien
-        or EntityKind.Alpha or EntityKind.Matriarche or EntityKind.IronGuard or EntityKind.StoneCrusher
-        or EntityKind.Weaver or EntityKind.Oracle or EntityKind.BrambleStalk;
+    private static bool IsBossKind(EntityKind kind) => kind is EntityKind.ChaosGuardian
+        or EntityKind.MonsterAlpha or EntityKind.MonsterMatriarch or EntityKind.OrkIronbearer or EntityKind.OrkChief
+        or EntityKind.ElfWeaver or EntityKind.ElfOracle;
 
     /// <summary>How high the life bar floats over a mob's head (feet at origin).</summary>
     private static float HealthBarY(EntityKind kind) => kind switch
     {
-        EntityKind.StoneCrusher => -60f,
-        EntityKind.Oracle => -50f,
-        EntityKind.Gardien => -48f,
-        EntityKind.Matriarche => -40f,
-        EntityKind.IronGuard => -40f,
-        EntityKind.Weaver => -38f,
-        EntityKind.Alpha => -32f,
-        EntityKind.BrambleStalk => -88f,
+        EntityKind.OrkChief => -60f,
+        EntityKind.ElfOracle => -50f,
+        EntityKind.ChaosGuardian => -48f,
+        EntityKind.MonsterMatriarch => -40f,
+        EntityKind.OrkIronbearer => -40f,
+        EntityKind.ElfWeaver => -38f,
+        EntityKind.MonsterAlpha => -32f,
         _ when IsBossKind(kind) => -24f,
         _ => -14f,
     };
@@ -275,10 +271,10 @@ public partial class WorldView : Node2D
         if (!IsBossKind(kind)) return false;
         // Only boss kinds claim a tap here; every other kind returns false and is left to the
         // normal crowd picking. The hit box runs from 6 px under the bar's offset up to the feet,
-        // so for the StoneCrusher (bar at -60) a tap counts within 54 px above its feet.
+        // so for the OrkChief (bar at -60) a tap counts within 54 px above its feet.
         float top = -HealthBarY(kind) - 6f;   // bar
-        // The two widest bosses get a wider strip; every other boss uses the loot tap radius.
-        float halfWidth = kind == EntityKind.StoneCrusher ? 2 * Px : kind == EntityKind.BrambleStalk ? 2.25f * Px : LootTapRadius;
+        // The widest boss gets a wider strip; every other boss uses the loot tap radius.
+        float halfWidth = kind == EntityKind.OrkChief ? 2 * Px : LootTapRadius;
         // Screen Y grows downward, so "above the feet" means a smaller Y. Both bounds and the side
         // limit are strict, so a tap exactly on the feet row or on the edge is not caught.
         return at.Y < p.Y && at.Y > p.Y - top && Mathf.Abs(at.X - p.X) < halfWidth;
@@ -287,9 +283,9 @@ public partial class WorldView : Node2D
     /// <summary>Longueur du bond, en cases.</summary>
     private static float LeapLength(EntityKind kind) => kind switch
     {
-        EntityKind.Alpha => 6f,
-        EntityKind.Matriarche => 8f,
-        EntityKind.Stonebiter => 3f,
+        EntityKind.MonsterAlpha => 6f,
+        EntityKind.MonsterMatriarch => 8f,
+        EntityKind.OrkBreaker => 3f,
         _ => 4f,                        // Traqueur, le bond sec
     };
 
@@ -298,8 +294,7 @@ public partial class WorldView : Node2D
     /// </summary>
     private static float NovaRadius(EntityKind kind) => kind switch
     {
-        EntityKind.Matriarche => 4f,
-        EntityKind.BrambleStalk => 3.5f,
+        EntityKind.MonsterMatriarch => 4f,
         _ => 3f,
     };
 

@@ -31,10 +31,11 @@ public partial class WorldView : Node2D
         _client.RecallState -= OnRecallState;
         _client.Notice -= OnNotice;
         _client.WarAlert -= OnWarAlert;
+        _client.CrownMapReceived -= OnCrownMap;
         UnbindPuits();
     }
 
-    static Vector2 ToPx(System.Numerics.Vector2 v) => new(v.X, v.Y) * Px;
+    static Vector2 ToPx(System.Numerics.Vector2 v) => new Vector2(v.X, v.Y) * Px;
 
     void OnProjectileSpawned(GameClient.ProjectileView p)
     {
@@ -43,10 +44,10 @@ public partial class WorldView : Node2D
         _attackFacing[p.Spawn.OwnerId] = (new Vector2(p.Spawn.Velocity.X, p.Spawn.Velocity.Y), _clock + 0.6);
         switch (p.Spawn.Kind)
         {
-            case ProjectileKind.Arrow:
+            case ProjectileKind.PlayerAuto:
                 _effects.Add((_etherCast!, 5, 7, 0.04f, at, _clock, new Color(1f, 0.95f, 0.7f), 2f));
                 break;
-            case ProjectileKind.MagicEther:
+            case ProjectileKind.PlayerPower:
                 _effects.Add((_etherCast!, 2, 8, 0.04f, at, _clock, Colors.White, 2f));
                 break;
             default:
@@ -55,8 +56,8 @@ public partial class WorldView : Node2D
         }
 
         string c = p.Spawn.Kind switch {
-            ProjectileKind.Arrow => "shot_auto",
-            ProjectileKind.MagicEther => "shot_power",
+            ProjectileKind.PlayerAuto => "shot_auto",
+            ProjectileKind.PlayerPower => "shot_power",
             _ => "shot_chaos" };
         Sfx.PlayAt(c, at);
     }
@@ -69,10 +70,10 @@ public partial class WorldView : Node2D
         var at = ToPx(position);
         switch (p.Spawn.Kind)
         {
-            case ProjectileKind.Arrow:
+            case ProjectileKind.PlayerAuto:
                 _effects.Add((_arrowHit!, 0, _arrowHit!.Frames - 1, 0.06f, at, _clock, Colors.White, 2f));
                 break;
-            case ProjectileKind.MagicEther:
+            case ProjectileKind.PlayerPower:
                 _effects.Add((_etherImpact!, 0, _etherImpact!.Frames - 1, 0.05f, at, _clock, Colors.White, 2f));
                 break;
             default:
@@ -81,8 +82,8 @@ public partial class WorldView : Node2D
         }
 
         string c = p.Spawn.Kind switch {
-            ProjectileKind.Arrow => "hit_auto",
-            ProjectileKind.MagicEther => "hit_power",
+            ProjectileKind.PlayerAuto => "hit_auto",
+            ProjectileKind.PlayerPower => "hit_power",
             _ => "hit_chaos" };
         Sfx.PlayAt(c, at);
     }
@@ -176,8 +177,8 @@ public partial class WorldView : Node2D
     {
         TargetPriority.Nearest       => "Proche",
         TargetPriority.LowestHealth  => "Affaibli",
-        TargetPriority.FastestClosing   => "Rapide",
-        TargetPriority.MostDangerous => "À distance",
+        TargetPriority.Fastest       => "Rapide",
+        TargetPriority.Ranged        => "À distance",
         _ => p.ToString()
     };
 
@@ -266,7 +267,7 @@ public partial class WorldView : Node2D
             // The own character is left out here because its lamp is passed separately at the
             // predicted position.
             foreach (var e in _frame)
-                if ((BodyKinds.IsBody(e.Kind) || e.Kind == EntityKind.Scout) && e.Id != w.YourEntityId)
+                if ((BodyKinds.IsBody(e.Kind) || e.Kind == EntityKind.OrkScout) && e.Id != w.YourEntityId)
                     torches.Add((e.Id, ToPx(e.Position)));
             _lighting.UpdateLamps(_ownPx, true, torches);
         }

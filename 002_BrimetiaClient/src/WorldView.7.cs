@@ -19,7 +19,7 @@ public partial class WorldView
         var entityRows = new List<(int Id, EntityKind Kind, Vector2 Pos, float Row, float Fraction)>();
         var telegraphing = new HashSet<int>();
         _zoneTelegraphs.Clear();
-        _heals.RemoveAll(h => _clock - h.Born > (h.Heal ? RegenSparkle : HealBurst));
+        _heals.RemoveAll(h => _clock - h.Born > (h.Regen ? RegenSparkle : HealBurst));
         var guarded = new HashSet<int>();
         _buildSlots.Clear();
         foreach (var e in _frame)
@@ -63,28 +63,19 @@ public partial class WorldView
             // Also the half-width of the leap warning line, drawn at row * Px * 2 pixels.
             float row = e.Kind switch
             {
-                EntityKind.Melee => 0.38f,
-                EntityKind.Fast => 0.3f,
-                EntityKind.Ranged => 0.36f,
-                EntityKind.Guardian => 0.48f,
-                EntityKind.Boss => 0.75f,
-                EntityKind.Wolf => 0.28f,
-                EntityKind.Stalker => 0.36f,
-                EntityKind.Alpha => 0.45f,
-                EntityKind.Matriarch => 0.6f,
-                EntityKind.Sanctuary => 0.3f,
-                EntityKind.Turret => SlowMotion,
-                EntityKind.Terminal => 0.45f,
-                EntityKind.Reactor => 0.7f,
-                EntityKind.Valkyrie => 0.3f,
-                EntityKind.Hellion => 0.34f,
-                EntityKind.Nymph => 0.36f,
-                EntityKind.DragonCitadel => 0.55f,
+                EntityKind.MonsterMelee => 0.38f,
+                EntityKind.MonsterFast => 0.3f,
+                EntityKind.MonsterRanged => 0.36f,
+                EntityKind.ChaosGuardian => 0.48f,
+                EntityKind.MonsterWolf => 0.28f,
+                EntityKind.MonsterStalker => 0.36f,
+                EntityKind.MonsterAlpha => 0.45f,
+                EntityKind.MonsterMatriarch => 0.6f,
                 _ => 0.35f,
             };
             // Health arrives as a byte: 255 is full, 128 about half.
             entityRows.Add((e.Id, e.Kind, new Vector2(e.Position.X, e.Position.Y) * Px, row, e.HealthFraction / 255f));
-            if (e.Kind is EntityKind.Cache or EntityKind.Forge or EntityKind.Nexus)
+            if (e.Kind is EntityKind.TowerSlot or EntityKind.RepairSlot or EntityKind.Wreck)
                 _buildSlots.Add((e.Id, e.Kind, new Vector2(e.Position.X, e.Position.Y) * Px));
         }
         // Telegraphs and guards that ended are forgotten.
@@ -96,7 +87,7 @@ public partial class WorldView
         float ownFrac = ownSnap != null ? ownSnap.Health / Math.Max(1f, ownSnap.MaxHealth) : 1f;
         // A spirit or a rescue shows as such; an unknown body as the hero.
         var ownKind = welcome.Spirit ? EntityKind.Spirit
-            : welcome.Rescue ? EntityKind.Rescue
+            : welcome.Rescue ? EntityKind.RescueBody
             : (BodyKinds.IsBody(_ownKind) ? _ownKind : EntityKind.Player);
         // Left out while your death plays or while there is no mover.
         if (_ownDiedAt == null && _client.Mover != null)
@@ -132,8 +123,8 @@ public partial class WorldView
                 // Objectives don't leave corpses: just the dissipating puff.
                 if (!IsDefenseKind(seen.Kind) && _hurtAt.TryGetValue(id, out double at) && _clock - at < 1.0)
                 {
-                    _bursts.Add((seen.Pos, (seen.Kind == EntityKind.Core ? 3f : 1.8f) * Px, _clock));
-                    Sfx.PlayAt(seen.Kind == EntityKind.Core ? "boss_die" : "monster_die", seen.Pos);
+                    _bursts.Add((seen.Pos, (seen.Kind == EntityKind.ChaosSource ? 3f : 1.8f) * Px, _clock));
+                    Sfx.PlayAt(seen.Kind == EntityKind.ChaosSource ? "boss_die" : "monster_die", seen.Pos);
                 }
             }
             else
@@ -217,7 +208,7 @@ public partial class WorldView
                 animationRow = SpriteSheet.Row(leapDir);
                 // A leaping Stalker shows the first jump frame instead of its hurt or walk sheet,
                 // with a bar even outside a hunt.
-                if (kind == EntityKind.Stalker)
+                if (kind == EntityKind.MonsterStalker)
                 { _stalkerJump.DrawFrame(this, p, animationRow, 0, ScaleOf(kind), tint); DrawHealthBar(p + new Vector2(0f, -14f), fraction); continue; }
             }
             if (_hurtAt.TryGetValue(id, out double hitAt) && _clock - hitAt < hurtSheet.Duration)
@@ -271,8 +262,8 @@ public partial class WorldView
             var shotDir = new Vector2(shot.Spawn.Velocity.X, shot.Spawn.Velocity.Y);
             switch (shot.Spawn.Kind)
             {
-                case ProjectileKind.Arrow: _arrow.Draw(this, shotPos, shotDir); break;
-                case ProjectileKind.EtherMissile: _etherMissile.Draw(this, shotPos, shotDir); break;
+                case ProjectileKind.PlayerAuto: _arrow.Draw(this, shotPos, shotDir); break;
+                case ProjectileKind.PlayerPower: _etherMissile.Draw(this, shotPos, shotDir); break;
                 default: _chaosMissile.Draw(this, shotPos, shotDir); break;
             }
         }
@@ -318,17 +309,17 @@ public partial class WorldView
         }
     }
 
-    private SpriteSheet BodySheet(EntityKind kind, bool moving) => kind switch
+    private SpriteSheet BodySheet(EntityKind kind, bool moving = false) => kind switch
     {
-        EntityKind.Melee => _melee,
-        EntityKind.Fast => _fast,
-        EntityKind.Ranged => _ranged,
-        EntityKind.Guardian => _guardian,
-        EntityKind.Wolf => _wolf,
-        EntityKind.Stalker => _stalker,
-        EntityKind.Alpha => _alpha,
-        EntityKind.Matriarch => _matriarch,
-        EntityKind.Rescue => moving ? _rescueWalk : _rescueIdle,
+        EntityKind.MonsterMelee => _melee,
+        EntityKind.MonsterFast => _fast,
+        EntityKind.MonsterRanged => _ranged,
+        EntityKind.ChaosGuardian => _guardian,
+        EntityKind.MonsterWolf => _wolf,
+        EntityKind.MonsterStalker => _stalker,
+        EntityKind.MonsterAlpha => _alpha,
+        EntityKind.MonsterMatriarch => _matriarch,
+        EntityKind.RescueBody => moving ? _rescueWalk : _rescueIdle,
         EntityKind.Spirit => moving ? _spiritWalk : _spiritIdle,
         _ when _familyWalk.TryGetValue(kind, out var family) => family,
         // A body look has its own idle and walk sheets.

@@ -12,17 +12,17 @@ public partial class WorldView : Node2D
     {
         switch (m.Op)
         {
-            case GroundLootOp.Drop:
+            case GroundLootOp.Added:
                 // Le butin apparaît dans le monde : il rebondit.
                 _lootBorn[m.Id] = _clock;
                 Sfx.PlayAt(m.Rarity == "rare" ? "item_take_all" : "item_move", ToPx(m.Position));
                 break;
-            case GroundLootOp.Taken:
+            case GroundLootOp.Picked:
                 _lootBorn.Remove(m.Id);
                 switch (_lastPicked)
                 {
                     // Only the item this client last asked for gets the floating name. Any other
-                    // Taken just stops its bounce.
+                    // Picked just stops its bounce.
                     case (var id, var wasAt, var name, var rarity) when id == m.Id:
                         // L'objet qu'on vient de prendre : son nom flotte là où il était.
                         _floating.Add((ToPx(wasAt) + new Vector2(-10, -8), "+" + name, _clock,
@@ -32,7 +32,7 @@ public partial class WorldView : Node2D
                 }
 
                 break;
-            case GroundLootOp.Vanished:
+            case GroundLootOp.Gone:
                 _lootBorn.Remove(m.Id);
                 break;
             case GroundLootOp.Refused:
@@ -45,7 +45,7 @@ public partial class WorldView : Node2D
 
     private void PickUp(GroundLootMsg g)
     {
-        // Name, position and rarity are stored now, so Taken can float the name where the item was
+        // Name, position and rarity are stored now, so Picked can float the name where the item was
         // after it leaves Ground.
         _lastPicked = (g.Id, g.Position,
             g.Quantity > 1 ? $"{g.Name} ×{g.Quantity}" : g.Name, g.Rarity);
@@ -348,7 +348,7 @@ public partial class WorldView : Node2D
                 _recallFloodSounded = false;
                 Sfx.Play("altar_open");
                 break;
-            case RecallPhase.Cancel:
+            case RecallPhase.Interrupted:
                 // Ignored with no chant, after the seal closed, or while already dissipating. A
                 // second cancel would re-freeze progress and restart the dissipation.
                 if (_recallAt is null || _recallDoneAt is not null || _recallCancelAt is not null) return;
@@ -460,6 +460,22 @@ public partial class WorldView : Node2D
         // Spans one view size on each side of the camera position, so the shader has the whole
         // view to cover.
         c.DrawRect(new Rect2(_camera.Position - viewSize, viewSize * 2), Colors.White);
+    }
+
+    /// La barre du Retour, en bas de l'écran : bleue pendant le chant, rouge
+    /// quand il se dissipe ; plus rien une fois l'arrivée jouée.
+    private void DrawRecallBar(Control c)
+    {
+        if (_recallAt is null || _recallArrivedAt is not null) return;
+        // A cancelled chant fades out over the same 0.6 s that UpdateRecall waits before the reset.
+        float fade = _recallCancelAt is { } fadeAt
+            ? 1 - (float)Math.Clamp((_clock - fadeAt) / 0.6, 0, 1) : 1f;
+        var bar = new Rect2((c.Size.X - 260) / 2, c.Size.Y - 190, 260, 12);
+        c.DrawRect(bar.Grow(2), new Color(0, 0, 0, 0.6f * fade));
+        c.DrawRect(bar with { Size = new Vector2(bar.Size.X * RecallProgress(), bar.Size.Y) },
+            (_recallCancelAt is null ? RecallBlue : RecallRed) with { A = fade });
+        c.DrawString(ThemeDB.FallbackFont, bar.Position + new Vector2(0, -6), "Retour",
+            HorizontalAlignment.Center, bar.Size.X, 16, RecallPale with { A = fade });
     }
 
     /// La lueur du Retour : au départ, halo du cœur, anneau de progression aux

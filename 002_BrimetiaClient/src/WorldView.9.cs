@@ -27,7 +27,7 @@ public partial class WorldView : Node2D
             // Each one starts from where it was last seen, and lets go later
             // the farther it stood from the centre.
             var (from, color) = _lastSeen.TryGetValue(id, out var seen)
-                ? (seen.Pos, seen.Scale)
+                ? (seen.Pos, seen.Facing)
                 : (ToPx(at), Vector2.One);
             // Measured in cells rather than pixels.
             var fromC = from.DistanceTo(_stageCenter) / Px;
@@ -342,31 +342,32 @@ public partial class WorldView : Node2D
     {
         var color = m.Level switch
         {
-            WarAlertLevel.Relief => new Color(0.65f, 1f, 0.7f),
-            WarAlertLevel.Pressure => new Color(1f, 0.5f, 0.45f),
+            WarAlertLevel.Good => new Color(0.65f, 1f, 0.7f),
+            WarAlertLevel.Danger => new Color(1f, 0.5f, 0.45f),
             _ => new Color(1f, 0.8f, 0.45f),
         };
         ShowToast(m.Text, 10, color);
         // It stays in the conversation too.
         _chat.Add("Front", m.Text.StartsWith("Front : ") ? m.Text["Front : ".Length..] : m.Text, false, color);
-        Sfx.Play(m.Level == WarAlertLevel.Relief ? "altar_open" : "ui_error");
+        Sfx.Play(m.Level == WarAlertLevel.Good ? "altar_open" : "ui_error");
     }
 
     static bool IsObjectiveKind(EntityKind kind)
         => IsDefenseKind(kind)
             || kind
-                is EntityKind.Depot
-                or EntityKind.Blueprint
-                or EntityKind.CrownAltar
-                or EntityKind.Wreckage;
+                is EntityKind.ChaosNode
+                or EntityKind.ChaosSource
+                or EntityKind.NestHeart
+                or EntityKind.Wreck
+                or EntityKind.Convoy;
 
     static bool IsDefenseKind(EntityKind kind)
         => kind
-            is EntityKind.CrownMonument
-            or EntityKind.ClericTower
-            or EntityKind.KnightTower
-            or EntityKind.WarCamp
-            or EntityKind.RepairWorkshop;
+            is EntityKind.DefenseHeart
+            or EntityKind.Tower
+            or EntityKind.TowerSlot
+            or EntityKind.RepairStation
+            or EntityKind.RepairSlot;
 
     (int Id, EntityKind Kind, Vector2 At)? NearestBuildSlot()
     {
@@ -391,8 +392,8 @@ public partial class WorldView : Node2D
     /// </summary>
     string BuildLabel(EntityKind kind) => kind switch
     {
-        EntityKind.Wreckage => "Récupérer l'épave",
-        EntityKind.RepairWorkshop => (_client.War?.RepairCost ?? 0) > 0
+        EntityKind.Wreck => "Récupérer l'épave",
+        EntityKind.RepairSlot => (_client.War?.RepairCost ?? 0) > 0
             ? $"Construire l'atelier de réparation ({_client.War!.RepairCost} matériaux)"
             : "Construire l'atelier de réparation",
         _ => (_client.War?.TowerCost ?? 0) > 0
@@ -410,11 +411,11 @@ public partial class WorldView : Node2D
     /// The bar goes above whatever is tallest; kinds without a bar get none.
     static float? ObjectiveBarOffset(EntityKind kind) => kind switch
     {
-        EntityKind.Blueprint => -44,
-        EntityKind.CrownMonument => -40,
-        EntityKind.ClericTower => -46,
-        EntityKind.KnightTower or EntityKind.WarCamp or EntityKind.RepairWorkshop or EntityKind.Wreckage => null,
-        EntityKind.CrownAltar => -26,
+        EntityKind.ChaosSource => -44,
+        EntityKind.DefenseHeart => -40,
+        EntityKind.Tower => -46,
+        EntityKind.TowerSlot or EntityKind.RepairStation or EntityKind.RepairSlot or EntityKind.Wreck => null,
+        EntityKind.NestHeart => -26,
         _ => -30,
     };
 
@@ -427,7 +428,7 @@ public partial class WorldView : Node2D
         bool hurt = _hurtAt.TryGetValue(id, out var at) && _clock - at < 0.12;
         switch (kind)
         {
-            case EntityKind.CrownMonument:
+            case EntityKind.DefenseHeart:
             {
                 // A crown on its pedestal, glowing while it stands; hurt or
                 // nearly down it flashes red, and down it goes grey and cracked.
@@ -453,7 +454,7 @@ public partial class WorldView : Node2D
                     new Color(0.1f, 0.1f, 0.12f), 2f);
                 break;
             }
-            case EntityKind.ClericTower:
+            case EntityKind.Tower:
             {
                 var stone = new Color(0.45f, 0.42f, 0.4f);
                 // Full health gives stone and zero gives dark brown, with hp clamped to 0..1.
@@ -468,7 +469,7 @@ public partial class WorldView : Node2D
                 DrawCircle(p - new Vector2(0, 26), 3.5f + pulse * 1f, new Color(1f, 0.8f, 0.4f, 0.7f + 0.3f * pulse));
                 break;
             }
-            case EntityKind.WarCamp:
+            case EntityKind.RepairStation:
             {
                 // A wooden platform on its legs, a grey tent and a fire.
                 DrawCircle(p + new Vector2(0, 2), 13f, new Color(0, 0, 0, 0.35f));
@@ -485,7 +486,7 @@ public partial class WorldView : Node2D
                 var building = _nearBuild is { } near && near.Item1 == id;
                 // The workshop's slot is gold, every other slot pale blue; the
                 // one in reach is drawn solid.
-                var color = kind == EntityKind.RepairWorkshop
+                var color = kind == EntityKind.RepairSlot
                     ? new Color(1.0f, 0.75f, 0.4f) : new Color(0.8f, 0.85f, 1f);
                 // The slot in reach holds 0.85, and the others pulse between 0.4 and 0.55.
                 color.A = building ? 0.85f : 0.4f + 0.15f * pulse;

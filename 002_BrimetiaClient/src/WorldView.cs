@@ -4,6 +4,7 @@ using Brimetia.Shared.Client;
 using Brimetia.Shared.Net;
 using Brimetia.Shared.Sim;
 using Godot;
+using static Godot.Control;
 
 namespace Brimetia.Client;
 
@@ -33,7 +34,7 @@ public partial class WorldView : Node2D
     private Label _place;
     private Label _body;
     private Godot.ProgressBar _hp;
-    private const EntityKind NpcKind = EntityKind.Custom;
+    private const EntityKind NpcKind = (EntityKind)200;
     private const float InteractReach = 2.2f;
     private Label _toast;
     private Label _banner;
@@ -100,8 +101,8 @@ public partial class WorldView : Node2D
     private PuitsLandingPanel _landing;
     private int? _nearestLoot;
     private const double LootBounce = 0.45;
-    /// <summary>Un escalier menant au lieu demandé : le puits lui-même, ou un escalier de substitution.</summary>
-    private (int Id, bool Asked) _stairsSeen;
+    /// <summary>L'étage en cours, et si son escalier est déjà passé à l'écran.</summary>
+    private (int Floor, bool Seen) _stairsSeen;
     private (int EntityId, System.Numerics.Vector2 At, string Item, string Place)? _lastPicked;
     private FxNode _recallGlow;
     private const double RecallFloodLead = 0.8;
@@ -219,7 +220,33 @@ public partial class WorldView : Node2D
         return map.PathDirection(from, target.Center) ?? System.Numerics.Vector2.Zero;
     }
 
-    private static bool IsPlayerKind(EntityKind k) => BodyKinds.IsBody(k) || k is EntityKind.Rescue or EntityKind.Spirit;
+    /// <summary>
+    /// Le parcours scripté des essais, lu comme Main lit ses arguments (« --clé valeur ») :
+    /// --route "porte,pnj=Varka,passage=ville" (étapes séparées par des virgules), --say "texte",
+    /// --hunt id, --stage boss|coffre, --recall secondes, --inventory. Il suffit de l'un d'eux
+    /// pour faire un essai.
+    /// </summary>
+    private void ReadTestArgs()
+    {
+        var args = OS.GetCmdlineUserArgs();
+        var found = new Dictionary<string, string>();
+        for (int i = 0; i < args.Length; i++)
+            if (args[i].StartsWith("--"))
+                found[args[i][2..]] = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[i + 1] : "true";
+        if (found.TryGetValue("route", out var route))
+            foreach (var step in route.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+                _route.Enqueue(step);
+        _sayOnArrival = found.GetValueOrDefault("say");
+        _autoHunt = found.GetValueOrDefault("hunt");
+        _autoStage = found.GetValueOrDefault("stage");
+        if (found.TryGetValue("recall", out var recall)
+            && double.TryParse(recall, System.Globalization.CultureInfo.InvariantCulture, out var seconds))
+            _autoRecall = seconds;
+        _autoInventory = found.ContainsKey("inventory");
+        _testRun = new[] { "route", "say", "hunt", "stage", "recall", "inventory" }.Any(found.ContainsKey);
+    }
+
+    private static bool IsPlayerKind(EntityKind k) => BodyKinds.IsBody(k) || k is EntityKind.RescueBody or EntityKind.Spirit;
 
     /// <summary>
     /// Maps object ids into a negative range so they read apart from entity ids: object 0 gives
@@ -423,13 +450,15 @@ public partial class WorldView : Node2D
     }
 
     /// <summary>
-    /// Only Ecounee places show their copy number.
+    /// Only public places show their copy number.
     /// </summary>
-    private static string PlaceLabel(WelcomeMsg w) => w.Place == PlaceKind.Ecounee ? $"{w.PlaceName} · exemplaire {w.Copy}" : w.PlaceName;
+    private static string PlaceLabel(WelcomeMsg w) => w.Place == PlaceKind.Public ? $"{w.PlaceName} · exemplaire {w.Copy}" : w.PlaceName;
 
     private void OnOwnDeath(DeathReport report)
     {
         _death = report;
+        _ownDiedAt = _clock;
+        _ownDeathPx = _ownPx;
         Sfx.Play("own_die");
     }
 
@@ -467,11 +496,11 @@ public partial class WorldView : Node2D
         _stage.TreeExited += () => _stage = null;
         _hudRoot.AddChild(_stage);
         RevealStagePanel(_stage);
-        // The scripted choice comes after RecallDoneTimeout (2.5 s). "boss" picks Boss and any
-        // other value picks Return.
+        // The scripted choice comes after RecallDoneTimeout (2.5 s). "boss" picks FaceBoss and any
+        // other value picks TakeChest.
         if (_autoStage is { } auto) GetTree().CreateTimer(RecallDoneTimeout, true).Timeout += () =>
         {
-            _client.DecideStage(auto == "boss" ? StageDecision.Boss : StageDecision.Return);
+            _client.DecideStage(auto == "boss" ? StageDecision.FaceBoss : StageDecision.TakeChest);
             _stage?.QueueFree();
         };
     }
@@ -507,7 +536,7 @@ public partial class WorldView : Node2D
     {
         // Does nothing before the welcome arrives or while the player is a spirit.
         if (Busy || _client.Welcome is not { Spirit: false } welcome) return;
-        var look = welcome.Rescue ? Portrait.Look.Rescuer : Portrait.Look.Monster;
+        var look = welcome.Rescue ? Portrait.Look.Rescue : Portrait.Look.Body;
         var name = welcome.Rescue ? "Corps de secours" : welcome.BodyName;
         _inventory = new InventoryScreen(_client, _client.CurrentIncarnation, name, look, BodyKinds.TemplateOf(_ownKind)) { Theme = _theme };
         _inventory.Closed += () => _inventory = null;

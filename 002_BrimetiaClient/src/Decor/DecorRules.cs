@@ -9,9 +9,6 @@ using Godot;
 /// </summary>
 public sealed record DecorProp(string Sheet, int X, int Y, int W, int H, int Up = 0);
 
-/// <summary>Where a group's props may be placed.</summary>
-public enum DecorSpot { Any, Far }
-
 /// <summary>
 /// A group of props scattered over a room: per-100-cells density, and how
 /// far from marked corners the building counts as "crowded".
