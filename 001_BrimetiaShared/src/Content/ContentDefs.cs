@@ -212,7 +212,7 @@ public sealed record ContentDefs(IncarnationDef[] Incarnations, MonsterDef[] Mon
             if ((inc.StartingArtifacts ?? []).Count(sa => byId.GetValueOrDefault(sa.Item)?.HasButton == true) > 3)
                 errors.Add($"incarnation {inc.Id} : plus de {3} artefacts de départ à bouton");
         }
-        foreach (var m in Monsters.Concat(Bosses ?? []))
+        foreach (var m in (Monsters ?? []).Concat(Bosses ?? []))
         {
             if (!Ranks.Contains(m.Rank)) errors.Add($"monstre {m.Id} : rang inconnu {m.Rank}");
             foreach (var (id, chance) in m.Loot ?? new())

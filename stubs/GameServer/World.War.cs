@@ -1,0 +1,111 @@
+// Stand-in for the Brimetia game server: crowns and war (jobs 23-25). CrownMapRequest is answered from couronnes.json;
+// the shared hunt "defense" is the one front arena, whose tower and repair slots are snapshot entities that Build turns
+// into a Tower or a RepairStation, paid from the front depot (DefenseDef), with a WarFront and a WarAlert to those there.
+using System.Numerics;
+using System.Text.Json;
+using Brimetia.Shared.Content;
+using Brimetia.Shared.Net;
+using Brimetia.Shared.Sim;
+using LiteNetLib;
+
+namespace Brimetia.StandIn;
+
+/// <summary>Un emplacement de l'arène : Build change son type (TowerSlot → Tower, RepairSlot → RepairStation).</summary>
+public sealed class BuildSlot(int id, EntityKind kind, Vector2 at)
+{
+    public readonly int Id = id;
+    public EntityKind Kind = kind;
+    public readonly Vector2 Position = at;
+
+    public EntityState Row() => new() { Id = Id, Kind = Kind, Position = Position, HealthFraction = 255 };
+}
+
+public sealed partial class World
+{
+    /// <summary>Portée de Build (le client propose l'emplacement à 2,2 cases).</summary>
+    public const float BuildRange = 2.5f;
+
+    private Place? _arena;
+    private readonly List<BuildSlot> _slots = [];
+    private DepotStock _depot = Defs.WarRules.DefenseRules.Start;
+
+    private static DefenseDef Defense => Defs.WarRules.DefenseRules;
+
+    /// <summary>
+    /// L'arène, ouverte au premier venu et gardée ensuite : la carte content/&lt;map&gt;.json (lignes), ses emplacements
+    /// "tours" et "reparations" en cases. Puis les portails, l'objectif et le front.
+    /// </summary>
+    private void EnterArena(Player p, HuntDef def)
+    {
+        if (_arena is null)
+        {
+            var json = File.ReadAllText(Path.Combine(StandInContent.Dir, def.Map + ".json"));
+            var map = MapData.Parse(json);
+            _arena = new Place(def.Id, def.Name, PlaceKind.Hunt, json, map, map.PlayerSpawns[0]);
+            using var doc = JsonDocument.Parse(json);
+            foreach (var (name, kind) in new[] { ("tours", EntityKind.TowerSlot), ("reparations", EntityKind.RepairSlot) })
+                foreach (var cell in doc.RootElement.GetProperty(name).EnumerateArray())
+                    _slots.Add(new BuildSlot(_nextEntity++, kind, new Vector2(cell[0].GetInt32() + .5f, cell[1].GetInt32() + .5f)));
+        }
+        Enter(p, _arena, _arena.Spawn);
+        Send(p, Message(Portals(p).Write), DeliveryMethod.ReliableOrdered);
+        Send(p, Message(w => { w.Put((byte)MsgType.Objective); w.Put("Bâtir les défenses du front"); w.Put(false); }), DeliveryMethod.ReliableOrdered);
+        SendHere(_arena, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
+    }
+
+    /// <summary>Le front tel que la doublure le tient : les couronnes de WarDef, l'arène, la couverture des tours, le dépôt.</summary>
+    private WarFrontMsg WarFront()
+    {
+        var war = Defs.WarRules;
+        int players = _arena is null ? 0 : Here(_arena).Count();
+        return new WarFrontMsg
+        {
+            Held = war.StartHeld, Crowns = war.Crowns,
+            Arenas = [new WarArenaInfo(_arena?.Id ?? "", _arena?.Name ?? "", true, players, Defense.Capacity)],
+            TowerCoverage = Math.Min(1f, _slots.Count(s => s.Kind == EntityKind.Tower) / (float)Defense.Required(1)),
+            DepotMaterials = (int)_depot.Materials, DepotParts = (int)_depot.Parts, DepotCells = (int)_depot.Cells,
+            TowerCost = Defense.TowerCost, RepairCost = Defense.RepairCost,
+        };
+    }
+
+    /// <summary>Un emplacement de l'arène à portée, et de quoi le payer au dépôt ; sinon une Notice.</summary>
+    private void OnBuild(Player p, NetPacketReader r)
+    {
+        int id = r.GetInt();
+        var slot = p.Place == _arena ? _slots.Find(s => s.Id == id && s.Kind is EntityKind.TowerSlot or EntityKind.RepairSlot) : null;
+        bool tower = slot?.Kind == EntityKind.TowerSlot;
+        var cost = tower ? new DepotStock(Defense.TowerCost) : new DepotStock(Defense.RepairCost, Defense.RepairParts, Defense.RepairCells);
+        var refusal = slot is null ? "Rien à bâtir ici."
+            : Vector2.Distance(p.Position, slot.Position) > BuildRange ? "Trop loin pour bâtir."
+            : _depot.Materials < cost.Materials || _depot.Parts < cost.Parts || _depot.Cells < cost.Cells ? "Le dépôt du front n'a pas de quoi bâtir."
+            : null;
+        if (refusal is not null)
+        {
+            Notice(p, refusal);
+            return;
+        }
+        _depot = new DepotStock(_depot.Materials - cost.Materials, _depot.Parts - cost.Parts, _depot.Cells - cost.Cells);
+        slot!.Kind = tower ? EntityKind.Tower : EntityKind.RepairStation;
+        SendHere(_arena!, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
+        var alert = new WarAlertMsg { Level = WarAlertLevel.Good, Text = $"{p.Account.Name} a bâti {(tower ? "une tour" : "un atelier de réparation")}." };
+        SendHere(_arena!, Message(alert.Write), DeliveryMethod.ReliableOrdered);
+    }
+
+    /// <summary>
+    /// Les couronnes de couronnes.json et leurs zones (celle de la Cité découverte), les couronnes tenues selon WarDef,
+    /// et pour sites les gisements et emplacements de la carte de la Cité.
+    /// </summary>
+    private void OnCrownMapRequest(Player p, NetPacketReader r)
+    {
+        var crowns = StandInContent.Crowns.Crowns;
+        var map = new CrownMapMsg
+        {
+            Crowns = crowns.Length, Held = Defs.WarRules.StartHeld, Here = p.Place.Id,
+            Names = [.. crowns.Select(c => (c.Number, c.Name))],
+            Zones = [.. crowns.SelectMany(c => c.Zones.Select(z => new CrownZoneInfo(z.Id, z.Name, c.Number, z.Sector, z.Ring, z.Id == City.Id, 0, 0)))],
+            Sites = [.. City.Map.Objects.Where(o => o.Type is ProductionDef.Deposit or ProductionDef.Spot)
+                .Select(o => new CrownSiteInfo(City.Id, o.Name, o.Prop("libelle") ?? o.Name, "", false, [], 0, 0, false, 100))],
+        };
+        Send(p, Message(map.Write), DeliveryMethod.ReliableOrdered);
+    }
+}
