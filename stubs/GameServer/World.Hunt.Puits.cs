@@ -38,15 +38,16 @@ public sealed partial class World
             return;
         }
         var tier = Puits.Tier(floor);
-        float scale = Puits.Scale(floor);
-        var hunt = OpenHunt(p, Puits.HuntFor(tier), layout, $"{Puits.Name} · étage {floor}", new MonsterScale(scale, scale));
+        var scale = new MonsterScale(Puits.Scale(floor), Puits.Scale(floor));
+        var hunt = OpenHunt(p, Puits.HuntFor(tier), layout, $"{Puits.Name} · étage {floor}", scale);
         hunt.Floor = floor;
         var end = layout.Sections.First(s => s.Role == PlacedSection.End);
         hunt.Stairs = new Vector2(end.X + end.Width / 2 + .5f, end.Y + end.Height / 2 + .5f);
         var cleared = Cleared(p.Account);
-        foreach (var (pool, count) in new[] { (PuitsDef.Allowed(Puits.Elites, cleared), tier.Elites), (PuitsDef.Allowed(Puits.Bosses, cleared), tier.Boss ? 1 : 0) })
+        var guardians = new[] { (PuitsDef.Allowed(Puits.Elites, cleared), tier.Elites), (PuitsDef.Allowed(Puits.Bosses, cleared), tier.Boss ? 1 : 0) };
+        foreach (var (pool, count) in guardians)
             for (int i = 0; i < count && pool.Length > 0; i++)
-                hunt.Guards.Add(Spawn(hunt, new MonsterScale(scale, scale).Apply(Defs.FindMonster(pool[_rng.Next(pool.Length)])!), hunt.Stairs));
+                hunt.Guards.Add(Spawn(hunt, scale.Apply(Defs.FindMonster(pool[_rng.Next(pool.Length)])!), hunt.Stairs));
         Objective(hunt, $"Rejoindre l'escalier de l'étage {floor}", false);
         SendPuits(p, hunt);
     }
@@ -69,7 +70,9 @@ public sealed partial class World
                 Send(p, Message(new PuitsLandingMsg
                 {
                     Floor = hunt.Floor, NextFloor = hunt.Floor + 1, Best = best,
-                    Next = hunt.Floor < Puits.Floors ? $"Plus bas, les monstres ont {Math.Round(Puits.Scale(hunt.Floor + 1) * 100)} % de leur force." : "C'est le fond : il ne reste qu'à remonter.",
+                    Next = hunt.Floor < Puits.Floors
+                        ? $"Plus bas, les monstres ont {Math.Round(Puits.Scale(hunt.Floor + 1) * 100)} % de leur force."
+                        : "C'est le fond : il ne reste qu'à remonter.",
                 }.Write), DeliveryMethod.ReliableOrdered);
             }
             h.Landed = there;

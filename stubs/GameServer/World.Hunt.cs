@@ -102,7 +102,8 @@ public sealed partial class World
     /// <summary>Les portails : une entrée par chasse du tableau, et "puits".</summary>
     public PortalStatesMsg Portals(Player p) => new()
     {
-        Portals = [.. HuntOptions(p).Select(h => new PortalState(h.Id, h.Open, h.Note)), new PortalState(PuitsDef.Id, PuitsOpen(p), PuitsOpen(p) ? "" : PuitsNote)],
+        Portals = [.. HuntOptions(p).Select(h => new PortalState(h.Id, h.Open, h.Note)),
+            new PortalState(PuitsDef.Id, PuitsOpen(p), PuitsOpen(p) ? "" : PuitsNote)],
     };
 
     private void OnChooseHunt(Player p, NetPacketReader r)
@@ -194,7 +195,8 @@ public sealed partial class World
         {
             h.Cd = MathF.Max(0, h.Cd - SimConfig.Dt);
             if (p.Def.AutoAttack is not { } attack) continue;
-            var candidates = hunt.Monsters.Select(m => new TargetCandidate(m.Id, m.Position, m.Hp, m.Def.MaxHp, m.Def.Speed, m.Def.Ranged is not null)).ToList();
+            var candidates = hunt.Monsters
+                .Select(m => new TargetCandidate(m.Id, m.Position, m.Hp, m.Def.MaxHp, m.Def.Speed, m.Def.Ranged is not null)).ToList();
             h.Target = Targeting.Select(p.Position, attack.Range, p.Priority, candidates, hunt.Place.Map);
             if (h.Target < 0 || h.Cd > 0) continue;
             h.Cd = attack.Cooldown;
