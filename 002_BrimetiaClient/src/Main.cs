@@ -386,8 +386,9 @@ public partial class Main : Node
 
     void OnDisconnected(string reason)
     {
-        // Read before _world is cleared, to tell a lost game from a refused connection.
-        var inGame = _world != null;
+        // The world view exists as soon as ConnectAsync returns; only a Welcome (a map) tells a lost
+        // game from a refused connection.
+        var inGame = _client?.Map != null;
         _world?.QueueFree();
         _world = null;
         var message = _loggingOut ? null

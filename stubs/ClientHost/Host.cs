@@ -7,7 +7,8 @@
 //   >text                                           typed into the focused text field
 //   click LABEL                                     presses the visible button with that text (else the first
 //                                                   whose text holds it), or focuses the text field whose
-//                                                   text or placeholder starts with it
+//                                                   text or placeholder starts with it, else presses the
+//                                                   button whose tooltip holds it (an icon without text)
 //   (empty)                                         prints the screen: the visible controls' texts in tree
 //                                                   order, indented by depth; [button], |text field|
 // The screen is printed once more when the tree quits.
@@ -73,6 +74,8 @@ public static class Host
         if (_tree != null) Stop();
         StandIn.UserArgs = userArgs;
         StandIn.ClientDir = ClientDir();
+        // A new tree starts with no key down, even if the last one stopped between a press and its release.
+        foreach (var key in Held) Input.Track(KeyEvent(key, false));
         Held.Clear();
         _tree = new SceneTree(Window);
         _tree.Root.AddChild(new Client.Main());
@@ -146,6 +149,12 @@ public static class Host
         if (Pick(shown.OfType<LineEdit>(), f => [f.Text, f.PlaceholderText], label) is { } field)
         {
             field.GrabFocus();
+            return "";
+        }
+        // An icon without text (an item cell) is named by its tooltip.
+        if (Pick(shown.OfType<BaseButton>(), b => [b.TooltipText], label) is { Disabled: false } icon)
+        {
+            icon.Click();
             return "";
         }
         return $"(no visible button or text field '{label}')\n";

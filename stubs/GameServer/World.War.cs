@@ -1,6 +1,7 @@
 // Stand-in for the Brimetia game server: crowns and war (jobs 23-25). CrownMapRequest is answered from couronnes.json;
 // the shared hunt "defense" is the one front arena, whose tower and repair slots are snapshot entities that Build turns
-// into a Tower or a RepairStation, paid from the front depot (DefenseDef), with a WarFront and a WarAlert to those there.
+// into a Tower or a RepairStation, paid from the front depot (DefenseDef), with a WarAlert to those there and a WarFront
+// to them and to the Cité (its front panel). The contested crown is the first one not held.
 using System.Numerics;
 using System.Text.Json;
 using Brimetia.Shared.Content;
@@ -60,7 +61,7 @@ public sealed partial class World
         int players = _arena is null ? 0 : Here(_arena).Count();
         return new WarFrontMsg
         {
-            Held = war.StartHeld, Crowns = war.Crowns,
+            Held = war.StartHeld, Crowns = war.Crowns, Contested = war.StartHeld + 1,
             Arenas = [new WarArenaInfo(_arena?.Id ?? "", _arena?.Name ?? "", true, players, Defense.Capacity)],
             TowerCoverage = Math.Min(1f, _slots.Count(s => s.Kind == EntityKind.Tower) / (float)Defense.Required(1)),
             DepotMaterials = (int)_depot.Materials, DepotParts = (int)_depot.Parts, DepotCells = (int)_depot.Cells,
@@ -86,7 +87,7 @@ public sealed partial class World
         }
         _depot = new DepotStock(_depot.Materials - cost.Materials, _depot.Parts - cost.Parts, _depot.Cells - cost.Cells);
         slot!.Kind = tower ? EntityKind.Tower : EntityKind.RepairStation;
-        SendHere(_arena!, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
+        foreach (var place in new[] { _arena!, City }) SendHere(place, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
         var alert = new WarAlertMsg { Level = WarAlertLevel.Good, Text = $"{p.Account.Name} a bâti {(tower ? "une tour" : "un atelier de réparation")}." };
         SendHere(_arena!, Message(alert.Write), DeliveryMethod.ReliableOrdered);
     }
@@ -100,7 +101,7 @@ public sealed partial class World
         var crowns = StandInContent.Crowns.Crowns;
         var map = new CrownMapMsg
         {
-            Crowns = crowns.Length, Held = Defs.WarRules.StartHeld, Here = p.Place.Id,
+            Crowns = crowns.Length, Held = Defs.WarRules.StartHeld, Contested = Defs.WarRules.StartHeld + 1, Here = p.Place.Id,
             Names = [.. crowns.Select(c => (c.Number, c.Name))],
             Zones = [.. crowns.SelectMany(c => c.Zones.Select(z => new CrownZoneInfo(z.Id, z.Name, c.Number, z.Sector, z.Ring, z.Id == City.Id, 0, 0)))],
             Sites = [.. City.Map.Objects.Where(o => o.Type is ProductionDef.Deposit or ProductionDef.Spot)
