@@ -64,22 +64,24 @@ public sealed class ClientFixture : IDisposable
         Host.Step();
     }
 
-    /// <summary>Holds the arrow keys along the map's path to the object of that type until the action button names it.</summary>
+    /// <summary>Holds the arrow keys along the map's shortest path towards <paramref name="to"/> until <paramref name="done"/>.</summary>
+    public void WalkTo(Player p, Func<Vector2> to, Func<bool> done, double seconds = 30) => Until(() =>
+    {
+        Vector2 way;
+        lock (Stand.Sync) way = p.Place.Map.PathDirection(p.Position, to()) ?? Vector2.Zero;
+        if (way.X > .2f) Host.Feed("Right");
+        if (way.X < -.2f) Host.Feed("Left");
+        if (way.Y > .2f) Host.Feed("Down");
+        if (way.Y < -.2f) Host.Feed("Up");
+        return done();
+    }, seconds);
+
+    /// <summary>Walks to the map object of that type until the action button names it.</summary>
     public void Reach(Player p, string type, string action)
     {
-        Vector2 Way()
-        {
-            lock (Stand.Sync) return p.Place.Map.PathDirection(p.Position, p.Place.Map.Objects.First(o => o.Type == type).Center) ?? default;
-        }
-        Until(() =>
-        {
-            var way = Way();
-            if (way.X > 0.2f) Host.Feed("Right");
-            if (way.X < -0.2f) Host.Feed("Left");
-            if (way.Y > 0.2f) Host.Feed("Down");
-            if (way.Y < -0.2f) Host.Feed("Up");
-            return Shows($"[{action}]");
-        }, 8);
+        Vector2 to;
+        lock (Stand.Sync) to = p.Place.Map.Objects.First(o => o.Type == type).Center;
+        WalkTo(p, () => to, () => Shows($"[{action}]"));
     }
 
     public void Dispose()

@@ -28,30 +28,12 @@ public sealed class HuntJobTests(ClientFixture f)
     private Player InHunt(string key = "Key1", params string[] args)
     {
         var p = f.InCity(args);
-        Reach(p, "portail-chasse", "Portail de chasse");
+        f.Reach(p, "portail-chasse", "Portail de chasse");
         Feed("E");
         Until(() => Shows("Partir"));
         Feed(key);
         Until(() => Read(() => p.Place.Kind) == PlaceKind.Hunt && Shows("Cible"), 15);
         return p;
-    }
-
-    /// <summary>Holds the arrow keys along the map's shortest path towards <paramref name="to"/> until <paramref name="done"/>.</summary>
-    private void WalkTo(Player p, Func<Vector2> to, Func<bool> done, double seconds = 30) => Until(() =>
-    {
-        var way = Read(() => p.Place.Map.PathDirection(p.Position, to())) ?? Vector2.Zero;
-        if (way.X > .2f) Host.Feed("Right");
-        if (way.X < -.2f) Host.Feed("Left");
-        if (way.Y > .2f) Host.Feed("Down");
-        if (way.Y < -.2f) Host.Feed("Up");
-        return done();
-    }, seconds);
-
-    /// <summary>Walks to the map object of that type until the action button names it.</summary>
-    private void Reach(Player p, string type, string action)
-    {
-        var to = Read(() => p.Place.Map.Objects.First(o => o.Type == type).Center);
-        WalkTo(p, () => to, () => Shows($"[{action}]"));
     }
 
     private Vector2 Elite(Player p) => Read(() => p.Place.Map.MarkedSpawns.First(m => m.Mark == 'e').Pos);
@@ -60,7 +42,7 @@ public sealed class HuntJobTests(ClientFixture f)
     public void The_hunt_board_offers_the_open_hunts_on_keys_and_starts_the_chosen_one()
     {
         var p = f.InCity();
-        Reach(p, "portail-chasse", "Portail de chasse");
+        f.Reach(p, "portail-chasse", "Portail de chasse");
         Feed("E");
         Until(() => Shows("[[1] Partir · ]"));
         // The locked hunt is shown with its note and takes no key: the next open one is [2].
@@ -118,7 +100,7 @@ public sealed class HuntJobTests(ClientFixture f)
     public void The_stage_panel_folds_on_Tab_and_its_key_2_faces_the_boss()
     {
         var p = InHunt();
-        WalkTo(p, () => Elite(p), () => Shows("Gardien de la combe est vaincu"));
+        f.WalkTo(p, () => Elite(p), () => Shows("Gardien de la combe est vaincu"));
         Assert.Contains("Éclat de chaos ×5", Host.Screen());
         Assert.Contains("Tenter le boss (Chef de meute)", Host.Screen());
         Feed("Tab");
@@ -133,15 +115,15 @@ public sealed class HuntJobTests(ClientFixture f)
     public void At_the_open_stairs_the_landing_panel_descends_on_key_1_and_stays_on_Escape()
     {
         var p = f.InCity();
-        Reach(p, "escalier-puits", "Escalier du puits");
+        f.Reach(p, "escalier-puits", "Escalier du puits");
         Feed("E");
         Until(() => Shows("Le Puits · étage 1") && Client.Puits is not null);
-        WalkTo(p, () => Client.Puits!.Stairs, () => Shows("Palier · étage 1"));
+        f.WalkTo(p, () => Client.Puits!.Stairs, () => Shows("Palier · étage 1"));
         Assert.Contains("Record : étage 1/3.", Host.Screen());
         Assert.Contains("Plus bas, les monstres ont 110 % de leur force.", Host.Screen());
         Feed("Key1");
         Until(() => Shows("Rejoindre l'escalier de l'étage 2") && Client.Puits is { Floor: 2 });
-        WalkTo(p, () => Client.Puits!.Stairs, () => Shows("Palier · étage 2"));
+        f.WalkTo(p, () => Client.Puits!.Stairs, () => Shows("Palier · étage 2"));
         Feed("Escape");
         Until(() => !Shows("Palier"));
         Assert.Equal(2, Client.Puits!.Floor);
@@ -151,9 +133,9 @@ public sealed class HuntJobTests(ClientFixture f)
     public void Space_picks_up_the_loot_in_reach_into_the_bag()
     {
         var p = InHunt();
-        WalkTo(p, () => Elite(p), () => Client.Ground.Count > 0);
+        f.WalkTo(p, () => Elite(p), () => Client.Ground.Count > 0);
         var loot = Client.Ground.Values.First();
-        WalkTo(p, () => loot.Position, () => Shows("[Ramasser · "));
+        f.WalkTo(p, () => loot.Position, () => Shows("[Ramasser · "));
         var (lying, carried) = (Client.Ground.Keys.ToList(), Read(() => p.Body!.Bag.Used));
         Feed("Space");
         Until(() => lying.Any(id => !Client.Ground.ContainsKey(id)) && Read(() => p.Body!.Bag.Used) > carried);
@@ -163,9 +145,9 @@ public sealed class HuntJobTests(ClientFixture f)
     public void A_tap_on_the_loot_in_reach_picks_it_up()
     {
         var p = InHunt();
-        WalkTo(p, () => Elite(p), () => Client.Ground.Count > 0);
+        f.WalkTo(p, () => Elite(p), () => Client.Ground.Count > 0);
         var loot = Client.Ground.Values.First();
-        WalkTo(p, () => loot.Position, () => Shows("[Ramasser · "));
+        f.WalkTo(p, () => loot.Position, () => Shows("[Ramasser · "));
         Host.Step(30);
         var view = Host.Root.GetChildren().OfType<Main>().Single().GetChildren().OfType<WorldView>().Single();
         var at = view.GetCanvasTransform() * (new Godot.Vector2(loot.Position.X, loot.Position.Y) * WorldView.Px);
@@ -223,7 +205,7 @@ public sealed class HuntJobTests(ClientFixture f)
         var p = InHunt();
         var elite = Elite(p);
         lock (f.Stand.Sync) p.Hp = 1;
-        WalkTo(p, () => elite, () => Shows("Corps perdu (Tué par "));
+        f.WalkTo(p, () => elite, () => Shows("Corps perdu (Tué par "));
         Assert.Contains(" reçus · détruit avec le corps : rien", Host.Screen());
         Assert.Contains("La Cité · exemplaire", Host.Screen());
     }
@@ -240,7 +222,7 @@ public sealed class HuntJobTests(ClientFixture f)
     public void The_scripted_run_takes_the_stage_chest()
     {
         var p = InHunt("Key1", "--stage", "coffre");
-        WalkTo(p, () => Elite(p), () => Shows("est vaincu"));
+        f.WalkTo(p, () => Elite(p), () => Shows("est vaincu"));
         Until(() => Shows("Chasse terminée : rentre avec ton coffre") && !Shows("est vaincu"), 8);
     }
 }
