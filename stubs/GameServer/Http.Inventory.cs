@@ -225,8 +225,14 @@ public sealed partial class Http
     {
         var file = Path.Combine(ReleaseDir ?? "", "windows", path);
         if (ReleaseDir is null || !File.Exists(file)) return Error(404, "Introuvable : " + path);
+        return new Reply(200, File: Packed(File.ReadAllBytes(file)));
+    }
+
+    /// <summary>Un fichier tel qu'il passe sur le lien : en gzip.</summary>
+    private static byte[] Packed(byte[] bytes)
+    {
         using var packed = new MemoryStream();
-        using (var gzip = new GZipStream(packed, CompressionLevel.Optimal, leaveOpen: true)) gzip.Write(File.ReadAllBytes(file));
-        return new Reply(200, File: packed.ToArray());
+        using (var gzip = new GZipStream(packed, CompressionLevel.Optimal, leaveOpen: true)) gzip.Write(bytes);
+        return packed.ToArray();
     }
 }

@@ -162,7 +162,7 @@ public sealed partial class Http
         => ReleaseDir is { } dir && File.Exists(Path.Combine(dir, file))
             ? new Reply(200, File: File.ReadAllBytes(Path.Combine(dir, file))) : Error(404, "Introuvable : " + file);
 
-    /// <summary>Le manifeste de l'arbre windows/ de l'édition, empreintes calculées sur les fichiers.</summary>
+    /// <summary>Le manifeste de l'arbre windows/ de l'édition, empreintes calculées sur les fichiers, tailles sur le lien en gzip.</summary>
     private Reply Manifest()
     {
         if (CurrentRelease() is not { } release || !Directory.Exists(Path.Combine(ReleaseDir!, "windows")))
@@ -173,7 +173,7 @@ public sealed partial class Http
             {
                 var bytes = File.ReadAllBytes(f);
                 return new PatchFile(Path.GetRelativePath(root, f).Replace('\\', '/'),
-                    Convert.ToHexStringLower(SHA256.HashData(bytes)), bytes.Length, bytes.Length);
+                    Convert.ToHexStringLower(SHA256.HashData(bytes)), bytes.Length, Packed(bytes).Length);
             }).ToArray();
         return Ok(new PatchManifest(release.Code, release.Name, PatchManifest.SupportedFormat, files));
     }

@@ -25,13 +25,16 @@ public sealed partial class World
         }
     }
 
-    /// <summary>Le pouvoir éclate autour du joueur, à sa portée, puis recharge.</summary>
+    /// <summary>Le pouvoir éclate autour du joueur, à sa portée, frappe chaque monstre du lieu selon PowerDef.DamageAt, puis recharge.</summary>
     private void Power(Player p)
     {
         if (p.Def.Power is not { } power || p.PowerCd > 0) return;
         p.PowerCd = power.Cooldown;
         SendHere(p.Place, Message(new PowerBurstMsg { OwnerId = p.Id, X = p.Position.X, Y = p.Position.Y, Radius = power.Range }.Write),
             DeliveryMethod.ReliableOrdered);
+        if (HunterOf(p)?.Hunt is not { } hunt) return;
+        foreach (var m in hunt.Monsters.Where(m => Vector2.Distance(m.Position, p.Position) <= power.Range).ToList())
+            Strike(hunt, p, m, power.DamageAt(Vector2.Distance(m.Position, p.Position)));
     }
 
     private void Heal(Player p)

@@ -1,7 +1,8 @@
 // Stand-in for the Brimetia game server: crowns and war (jobs 23-25). CrownMapRequest is answered from couronnes.json;
 // the shared hunt "defense" is the one front arena, whose tower and repair slots are snapshot entities that Build turns
-// into a Tower or a RepairStation, paid from the front depot (DefenseDef), with a WarAlert to those there and a WarFront
-// to them and to the Cité (its front panel). The contested crown is the first one not held.
+// into a Tower or a RepairStation, paid from the front depot (DefenseDef), and whose wreck Build salvages into the depot
+// (RailDef: the convoy's share that went down, at the front's values), with a WarAlert to those there and a WarFront
+// to them and to the Cité (its front panel), which each arrival there gets too. The contested crown is the first one not held.
 using System.Numerics;
 using System.Text.Json;
 using Brimetia.Shared.Content;
@@ -11,7 +12,7 @@ using LiteNetLib;
 
 namespace Brimetia.StandIn;
 
-/// <summary>Un emplacement de l'arène : Build change son type (TowerSlot → Tower, RepairSlot → RepairStation).</summary>
+/// <summary>Un emplacement de l'arène : Build change son type (TowerSlot → Tower, RepairSlot → RepairStation) ou récupère l'épave (Wreck).</summary>
 public sealed class BuildSlot(int id, EntityKind kind, Vector2 at)
 {
     public readonly int Id = id;
@@ -34,7 +35,7 @@ public sealed partial class World
 
     /// <summary>
     /// L'arène, ouverte au premier venu et gardée ensuite : la carte content/&lt;map&gt;.json (lignes), ses emplacements
-    /// "tours" et "reparations" en cases. Puis les portails, l'objectif et le front.
+    /// "tours" et "reparations" et ses "epaves" en cases. Puis les portails, l'objectif et le front.
     /// </summary>
     private void EnterArena(Player p, HuntDef def)
     {
@@ -44,7 +45,7 @@ public sealed partial class World
             var map = MapData.Parse(json);
             _arena = new Place(def.Id, def.Name, PlaceKind.Hunt, json, map, map.PlayerSpawns[0]);
             using var doc = JsonDocument.Parse(json);
-            foreach (var (name, kind) in new[] { ("tours", EntityKind.TowerSlot), ("reparations", EntityKind.RepairSlot) })
+            foreach (var (name, kind) in new[] { ("tours", EntityKind.TowerSlot), ("reparations", EntityKind.RepairSlot), ("epaves", EntityKind.Wreck) })
                 foreach (var cell in doc.RootElement.GetProperty(name).EnumerateArray())
                     _slots.Add(new BuildSlot(_nextEntity++, kind, new Vector2(cell[0].GetInt32() + .5f, cell[1].GetInt32() + .5f)));
         }
@@ -54,7 +55,7 @@ public sealed partial class World
         SendHere(_arena, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
     }
 
-    /// <summary>Le front tel que la doublure le tient : les couronnes de WarDef, l'arène, la couverture des tours, le dépôt.</summary>
+    /// <summary>Le front tel que la doublure le tient : les couronnes de WarDef, l'arène une fois ouverte, la couverture des tours, le dépôt.</summary>
     private WarFrontMsg WarFront()
     {
         var war = Defs.WarRules;
@@ -62,20 +63,20 @@ public sealed partial class World
         return new WarFrontMsg
         {
             Held = war.StartHeld, Crowns = war.Crowns, Contested = war.StartHeld + 1,
-            Arenas = [new WarArenaInfo(_arena?.Id ?? "", _arena?.Name ?? "", true, players, Defense.Capacity)],
+            Arenas = _arena is null ? [] : [new WarArenaInfo(_arena.Id, _arena.Name, true, players, Defense.Capacity)],
             TowerCoverage = Math.Min(1f, _slots.Count(s => s.Kind == EntityKind.Tower) / (float)Defense.Required(1)),
             DepotMaterials = (int)_depot.Materials, DepotParts = (int)_depot.Parts, DepotCells = (int)_depot.Cells,
             TowerCost = Defense.TowerCost, RepairCost = Defense.RepairCost,
         };
     }
 
-    /// <summary>Un emplacement de l'arène à portée, et de quoi le payer au dépôt ; sinon une Notice.</summary>
+    /// <summary>Un emplacement de l'arène à portée, et de quoi le payer au dépôt (une épave ne coûte rien) ; sinon une Notice.</summary>
     private void OnBuild(Player p, NetPacketReader r)
     {
         int id = r.GetInt();
-        var slot = p.Place == _arena ? _slots.Find(s => s.Id == id && s.Kind is EntityKind.TowerSlot or EntityKind.RepairSlot) : null;
-        bool tower = slot?.Kind == EntityKind.TowerSlot;
-        var cost = tower ? new DepotStock(Defense.TowerCost) : new DepotStock(Defense.RepairCost, Defense.RepairParts, Defense.RepairCells);
+        var slot = p.Place == _arena ? _slots.Find(s => s.Id == id && s.Kind is EntityKind.TowerSlot or EntityKind.RepairSlot or EntityKind.Wreck) : null;
+        bool tower = slot?.Kind == EntityKind.TowerSlot, wreck = slot?.Kind == EntityKind.Wreck;
+        var cost = wreck ? new DepotStock() : tower ? new DepotStock(Defense.TowerCost) : new DepotStock(Defense.RepairCost, Defense.RepairParts, Defense.RepairCells);
         var refusal = slot is null ? "Rien à bâtir ici."
             : Vector2.Distance(p.Position, slot.Position) > BuildRange ? "Trop loin pour bâtir."
             : _depot.Materials < cost.Materials || _depot.Parts < cost.Parts || _depot.Cells < cost.Cells ? "Le dépôt du front n'a pas de quoi bâtir."
@@ -86,10 +87,26 @@ public sealed partial class World
             return;
         }
         _depot = new DepotStock(_depot.Materials - cost.Materials, _depot.Parts - cost.Parts, _depot.Cells - cost.Cells);
-        slot!.Kind = tower ? EntityKind.Tower : EntityKind.RepairStation;
+        if (wreck) Salvage(slot!);
+        else slot!.Kind = tower ? EntityKind.Tower : EntityKind.RepairStation;
         foreach (var place in new[] { _arena!, City }) SendHere(place, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
-        var alert = new WarAlertMsg { Level = WarAlertLevel.Good, Text = $"{p.Account.Name} a bâti {(tower ? "une tour" : "un atelier de réparation")}." };
+        var alert = new WarAlertMsg { Level = WarAlertLevel.Good,
+            Text = wreck ? $"{p.Account.Name} a récupéré une épave." : $"{p.Account.Name} a bâti {(tower ? "une tour" : "un atelier de réparation")}." };
         SendHere(_arena!, Message(alert.Write), DeliveryMethod.ReliableOrdered);
+    }
+
+    /// <summary>
+    /// L'épave quitte l'arène et sa charge va au dépôt, jusqu'à sa capacité : la part d'un convoi qui sombre avec l'épave
+    /// (ConvoyCapacity × WreckShare), de la ressource que les voies mènent au front, à sa valeur au dépôt.
+    /// </summary>
+    private void Salvage(BuildSlot wreck)
+    {
+        var rails = StandInContent.Crowns.RailRules;
+        var value = rails.FrontValues.Values.First();
+        double units = rails.ConvoyCapacity * rails.WreckShare, cap = Defense.DepotCapacity;
+        _depot = new DepotStock(Math.Min(cap, _depot.Materials + units * value.Materials), Math.Min(cap, _depot.Parts + units * value.Parts),
+            Math.Min(cap, _depot.Cells + units * value.Cells));
+        _slots.Remove(wreck);
     }
 
     /// <summary>

@@ -167,7 +167,7 @@ public sealed partial class World
 
     public IEnumerable<Player> Here(Place place) => _players.Values.Where(o => o.Place == place);
 
-    /// <summary>Pose le joueur dans un lieu : Welcome, puis Roster complet (le client vide ses noms à chaque Welcome).</summary>
+    /// <summary>Pose le joueur dans un lieu : Welcome, puis Roster complet (le client vide ses noms à chaque Welcome) ; en Cité, le front.</summary>
     public void Enter(Player p, Place place, Vector2 at)
     {
         if (p.Place != place)
@@ -178,6 +178,7 @@ public sealed partial class World
         Send(p, Message(p.Welcome(Tick).Write), DeliveryMethod.ReliableOrdered);
         Send(p, Roster(Here(place)), DeliveryMethod.ReliableOrdered);
         SendOthers(p, Roster([p]), DeliveryMethod.ReliableOrdered);
+        if (place == City) Send(p, Message(WarFront().Write), DeliveryMethod.ReliableOrdered);
     }
 
     private NetDataWriter Roster(IEnumerable<Player> players) => Message(w =>

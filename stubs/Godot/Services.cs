@@ -8,7 +8,8 @@ namespace Godot;
 /// <summary>
 /// The stand-in's own settings. res:// is the client's folder (GODOT_STANDIN_RES_DIR, else the one the host
 /// found); user:// a per-user folder (GODOT_STANDIN_USER_DIR, else Godot's app_userdata/Brimetia);
-/// OS.GetName the running system unless GODOT_STANDIN_OS_NAME names another. They are read on each use.
+/// OS.GetName the running system unless GODOT_STANDIN_OS_NAME names another; application/config/version
+/// unset unless GODOT_STANDIN_VERSION gives it (a released build, "0.7"). They are read on each use.
 /// </summary>
 internal static class StandIn
 {
@@ -22,6 +23,8 @@ internal static class StandIn
 
     internal static string OsName => Env("GODOT_STANDIN_OS_NAME")
         ?? (OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux");
+
+    internal static string Version => Env("GODOT_STANDIN_VERSION");
 
     static string Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : null;
 
@@ -91,8 +94,9 @@ public static class Time
 
 public static class ProjectSettings
 {
-    /// <summary>There is no project.godot: every setting has its default.</summary>
-    public static Variant GetSetting(string name, Variant defaultValue = default) => defaultValue;
+    /// <summary>There is no project.godot: every setting has its default, but a version given to the stand-in.</summary>
+    public static Variant GetSetting(string name, Variant defaultValue = default)
+        => name == "application/config/version" && StandIn.Version is { } version ? version : defaultValue;
 }
 
 public static class DisplayServer

@@ -239,8 +239,8 @@ public sealed class GameClient : IDisposable
     {
         var hub = await GetHubAsync();
         var data = new NetDataWriter();
-        data.Put("brimetia");
-        data.Put(20);
+        data.Put(Protocol.ConnectionKey);
+        data.Put(Protocol.Version);
         data.Put(Token!);
         // Clears the previous session's world before connecting, so nothing stale shows until the
         // new Welcome arrives.

@@ -6,7 +6,7 @@ namespace Brimetia.Shared.Net;
 public static class Protocol
 {
     /// <summary>Bump à chaque changement incompatible d'octets.</summary>
-    public const int Version = 20;
+    public const int Version = 21;
 
     /// <summary>
     /// Must stay one more than the highest channel number here (currently 1) when channels are

@@ -28,12 +28,12 @@ public sealed class Snapshot
     /// </summary>
     public const int HeaderBytes = 32; // 1+4+4 + 2+2+1+1+1+1+1 + 4+4+4+2
     /// <summary>
-    /// With a 1200-byte budget, (1200 − 32) / 10 = 116 entities. MaxEntities never returns less
+    /// With a 1200-byte budget, (1200 − 32) / 11 = 106 entities. MaxEntities never returns less
     /// than 1, even when the header alone exceeds the budget.
     /// </summary>
-    public const int EntityBytes = 4 + 1 + 2 + 2 + 1; // id + bits + position + santé
+    public const int EntityBytes = 4 + 1 + 1 + 2 + 2 + 1; // id + type + bits + position + santé
 
-    /// <summary>Bits de <see cref="EntityState"/> emballés avec le type.</summary>
+    /// <summary>Bits de <see cref="EntityState"/>, dans l'octet qui suit le type.</summary>
     private const byte SpawnedFlag = 0b1000_0000;
     private const byte TelegraphFlag = 0b0100_0000;
     private const byte ZoneFlag = 0b0010_0000;
@@ -64,10 +64,9 @@ public sealed class Snapshot
         {
             EntityState q = e;
             w.Put(q.Id);
-            // The kind shares this byte with the three top flag bits, so EntityKind values must
-            // stay below 32. Telegraph and Guarded share one bit.
-            w.Put((byte)((byte)q.Kind
-                | (q.JustSpawned ? SpawnedFlag : 0)
+            w.Put((byte)q.Kind);
+            // Telegraph and Guarded share one bit.
+            w.Put((byte)((q.JustSpawned ? SpawnedFlag : 0)
                 | (!q.Telegraph && !q.Guarded ? 0 : TelegraphFlag) // le bit ne sait pas de quelle sorte : selon le type
                 | (q.ZoneTelegraph ? ZoneFlag : 0)));
             w.Put(Protocol.QPos(q.Position.X));
@@ -82,7 +81,7 @@ public sealed class Snapshot
     /// Inverse of Q: 35 reads as 3.5 s and 133 reads as 43 s. Above 10 s, values come back rounded
     /// up to the whole second, up to 165 s.
     /// </summary>
-    private static float Dq(byte b) => b <= 100 ? b / 10f : EntityBytes + (b - 100);
+    private static float Dq(byte b) => b <= 100 ? b / 10f : 10 + (b - 100);
 
     /// <summary>
     /// The reader must already be past the MessageType byte that Write puts first.
@@ -107,9 +106,8 @@ public sealed class Snapshot
         for (int i = 0; i < n; i++)
         {
             int id = r.GetInt();
+            var kind = (EntityKind)r.GetByte();
             byte flags = r.GetByte();
-            // Masking off the three flag bits leaves the kind.
-            var kind = (EntityKind)(byte)(flags & ~(SpawnedFlag | TelegraphFlag | ZoneFlag));
             // Le bit emballé veut dire garde pour un joueur et télégraphe pour un monstre.
             bool player = BodyKinds.IsPlayer(kind);
             s.Entities.Add(new EntityState

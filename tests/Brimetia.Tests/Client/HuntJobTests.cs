@@ -78,12 +78,18 @@ public sealed class HuntJobTests(ClientFixture f)
         Assert.False(Host.RunUntil(() => Read(() => p.PowerCd) > 0, 1));
         Feed("Escape");
         Until(() => !Shows("Sac ·"));
+        // Next to a monster the power hits it harder than the auto-attack's 10 points.
+        f.WalkTo(p, () => Elite(p), () => Client.Latest?.Entities.Any(e => e.Id != p.Id
+            && Vector2.Distance(e.Position, Read(() => p.Position)) < 2) == true);
+        var hits = new List<HitMsg>();
+        Client.HitReceived += hits.Add;
         foreach (var key in new[] { "Key1", "Key2", "Key3" })
         {
             Feed(key);
             Host.Step(2);
         }
         Until(() => Read(() => p.PowerCd > 0 && p.HealCd > 0 && p.GuardTime > 0) && Shows("Onde de choc : 3"));
+        Until(() => hits.Any(h => h.TargetId != p.Id && h.Amount > 10));
     }
 
     [Fact]
@@ -171,11 +177,11 @@ public sealed class HuntJobTests(ClientFixture f)
     }
 
     [Fact]
-    public void The_front_panel_of_the_city_shows_a_tower_built_at_the_front()
+    public void The_front_panel_of_the_city_shows_on_arrival_and_a_tower_built_at_the_front()
     {
         f.InCity();
-        Assert.DoesNotContain("Front ·", Host.Screen());
-        Task.Run(async () =>
+        Until(() => Shows("Front · couronne 2 disputée · 1/2 tenues"));
+        var depot = Task.Run(async () =>
         {
             using var c = await f.Server.InWorld();
             c.ChooseHunt("defense");
@@ -184,19 +190,23 @@ public sealed class HuntJobTests(ClientFixture f)
             ServerFixture.Until(c, () => Vector2.Distance(c.Mover!.Position, slot) < 2, Vector2.Normalize(slot - c.Mover!.Position));
             c.Build(c.Latest!.Entities.First(e => e.Kind == EntityKind.RepairSlot).Id);
             ServerFixture.Until(c, () => c.Latest!.Entities.Any(e => e.Kind == EntityKind.RepairStation));
-        }).Wait();
-        Until(() => Shows("Front · couronne 2 disputée · 1/2 tenues"));
+            return c.War!;
+        }).Result;
+        Until(() => Shows($"dépôt : {depot.DepotMaterials} matériaux, {depot.DepotParts} pièces, {depot.DepotCells} cellules"));
         Assert.Contains("Arènes : Défense du front (défense, ", Host.Screen());
-        Assert.Contains("cellules", Host.Screen());
     }
 
     [Fact]
-    public void E_on_a_tower_slot_builds_it_with_a_front_alert()
+    public void E_on_a_tower_slot_builds_it_and_on_the_wreck_salvages_it_into_the_depot_with_front_alerts()
     {
-        InHunt("Key2");
+        var p = InHunt("Key2");
         Until(() => Shows("[Construire une tour (5 matériaux)]"));
         Feed("E");
         Until(() => Shows("a bâti une tour.\n") && Shows("Front : ") && !Shows("[Construire une tour"));
+        var (wreck, stock) = (Client.Latest!.Entities.Single(e => e.Kind == EntityKind.Wreck), Client.War!.DepotMaterials);
+        f.WalkTo(p, () => wreck.Position, () => Shows("[Récupérer l'épave]"));
+        Feed("E");
+        Until(() => Shows("a récupéré une épave.\n") && Client.Latest!.Entities.All(e => e.Id != wreck.Id) && Client.War!.DepotMaterials > stock);
     }
 
     [Fact]

@@ -194,7 +194,7 @@ public sealed class CityTests(ServerFixture server) : IClassFixture<ServerFixtur
     }
 
     [Fact]
-    public async Task A_patch_file_the_manifest_lists_is_served_gzipped()
+    public async Task A_patch_file_the_manifest_lists_is_served_gzipped_at_its_packed_size()
     {
         File.WriteAllText(Path.Combine(server.ReleaseDir, "release.json"), """{"code":8,"name":"0.8"}""");
         Directory.CreateDirectory(Path.Combine(server.ReleaseDir, "windows"));
@@ -205,5 +205,6 @@ public sealed class CityTests(ServerFixture server) : IClassFixture<ServerFixtur
         var packed = await http.GetByteArrayAsync(Http.PatchFilesPath + file.Path + "?v=8");
         using var gzip = new StreamReader(new GZipStream(new MemoryStream(packed), CompressionMode.Decompress));
         Assert.Equal("contenu", gzip.ReadToEnd());
+        Assert.Equal(packed.Length, file.Packed);
     }
 }

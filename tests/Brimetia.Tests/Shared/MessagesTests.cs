@@ -105,8 +105,8 @@ public class MessagesTests
             HealCooldown = 3.45f, GuardCooldown = 42.2f, GuardTime = -1, CurrentTargetId = 4, Priority = TargetPriority.Ranged,
             OwnPosition = new(123.456f, -7.5f),
         };
-        s.Entities.Add(new EntityState { Id = 1, Kind = EntityKind.OrkChief, Position = new(12.347f, -3), HealthFraction = 128, JustSpawned = true, Telegraph = true, ZoneTelegraph = true });
-        s.Entities.Add(new EntityState { Id = 2, Kind = EntityKind.BodyGardien, Position = new(400, 0), HealthFraction = 255, Guarded = true });
+        s.Entities.Add(new EntityState { Id = 1, Kind = EntityKind.Wreck, Position = new(12.347f, -3), HealthFraction = 128, JustSpawned = true, Telegraph = true, ZoneTelegraph = true });
+        s.Entities.Add(new EntityState { Id = 2, Kind = EntityKind.FlyingBody, Position = new(400, 0), HealthFraction = 255, Guarded = true, ZoneTelegraph = true });
         var w = new NetDataWriter();
         s.Write(w);
         Assert.Equal(Snapshot.HeaderBytes + 2 * Snapshot.EntityBytes, w.Length);
@@ -120,15 +120,15 @@ public class MessagesTests
         Assert.Equal(0f, b.GuardTime);
         Assert.Equal((4, TargetPriority.Ranged, new Vector2(123.456f, -7.5f)), (b.CurrentTargetId, b.Priority, b.OwnPosition));
         var (m, p) = (b.Entities[0], b.Entities[1]);
-        Assert.Equal((1, EntityKind.OrkChief, 128, true, true, false, true), (m.Id, m.Kind, (int)m.HealthFraction, m.JustSpawned, m.Telegraph, m.Guarded, m.ZoneTelegraph));
+        Assert.Equal((1, EntityKind.Wreck, 128, true, true, false, true), (m.Id, m.Kind, (int)m.HealthFraction, m.JustSpawned, m.Telegraph, m.Guarded, m.ZoneTelegraph));
         Assert.Equal(new Vector2(12.35f, -3), m.Position);
-        // The shared bit reads as "guarded" for a body, and positions clamp at ±327.67 m.
-        Assert.Equal((EntityKind.BodyGardien, false, true, false), (p.Kind, p.Telegraph, p.Guarded, p.JustSpawned));
+        // Kinds from 32 up keep their flags apart; the shared bit reads as "guarded" for a body; positions clamp at ±327.67 m.
+        Assert.Equal((EntityKind.FlyingBody, false, true, false, true), (p.Kind, p.Telegraph, p.Guarded, p.JustSpawned, p.ZoneTelegraph));
         Assert.Equal(327.67f, p.Position.X);
     }
 
     [Theory]
-    [InlineData(1200, 116)]
+    [InlineData(1200, 106)]
     [InlineData(10, 1)]
     public void Snapshot_MaxEntities_fills_a_packet(int budget, int entities) => Assert.Equal(entities, Snapshot.MaxEntities(budget));
 
