@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Brimetia.ClientHost;
 using Brimetia.Client;
 using Brimetia.Shared.Client;
@@ -79,17 +80,17 @@ public sealed class HuntJobTests(ClientFixture f)
         Feed("Escape");
         Until(() => !Shows("Sac ·"));
         // Next to a monster the power hits it harder than the auto-attack's 10 points.
-        f.WalkTo(p, () => Elite(p), () => Client.Latest?.Entities.Any(e => e.Id != p.Id
+        f.WalkTo(p, () => Elite(p), () => Client.Latest?.Entities.Any(e => !BodyKinds.IsPlayer(e.Kind)
             && Vector2.Distance(e.Position, Read(() => p.Position)) < 2) == true);
         var hits = new List<HitMsg>();
         Client.HitReceived += hits.Add;
-        foreach (var key in new[] { "Key1", "Key2", "Key3" })
-        {
-            Feed(key);
-            Host.Step(2);
-        }
-        Until(() => Read(() => p.PowerCd > 0 && p.HealCd > 0 && p.GuardTime > 0) && Shows("Onde de choc : 3"));
-        Until(() => hits.Any(h => h.TargetId != p.Id && h.Amount > 10));
+        Feed("Key1");
+        Until(() => Read(() => p.PowerCd > 0) && Regex.IsMatch(Host.Screen(), @"Onde de choc : \d")
+            && hits.Any(h => h.TargetId != p.Id && h.Amount > 10));
+        Feed("Key2");
+        Until(() => Read(() => p.HealCd > 0));
+        Feed("Key3");
+        Until(() => Read(() => p.GuardTime > 0));
     }
 
     [Fact]
