@@ -52,17 +52,12 @@ public static class Host
         {
             while (Console.ReadLine() is { } line) lines.Enqueue(line);
         }) { IsBackground = true }.Start();
-        var clock = Stopwatch.StartNew();
-        var last = 0.0;
-        while (!_tree.Quitting)
+        // A line from the terminal between frames, until Quit.
+        RunUntil(() =>
         {
             if (lines.TryDequeue(out var line)) Console.Write(Feed(line));
-            var now = clock.Elapsed.TotalSeconds;
-            Step(now - last);
-            last = now;
-            var wait = last + Frame - clock.Elapsed.TotalSeconds;
-            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
-        }
+            return _tree.Quitting;
+        }, double.PositiveInfinity);
         Console.Write(Screen());
         var code = _tree.ExitCode;
         Stop();
