@@ -15,7 +15,7 @@ public sealed class GroundLootMsg
     {
         w.Put((byte)MsgType.GroundLoot);
         w.Put((byte)Op); w.Put(Id);
-        // Only an upsert carries item data; any other op sends just the op and id. Read stops at
+        // Only Added carries item data; any other op sends just the op and id. Read stops at
         // the same point, leaving the strings empty and Quantity zero.
         if (Op != GroundLootOp.Added) return;
         w.Put(Item); w.Put(Name); w.Put(Rarity); w.Put(Quantity); w.Put(Position.X); w.Put(Position.Y);

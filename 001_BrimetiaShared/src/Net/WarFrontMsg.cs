@@ -23,8 +23,9 @@ public sealed class WarFrontMsg
         // Read's initializer takes these seven header values in exactly this order; -1 in the hour
         // fields means unknown or none.
         w.Put(Held); w.Put(Crowns); w.Put(Contested); w.Put(Gauge); w.Put(TrendPerHour); w.Put(HoursUntilFall); w.Put(EpicHoursLeft);
-        w.Put((ushort)Arenas.Length);
-        foreach (var a in Arenas) { w.Put(a.Id); w.Put(a.Name); w.Put(a.Defense); w.Put(a.Players); w.Put(a.Capacity); }
+        // Read takes at most 64 arenas, so no more are sent.
+        w.Put((ushort)Math.Min(Arenas.Length, 64));
+        foreach (var a in Arenas.Take(64)) { w.Put(a.Id); w.Put(a.Name); w.Put(a.Defense); w.Put(a.Players); w.Put(a.Capacity); }
         // Coverage, depot stocks and costs come after the arena list, so every arena entry must be
         // consumed before they are read.
         w.Put(TowerCoverage);
