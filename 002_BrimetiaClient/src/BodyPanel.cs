@@ -216,7 +216,7 @@ public partial class BodyPanel : PanelContainer
             _state = await op();
             // Fermé ou changé de chapitre pendant l'appel : l'état
             // reçu ne s'affiche sur aucun écran.
-            if (!IsInsideTree()) return;
+            if (!IsInstanceValid(this) || !IsInsideTree()) return;
             Render();
             if (sound != null) Sfx.Play(sound);
         }
@@ -224,7 +224,7 @@ public partial class BodyPanel : PanelContainer
         {
             // A server refusal is shown whatever the sound, as long as the panel is still on
             // screen.
-            if (IsInsideTree())
+            if (IsInstanceValid(this) && IsInsideTree())
             {
                 _status.Text = refused.Message;
                 Sfx.Play("ui_error");
@@ -234,7 +234,7 @@ public partial class BodyPanel : PanelContainer
         {
             // Other failures are shown only for player moves. The opening fetch passes a null
             // sound, so if it fails, the panel quietly keeps the bodies from the open message.
-            if (IsInsideTree() && sound != null)
+            if (IsInstanceValid(this) && IsInsideTree() && sound != null)
             {
                 _status.Text = "Échec : " + ex.Message;
                 Sfx.Play("ui_error");

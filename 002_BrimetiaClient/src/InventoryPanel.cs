@@ -216,13 +216,13 @@ public partial class InventoryPanel : PanelContainer
     {
         // The window may be freed before the response arrives, so both paths check the tree.
         try { Show(await _client.GetInventoryAsync(_incarnation)); }
-        catch (Exception x) { if (IsInsideTree()) _status.Text = "Inventaire indisponible : " + x.Message; }
+        catch (Exception x) { if (IsInstanceValid(this) && IsInsideTree()) _status.Text = "Inventaire indisponible : " + x.Message; }
     }
 
     /// <summary>Ignorée une fois la fenêtre sortie de l'arbre.</summary>
     private void Show(InventoryResponse inv)
     {
-        if (!IsInsideTree()) return;
+        if (!IsInstanceValid(this) || !IsInsideTree()) return;
         _inv = inv;
         Render();
     }

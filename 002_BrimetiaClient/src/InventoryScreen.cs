@@ -115,13 +115,13 @@ public partial class InventoryScreen : PanelContainer
             _inv = await _client.GetInventoryAsync(_incarnation);
             // The screen can be closed and freed while the request is pending, so after the await
             // nothing may touch its nodes unless it is still in the tree.
-            if (!IsInsideTree()) return;
+            if (!IsInstanceValid(this) || !IsInsideTree()) return;
             Render();
         }
         catch (Exception e)
         {
             // Same guard on the failure path: a closed screen shows no error.
-            if (IsInsideTree()) _status.Text = "Inventaire indisponible : " + e.Message;
+            if (IsInstanceValid(this) && IsInsideTree()) _status.Text = "Inventaire indisponible : " + e.Message;
         }
     }
 

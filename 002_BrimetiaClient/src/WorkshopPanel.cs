@@ -215,17 +215,17 @@ public partial class WorkshopPanel : PanelContainer
             var result = await op();
             // The panel may have been closed and freed during the await, so no node is touched
             // once it has left the tree.
-            if (!IsInsideTree()) return;
+            if (!IsInstanceValid(this) || !IsInsideTree()) return;
             _state = result;
             // A result with nothing crafted clears the "en cours" message.
             if (sound != null) _status.Text = result.Crafted is { Length: > 0 } crafted ? "Fabriqué : " + crafted + ". C'est dans ton sac." : "";
             if (sound != null) Sfx.Play(sound);
         }
-        catch (InventoryRefused refused) { if (IsInsideTree()) { _status.Modulate = new Color(1f, 0.7f, 0.6f); _status.Text = refused.Message; Sfx.Play("ui_error"); } }
-        catch (Exception ex) { if (IsInsideTree()) { _status.Modulate = new Color(1f, 0.7f, 0.6f); _status.Text = "Échec : " + ex.Message; Sfx.Play("ui_error"); } }
-        finally { _busy = false; if (IsInsideTree()) Render(); }
+        catch (InventoryRefused refused) { if (IsInstanceValid(this) && IsInsideTree()) { _status.Modulate = new Color(1f, 0.7f, 0.6f); _status.Text = refused.Message; Sfx.Play("ui_error"); } }
+        catch (Exception ex) { if (IsInstanceValid(this) && IsInsideTree()) { _status.Modulate = new Color(1f, 0.7f, 0.6f); _status.Text = "Échec : " + ex.Message; Sfx.Play("ui_error"); } }
+        finally { _busy = false; if (IsInstanceValid(this) && IsInsideTree()) Render(); }
         // Stale version: reload and carry on.
-        if (sound != null && _state != null && IsInsideTree() && _status.Text.Contains("vient de changer"))
+        if (sound != null && _state != null && IsInstanceValid(this) && IsInsideTree() && _status.Text.Contains("vient de changer"))
             Run(() => _client.GetWorkshopAsync(), null);
     }
 

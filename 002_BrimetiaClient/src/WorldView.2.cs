@@ -30,8 +30,9 @@ public partial class WorldView : Node2D
                 // vérificateur : trajet en cours — le premier corps proposé est pris d'office
                 if (_route.Count > 0 && m.Bodies.Length > 0) _client.ChooseBody(m.Bodies[0].Id);
                 // Clearing the field when the panel leaves the tree lets the next picker message
-                // build a fresh one.
-                _bodies.TreeExited += () => _bodies = null;
+                // build a fresh one; a replaced panel leaves its successor in place.
+                var bodies = _bodies;
+                bodies.TreeExited += () => { if (_bodies == bodies) _bodies = null; };
                 _hudRoot.AddChild(_bodies);
                 break;
             case PanelKind.Hunts:
@@ -39,7 +40,8 @@ public partial class WorldView : Node2D
                 Sfx.Play("altar_open");
                 _hunts = new HuntBoardPanel(m) { Theme = _theme };
                 _hunts.Chosen += id => _client.ChooseHunt(id);
-                _hunts.TreeExited += () => _hunts = null;
+                var hunts = _hunts;
+                hunts.TreeExited += () => { if (_hunts == hunts) _hunts = null; };
                 _hudRoot.AddChild(_hunts);
                 // vérificateur : choix délibéré décalé — l'ouverture s'affiche d'abord
                 if (_autoHunt is { } ah)

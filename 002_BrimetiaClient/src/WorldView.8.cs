@@ -295,8 +295,9 @@ public partial class WorldView : Node2D
         _landing.Decided += d => _client.DecidePuits(d);
         _landing.Inventory += OpenInventory; // avant de poser son gain
         // Clears the field when the panel leaves the tree, so later checks never touch a freed
-        // node.
-        _landing.TreeExited += () => _landing = null;
+        // node; a replaced panel leaves its successor in place.
+        var landing = _landing;
+        landing.TreeExited += () => { if (_landing == landing) _landing = null; };
         _hudRoot.AddChild(_landing);
     }
 

@@ -402,6 +402,8 @@ public partial class WorldView : Node2D
         _stage = null;
         _furniture?.QueueFree();
         _furniture = null;
+        _workshop?.QueueFree();
+        _workshop = null;
         _reward?.QueueFree();
         _reward = null;
         _inventory?.QueueFree();
@@ -493,7 +495,8 @@ public partial class WorldView : Node2D
         Sfx.Play("chest_creak");
         _stage = new StageChoicePanel(m) { Theme = _theme };
         _stage.Decided += d => _client.DecideStage(d);
-        _stage.TreeExited += () => _stage = null;
+        var stage = _stage;
+        stage.TreeExited += () => { if (_stage == stage) _stage = null; };
         _hudRoot.AddChild(_stage);
         RevealStagePanel(_stage);
         // The scripted choice comes after RecallDoneTimeout (2.5 s). "boss" picks FaceBoss and any

@@ -89,7 +89,8 @@ public class Node : GodotObject
     public T GetChild<T>(int idx, bool includeInternal = false) where T : class =>
         (T)(object)Children[idx < 0 ? Children.Count + idx : idx];
 
-    public bool IsInsideTree() => Tree != null;
+    /// <summary>As under the engine, a member of a freed object throws.</summary>
+    public bool IsInsideTree() => Freed ? throw new ObjectDisposedException(GetType().Name) : Tree != null;
     public SceneTree GetTree() => Tree;
     public Viewport GetViewport() => Tree?.Root;
     public void SetProcess(bool enable) => Processing = enable;

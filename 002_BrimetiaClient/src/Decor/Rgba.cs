@@ -36,8 +36,11 @@ public sealed class Rgba
                     Buffer.BlockCopy(src.Px, si, Px, di, 4);
                     continue;
                 }
+                // What shows of the pixel below weighs by its own alpha, so a bare pixel takes the
+                // colour as it is.
+                int keep = Px[di + 3] * (255 - sa) / 255;
                 for (int c = 0; c < 3; c++)
-                    Px[di + c] = (byte)((Px[di + c] * (255 - sa) + src.Px[si + c] * sa) / 255);
+                    Px[di + c] = (byte)((Px[di + c] * keep + src.Px[si + c] * sa) / (keep + sa));
                 Px[di + 3] = (byte)Math.Max(Px[di + 3], sa);
             }
         }
@@ -45,7 +48,7 @@ public sealed class Rgba
 
     public Rgba Crop(int x, int y, int w, int h)
     {
-        // Blending onto zeros scales partly transparent colours, so 200 at alpha 128 becomes 100.
+        // Blending onto zeros keeps partly transparent colours as they are.
         var o = new Rgba(w, h);
         o.Blend(this, x, y, w, h, 0, 0);
         return o;

@@ -195,7 +195,14 @@ public sealed class CityTests(ClientFixture fx)
         fx.Reach(p, "coffre-corps", "Coffre des corps");
         Feed("E");
         Until(() => Shows("[Prendre dans le sac]"));
-        Feed("click Prendre dans le sac");
+        // Closed before the server answers: the late answer touches no freed node.
+        lock (fx.Stand.Sync)
+        {
+            Feed("click Prendre dans le sac");
+            Feed("Escape");
+        }
+        Until(() => { lock (fx.Stand.Sync) return p.Body!.Bag.Bodies.Contains(spare); });
+        Feed("E");
         Until(() => Shows("[Ranger au coffre]"));
         Feed("click Ranger au coffre");
         Until(() => Shows("[Prendre dans le sac]"));

@@ -3,11 +3,14 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Brimetia.ClientHost;
 using Brimetia.Client;
+using Brimetia.Client.Decor;
 using Brimetia.Shared.Client;
 using Brimetia.Shared.Net;
 using Brimetia.Shared.Sim;
 using Brimetia.StandIn;
 using Brimetia.Tests.Server;
+using LiteNetLib;
+using LiteNetLib.Utils;
 using static Brimetia.Tests.Client.ClientFixture;
 
 namespace Brimetia.Tests.Client;
@@ -135,6 +138,30 @@ public sealed class HuntJobTests(ClientFixture f)
         Until(() => !Shows("Palier"));
         Assert.Equal(2, Client.Puits!.Floor);
     }
+
+    [Fact]
+    public void Each_new_offer_of_the_body_hunt_stage_or_landing_panel_replaces_the_open_one()
+    {
+        var p = f.InCity();
+        (Func<int, Action<NetDataWriter>> Offer, Func<int, string> Shown)[] panels =
+        [
+            (n => new OpenPanelMsg { Kind = PanelKind.Bodies, Title = $"Autel {n}" }.Write, n => $"Autel {n}"),
+            (n => new OpenPanelMsg { Kind = PanelKind.Hunts, Title = $"Tableau {n}" }.Write, n => $"Tableau {n}"),
+            (n => new StageChoiceMsg { Elite = $"Élite {n}", Boss = "Chef" }.Write, n => $"Élite {n} est vaincu"),
+            (n => new PuitsLandingMsg { Floor = n, NextFloor = n + 1, Best = n }.Write, n => $"Palier · étage {n}"),
+        ];
+        foreach (var (offer, shown) in panels)
+            for (int n = 1; n <= 3; n++)
+            {
+                lock (f.Stand.Sync) f.World.Send(p, f.World.Message(offer(n)), DeliveryMethod.ReliableOrdered);
+                Until(() => Shows(shown(n)));
+                Assert.DoesNotContain(shown(n - 1), Host.Screen());
+            }
+    }
+
+    [Fact]
+    public void A_half_transparent_decor_pixel_keeps_its_colour_when_cut_into_chunks() =>
+        Assert.Equal([200, 100, 50, 128], new Rgba(1, 1, [200, 100, 50, 128]).Crop(0, 0, 1, 1).Px);
 
     [Fact]
     public void Space_picks_up_the_loot_in_reach_into_the_bag()
