@@ -17,15 +17,16 @@ public sealed class WarFrontMsg
     public float        TowerCoverage;
     public int          DepotMaterials, DepotParts, DepotCells;
     public int          TowerCost, RepairCost;
+    /// <summary>The most arenas one message carries: Write sends no more and Read takes no more.</summary>
+    public const int    MaxArenas = 64;
     public void Write(NetDataWriter w)
     {
         w.Put((byte)MsgType.WarFront);
         // Read's initializer takes these seven header values in exactly this order; -1 in the hour
         // fields means unknown or none.
         w.Put(Held); w.Put(Crowns); w.Put(Contested); w.Put(Gauge); w.Put(TrendPerHour); w.Put(HoursUntilFall); w.Put(EpicHoursLeft);
-        // Read takes at most 64 arenas, so no more are sent.
-        w.Put((ushort)Math.Min(Arenas.Length, 64));
-        foreach (var a in Arenas.Take(64)) { w.Put(a.Id); w.Put(a.Name); w.Put(a.Defense); w.Put(a.Players); w.Put(a.Capacity); }
+        w.Put((ushort)Math.Min(Arenas.Length, MaxArenas));
+        foreach (var a in Arenas.Take(MaxArenas)) { w.Put(a.Id); w.Put(a.Name); w.Put(a.Defense); w.Put(a.Players); w.Put(a.Capacity); }
         // Coverage, depot stocks and costs come after the arena list, so every arena entry must be
         // consumed before they are read.
         w.Put(TowerCoverage);
@@ -35,8 +36,8 @@ public sealed class WarFrontMsg
     public static WarFrontMsg Read(NetDataReader r)
     {
         var m = new WarFrontMsg { Held = r.GetInt(), Crowns = r.GetInt(), Contested = r.GetInt(), Gauge = r.GetFloat(), TrendPerHour = r.GetFloat(), HoursUntilFall = r.GetFloat(), EpicHoursLeft = r.GetFloat() };
-        // At most 64 arenas are read, whatever count arrives.
-        int n = Math.Min((int)r.GetUShort(), 64);
+        // At most MaxArenas are read, whatever count arrives.
+        int n = Math.Min((int)r.GetUShort(), MaxArenas);
         m.Arenas = new WarArenaInfo[n];
         for (int i = 0; i < n; i++) m.Arenas[i] = new(r.GetString(), r.GetString(), r.GetBool(), r.GetInt(), r.GetInt());
         m.TowerCoverage = r.GetFloat();
