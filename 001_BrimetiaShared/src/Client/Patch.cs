@@ -2,11 +2,11 @@ using System.Text.Json;
 
 namespace Brimetia.Shared.Client;
 
-/// <summary>TRAIN-500 — un fichier de l'édition, par <b>chemin genre dossier</b> : c'est le
+/// <summary>Un fichier de l'édition, par <b>chemin genre dossier</b> : c'est le
 /// format même de la matière (cartes, prefabs, shaders, scripts C#), pas un patch binaire.</summary>
 public sealed record PatchFile(string Path, string Sha256, long Size, long Packed);
 
-/// <summary>TRAIN-500 — l'<b>empreinte</b> d'une édition : deux positions comparées entre
+/// <summary>L'<b>empreinte</b> d'une édition : deux positions comparées entre
 /// elles disent quoi télécharger, et rien d'autre ne touche l'installation.
 /// Le serveur ne fabrique RIEN de plus à cet instant : relire l'arbre en place suffit.</summary>
 public sealed record PatchManifest(int Code, string Name, int Format, PatchFile[] Files)
@@ -37,8 +37,8 @@ public sealed record PatchManifest(int Code, string Name, int Format, PatchFile[
 	public string ToJson() => JsonSerializer.Serialize(this, Json);
 }
 
-/// <summary>TRAIN-500 — le <b>contrat</b> entre les deux bouts du lien : rien que donnée,
-/// facturable à plus d'un pilote. C'est la garde qui tient le DC12 avant l'envoi.</summary>
+/// <summary>Le <b>contrat</b> entre les deux bouts du lien : rien que donnée,
+/// facturable à plus d'un pilote.</summary>
 public sealed class PatchPlan
 {
 	/// <summary>Au-delà, le réseau a pris le relais de l'intérêt du lien : c'est
@@ -56,7 +56,7 @@ public sealed class PatchPlan
 	/// un fichier absent ou d'empreinte différente. <c>null</c> quand il n'y a RIEN à comparer
 	/// (pas de manifeste installé, format inconnu, le trou n'est pas celui qu'on croit, ou le
 	/// lien coûte plus cher que le lot) : l'installeur complet reste la seule réponse — une
-	/// édition n'est jamais un progrès RÉDUIT (HYP-331).
+	/// édition n'est jamais un progrès RÉDUIT.
 	/// </summary>
 	public static PatchPlan? Compute(PatchManifest installed, PatchManifest target)
 	{

@@ -1,7 +1,7 @@
 namespace Brimetia.Shared.Content;
 
 /// <summary>
-/// TRAIN-379 — l'état d'un dépôt d'équipe : ce qui est <b>immédiatement</b>
+/// L'état d'un dépôt d'équipe : ce qui est <b>immédiatement</b>
 /// utilisable au champ. Addition pure, sans effet, pour que la règle de la
 /// croissance (ce qui entre dans le dépôt participe aussitôt) soit prouvée hors
 /// du tour et du store.

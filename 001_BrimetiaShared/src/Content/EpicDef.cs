@@ -1,7 +1,7 @@
 namespace Brimetia.Shared.Content;
 
 /// <summary>
-/// TRAIN-413 — la bataille épique : une rafale d'arènes indépendantes, gagnée au
+/// La bataille épique : une rafale d'arènes indépendantes, gagnée au
 /// premier camp à <see cref="WinsNeeded"/> arènes remportées (deux sur trois par
 /// défaut). Un <b>objectif commun</b> par camp (noyau endommagé puis centrale),
 /// un <b>élite</b> d'arène partagé qui muscle l'IA de tout le camp, et — la règle

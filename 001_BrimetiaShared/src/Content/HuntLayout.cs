@@ -4,10 +4,10 @@ using Brimetia.Shared.Sim;
 namespace Brimetia.Shared.Content;
 
 /// <summary>
-/// La <b>situation de départ déclarative</b> — le couple (seed, catalogue) du sdd §5.2,
+/// La <b>situation de départ déclarative</b> — le couple (seed, catalogue),
 /// exposé pour lecture. Record pur, sans RNG, sans I/O. Le client en dérive zones,
 /// personnages, collisions pour dessiner ; le serveur en dérive l'état initial. Les deux
-/// voient exactement la même chose (sdd §6.2). L'enveloppe de la géométrie, pas son bâti.
+/// voient exactement la même chose. L'enveloppe de la géométrie, pas son bâti.
 /// </summary>
 public sealed record HuntLayout(
     int Seed,
@@ -17,17 +17,17 @@ public sealed record HuntLayout(
     MapData Map,
     IReadOnlyList<string>? Families = null)
 {
-    /// <summary>Les sections jouées — l'entrée ne compte pas dans la séquence (sdd §5.3).</summary>
+    /// <summary>Les sections jouées — l'entrée ne compte pas dans la séquence.</summary>
     public IEnumerable<PlacedSection> Played => Sections.Where(s => s.Role != "entrée");
 
-    /// <summary>La séquence de la levée — le détour y figure entre parenthèses (sdd §5.3).</summary>
+    /// <summary>La séquence de la levée — le détour y figure entre parenthèses.</summary>
     public string Sequence => string.Join(" > ", Played.Select(s => s.Role == "détour" ? $"({s.Room})" : s.Room));
 
     /// <summary>Décompte des monstres serveur de la levée, hors section de fin.</summary>
     public Dictionary<string, int> MonsterCounts(ContentDefs content)
     {
         // Les marques de la section de fin sont posées côté serveur : elles n'entrent pas
-        // dans le décompte (sdd §5.3 : même temporalité, §8.1).
+        // dans le décompte.
         var end = Sections.FirstOrDefault(s => s.Role == "fin");
         // Half-open box: a spawn at X=10 or X=14.9 lies in an end section with X=10 and Width=5,
         // but X=15 does not. With no "fin" section nothing is excluded.

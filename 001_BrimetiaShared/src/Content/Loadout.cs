@@ -1,7 +1,7 @@
 namespace Brimetia.Shared.Content;
 
 /// <summary>
-/// Défi 4 δ — la fiche d'UN shard (<see cref="IncarnationDef"/>) que le serveur construit
+/// La fiche d'UN shard (<see cref="IncarnationDef"/>) que le serveur construit
 /// depuis le corps DÉTENU + les artefacts MONTÉS sur lui. C'est la MÊME forme que les vieux
 /// packs : le substrat (Combat, IncarnationRequest, Snapshot, Program, le volume partagé par
 /// les slots voisins) ne change pas — il ne lit que la fiche.
@@ -43,7 +43,7 @@ public sealed record IncarnationDef(
 }
 
 /// <summary>
-/// L'humain et ses esclaves (ADR §17.6) — la fiche qui RESAIT un shard. Le <i>corps détenu</i>
+/// L'humain et ses esclaves — la fiche qui RESAIT un shard. Le <i>corps détenu</i>
 /// est l'artefact à bouton d'identité : pas d'archétype de frappe intrinsèque, seulement les
 /// slots dont il hérite et le <i>volume</i> versé à celui qui le porte. Les <i>suppléments</i>
 /// montés sur ces slots, eux, étendent les voies (portée, recharge) et cèdent du volume.
@@ -94,7 +94,7 @@ public static class Loadout
         return body with
         {
             MaxHp = body.MaxHp + list.Sum(a => a.HpBonus),
-            Speed = body.Speed * (1f + list.Sum(a => a.SpeedBonus)), // ADR §17.7 : bruit sommé, amortissement multiplicatif
+            Speed = body.Speed * (1f + list.Sum(a => a.SpeedBonus)), // bruit sommé, amortissement multiplicatif
             Volume = body.Volume + list.Sum(a => a.VolumeBonus),
             Attacks = list_atk,
             AutoAttack = list_atk.FirstOrDefault(),                 // l'héritée reste la voie principale

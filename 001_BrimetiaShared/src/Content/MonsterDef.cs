@@ -2,17 +2,9 @@ using System.Collections.Generic;
 
 namespace Brimetia.Shared.Content;
 
-// Brimetia — MonsterDef.
-//
-// Designer-owned data for one monster TYPE. Plugins never hard-code monster identity
-// or stats: the host reads MonsterCatalog and asks for these by Id. Adding, removing,
-// or retuning a monster is a data edit that takes effect on the next restart — no
-// plugin change, no recompile, no redeploy of the game host.
-
 /// <summary>
-/// Designer-owned data for one monster type — the host reads this from <see cref="MonsterCatalog"/>
-/// and builds instances. Adding, removing, or retuning a monster is a data edit (plus a
-/// host restart to roll it out); plugins never hard-code monster identity or stats.
+/// Designer-owned data for one monster type, read from the content file (<see cref="ContentDefs.Monsters"/>
+/// and <see cref="ContentDefs.Bosses"/>). Adding, removing or retuning a monster is a data edit.
 /// </summary>
 public sealed record MonsterDef(
     string Id,
@@ -25,10 +17,10 @@ public sealed record MonsterDef(
     float MeleeDamage,
     float MeleeCooldown,
     AttackDef? Ranged,
-    string? Family = null,           // "spider" | "elemental" | "humanoid" | "boss" | null
-    string Rank = "normal",          // "normal" | "elite" | "world_boss"
-    Dictionary<string, double>? Loot = null,  // drop table: drop_id → weight; null = no drops
-    string? MapMark = null,          // codex checkbox id this kill ticks (e.g. "spider_killer")
+    string? Family = null,           // reinforcement family a generated hunt draws packs from, or null
+    string Rank = "normal",          // one of ContentDefs.Ranks: "petit" | "normal" | "elite" | "boss"
+    Dictionary<string, double>? Loot = null,  // drop table: resource id → chance in [0, 1]; null = no drops
+    string? MapMark = null,          // lowercase letter that places this monster on a map of rows
     LeapDef? Leap = null,            // close-range leap attack (melee-only monsters)
     NovaDef? Nova = null,            // AOE burst attack (boss monsters)
     float Reduction = 0f,            // damage reduction 0–0.95 against all incoming hits
