@@ -131,7 +131,7 @@ public sealed class GameClient : IDisposable
         {
             AutoRecycle = true,
             DisconnectTimeout = 8000,
-            ChannelsCount = 2,
+            ChannelsCount = Protocol.ChannelCount,
         };
         _net.Start();
     }
@@ -346,7 +346,7 @@ public sealed class GameClient : IDisposable
         text = text.Trim();
         if (text.Length == 0) return;
         // The text is trimmed, then cut to 200 characters. Empty text sends nothing.
-        if (text.Length > 200) text = text[..200];
+        if (text.Length > Protocol.MaxSpeechLength) text = text[..Protocol.MaxSpeechLength];
         SendMain(w => { w.Put((byte)MsgType.Say); w.Put(text); });
     }
 
@@ -382,7 +382,7 @@ public sealed class GameClient : IDisposable
         if (_peer is null) return;
         _writer.Reset();
         write(_writer);
-        _peer.Send(_writer, 0, DeliveryMethod.ReliableOrdered);
+        _peer.Send(_writer, Protocol.ChannelMain, DeliveryMethod.ReliableOrdered);
     }
 
     // ---------- boucle ----------
@@ -419,9 +419,9 @@ public sealed class GameClient : IDisposable
         int guard = 0;
         // Fixed 0.05 s step (20 inputs per second), with at most 5 steps per call. For example,
         // delta 0.12 gives 2 steps and leaves 0.02 in the accumulator.
-        while (_accumulator >= 0.05f && guard++ < 5)
+        while (_accumulator >= SimConfig.Dt && guard++ < 5)
         {
-            _accumulator -= 0.05f;
+            _accumulator -= SimConfig.Dt;
             var flags = aiming ? InputFlags.Aiming : InputFlags.None;
             var simAim = aim;
             if (_castRequested)
@@ -444,7 +444,7 @@ public sealed class GameClient : IDisposable
         // The loop stops after 5 steps, so any backlog left beyond one step is dropped instead of
         // replayed on later frames. After a 1 s stall, 5 inputs go out and the remaining 0.75 s is
         // discarded.
-        if (_accumulator > 0.05f) _accumulator = 0; // freeze → pas de rattrapage
+        if (_accumulator > SimConfig.Dt) _accumulator = 0; // freeze → pas de rattrapage
         // Each frame multiplies the correction by 0.001^(4·delta). At 60 fps (delta ≈ 0.0167) that
         // is about 0.63 per frame, and after 0.25 s the offset is down to a thousandth.
         _visualCorrection *= MathF.Pow(0.001f, (float)delta * 4f); // décroît en ~170 ms
@@ -485,7 +485,7 @@ public sealed class GameClient : IDisposable
         _sentHistory.Add(input);
         // Each packet repeats the last 4 inputs, so up to 3 lost packets in a row are covered by
         // the next one. The count always fits in the byte written below.
-        if (_sentHistory.Count > 4) _sentHistory.RemoveAt(0);
+        if (_sentHistory.Count > Protocol.InputRedundancy) _sentHistory.RemoveAt(0);
         _writer.Reset();
         _writer.Put((byte)MsgType.Inputs);
         _writer.Put((byte)_sentHistory.Count);
@@ -550,7 +550,7 @@ public sealed class GameClient : IDisposable
                 break;
             case MsgType.ProjectileSpawn:
                 var spawn = ProjectileSpawnMsg.Read(r);
-                var view = new ProjectileView { Spawn = spawn, SpawnTime = spawn.ServerTick * (double)0.05f };
+                var view = new ProjectileView { Spawn = spawn, SpawnTime = spawn.ServerTick * (double)SimConfig.Dt };
                 Projectiles[spawn.Id] = view;
                 ProjectileSpawned?.Invoke(view);
                 break;
@@ -638,7 +638,7 @@ public sealed class GameClient : IDisposable
         if (_pendingPriority is null && s.Priority != Priority && s.LastProcessedInput != 0)
             Priority = s.Priority;
 
-        var serverTime = s.ServerTick * (double)0.05f;
+        var serverTime = s.ServerTick * (double)SimConfig.Dt;
         var offset = serverTime - Now;
         // The first snapshot sets the offset outright. Later ones close 5 % of the gap, so a
         // packet 40 ms late moves the clock by only 2 ms.
@@ -657,7 +657,7 @@ public sealed class GameClient : IDisposable
         if (!states.ContainsKey(Welcome.YourEntityId)) return;
         if (Mover is null)
         {
-            Mover = new PredictedMover(Map!, Welcome.MoveSpeed, Welcome.Radius, 0.05f, s.OwnPosition);
+            Mover = new PredictedMover(Map!, Welcome.MoveSpeed, Welcome.Radius, SimConfig.Dt, s.OwnPosition);
             _prevPredicted = s.OwnPosition;
             Entered?.Invoke();
         }
@@ -674,7 +674,7 @@ public sealed class GameClient : IDisposable
     }
 
     /// <summary>Temps serveur rendu, en retard du délai d'interpolation.</summary>
-    public double RenderServerTime => Now + _serverTimeOffset - 0.1f;
+    public double RenderServerTime => Now + _serverTimeOffset - SimConfig.InterpolationDelay;
 
     /// <summary>Position rendue du personnage possédé.</summary>
     public Vector2 OwnRenderPosition
@@ -685,7 +685,7 @@ public sealed class GameClient : IDisposable
             // The leftover accumulator gives the fraction of the next step already elapsed. With
             // 0.025 s left, the drawn position sits halfway between the previous and the current
             // prediction.
-            float alpha = (float)Math.Clamp(_accumulator / 0.05f, 0, 1);
+            float alpha = (float)Math.Clamp(_accumulator / SimConfig.Dt, 0, 1);
             return Vector2.Lerp(_prevPredicted, Mover.Position, alpha) + _visualCorrection;
         }
     }
@@ -695,7 +695,7 @@ public sealed class GameClient : IDisposable
     {
         if (_buffer.Count == 0) yield break;
         // Render time is converted to ticks on the same 0.05 scale used to stamp the snapshots.
-        double tick = RenderServerTime / 0.05f;
+        double tick = RenderServerTime / SimConfig.Dt;
         // Takes the last snapshot at or before render time. If render time is older than the whole
         // buffer, it falls back to the first entry.
         int lower = _buffer.FindLastIndex(h => h.Tick <= tick);

@@ -14,7 +14,7 @@ public sealed record CityRules(
     /// <summary>
     /// Builds a new default SpeechRules on every read while Speech is null.
     /// </summary>
-    public SpeechRules SpeechOrDefault => Speech ?? new SpeechRules(120, 12f, 26f, 26f, 34f, 0.7f, 4, 0.8f, 4);
+    public SpeechRules SpeechOrDefault => Speech ?? new SpeechRules();
 }
 
 public sealed record SpawnRules(int MaxAlive, float Interval, float MinDistanceFromPlayers);

@@ -24,7 +24,7 @@ public sealed record ContentDefs(IncarnationDef[] Incarnations, MonsterDef[] Mon
     public const string BaseIncarnationId = "base";
 
     // Sans définition de guerre, des valeurs par défaut.
-    public WarDef WarRules => War ?? new WarDef(12, 2, 2.8, 0.5, 2.0, -50.0, 1.5, null, 18.0, 50.0, 1.0, null, null, null);
+    public WarDef WarRules => War ?? new WarDef();
 
     public RecipeDef? FindRecipe(string id) => Recipes?.FirstOrDefault(r => r.Id == id);
     public HuntDef? FindHunt(string id) => Hunts?.FirstOrDefault(h => h.Id == id);
@@ -190,7 +190,7 @@ public sealed record ContentDefs(IncarnationDef[] Incarnations, MonsterDef[] Mon
             if (inc.Volume < 0 || inc.Span < 0) errors.Add($"incarnation {inc.Id} : volume ou envergure invalide");
             foreach (var g in (inc.Slots ?? []).GroupBy(s => s.Id).Where(g => g.Count() > 1)) errors.Add($"incarnation {inc.Id} : emplacement en double {g.Key}");
             // Every incarnation needs at least two offensive slots.
-            if (inc.OffenseSlotCount < 2) errors.Add($"incarnation {inc.Id} : au moins {2} emplacements offensifs ({inc.OffenseSlotCount} actuellement)");
+            if (inc.OffenseSlotCount < IncarnationDef.MinOffenseSlots) errors.Add($"incarnation {inc.Id} : au moins {IncarnationDef.MinOffenseSlots} emplacements offensifs ({inc.OffenseSlotCount} actuellement)");
             // Les artefacts de départ logent dans les emplacements qui leur sont dédiés, du bon type, et
             // tiennent tous dans l'envergure. Ils sont liés.
             var total = 0;
@@ -209,8 +209,8 @@ public sealed record ContentDefs(IncarnationDef[] Incarnations, MonsterDef[] Mon
             if (total > inc.Span) errors.Add($"incarnation {inc.Id} : les artefacts de départ dépassent l'envergure");
             // Unknown items count as having no button here. At most three starting artifacts may
             // have one.
-            if ((inc.StartingArtifacts ?? []).Count(sa => byId.GetValueOrDefault(sa.Item)?.HasButton == true) > 3)
-                errors.Add($"incarnation {inc.Id} : plus de {3} artefacts de départ à bouton");
+            if ((inc.StartingArtifacts ?? []).Count(sa => byId.GetValueOrDefault(sa.Item)?.HasButton == true) > Loadout.MaxButtonArtifacts)
+                errors.Add($"incarnation {inc.Id} : plus de {Loadout.MaxButtonArtifacts} artefacts de départ à bouton");
         }
         foreach (var m in (Monsters ?? []).Concat(Bosses ?? []))
         {

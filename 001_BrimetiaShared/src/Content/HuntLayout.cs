@@ -18,17 +18,17 @@ public sealed record HuntLayout(
     IReadOnlyList<string>? Families = null)
 {
     /// <summary>Les sections jouées — l'entrée ne compte pas dans la séquence.</summary>
-    public IEnumerable<PlacedSection> Played => Sections.Where(s => s.Role != "entrée");
+    public IEnumerable<PlacedSection> Played => Sections.Where(s => s.Role != PlacedSection.Entry);
 
     /// <summary>La séquence de la levée — le détour y figure entre parenthèses.</summary>
-    public string Sequence => string.Join(" > ", Played.Select(s => s.Role == "détour" ? $"({s.Room})" : s.Room));
+    public string Sequence => string.Join(" > ", Played.Select(s => s.Role == PlacedSection.Detour ? $"({s.Room})" : s.Room));
 
     /// <summary>Décompte des monstres serveur de la levée, hors section de fin.</summary>
     public Dictionary<string, int> MonsterCounts(ContentDefs content)
     {
         // Les marques de la section de fin sont posées côté serveur : elles n'entrent pas
         // dans le décompte.
-        var end = Sections.FirstOrDefault(s => s.Role == "fin");
+        var end = Sections.FirstOrDefault(s => s.Role == PlacedSection.End);
         // Half-open box: a spawn at X=10 or X=14.9 lies in an end section with X=10 and Width=5,
         // but X=15 does not. With no "fin" section nothing is excluded.
         bool inEnd(Vector2 p) => end is not null && p.X >= end.X && p.X < end.X + end.Width

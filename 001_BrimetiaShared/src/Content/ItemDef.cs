@@ -26,7 +26,7 @@ public sealed record ItemDef(
     GuardDef? Guard = null)
 {
     // Tout sauf les artefacts, qu'on ne porte jamais qu'en un exemplaire.
-    public bool Stackable => Kind != "artifact";
+    public bool Stackable => Kind != ItemKinds.Artifact;
 
     public bool HasButton => Power is not null || Heal is not null || Guard is not null;
 

@@ -2,7 +2,7 @@ namespace Brimetia.Shared.Content;
 
 public sealed record PuitsTier(int From, int To, int MinSections = 3, int MaxSections = 3, int Budget = 14,
     int[]? Packs = null, int[]? PackSize = null, int MaxFamilies = 1, int? SmallPerNormal = null, Dictionary<string, int[]>? Monsters = null, int Elites = 0, bool Boss = false);
-public sealed record PuitsGuardian(string Monster, string Requires = "decouverte");
+public sealed record PuitsGuardian(string Monster, string Requires = HuntDef.Discovery);
 
 public sealed class PuitsGenerator {
     public PuitsDef Puits { get; }

@@ -70,12 +70,12 @@ public sealed record PuitsDef(string Name = "Le Puits", string Summary = "",
     /// <summary>La chasse qui génère une tranche : le catalogue du profil (à défaut celui de la Faille), ouverte dès la découverte.</summary>
     public HuntDef HuntFor(PuitsTier t) =>
         new($"{Id}-{t.From}-{t.To}", Name, Generation?.Catalogue ?? "faille-hurlements", Summary,
-            null, null, null, "decouverte",
+            null, null, null, HuntDef.Discovery,
             false, ProfileFor(t));
 
     /// <summary>Les élites ou les boss dont la chasse requise est soit <c>decouverte</c>, soit dans <paramref name="cleared"/>.</summary>
     public static string[] Allowed(PuitsGuardian[] pool, IReadOnlySet<string> cleared) =>
-        (pool ?? []).Where(g => g.Requires == "decouverte" || cleared.Contains(g.Requires))
+        (pool ?? []).Where(g => g.Requires == HuntDef.Discovery || cleared.Contains(g.Requires))
             .Select(g => g.Monster).ToArray();
 
     /// <summary>
@@ -86,7 +86,7 @@ public sealed record PuitsDef(string Name = "Le Puits", string Summary = "",
         // Floors must lie between 1 and 50.
         if (Floors is < 1 or > 50) yield return $"puits : {Floors} étages";
         // "decouverte" is the requirement that is always met, so it needs no matching hunt.
-        if (content.FindHunt(Requires) is null && Requires != "decouverte")
+        if (content.FindHunt(Requires) is null && Requires != HuntDef.Discovery)
             yield return "puits : chasse requise inconnue " + Requires;
         if (ScaleFrom < 0 || ScalePerFloor is < 0 or > 1) yield return "puits : montée en puissance invalide";
         if (PickupRange is <= 0 or > 8) yield return "puits : distance de ramassage hors de ]0, 8]";
@@ -122,7 +122,7 @@ public sealed record PuitsDef(string Name = "Le Puits", string Summary = "",
                 // An unknown monster gives null here, so it is reported through the same rank
                 // message.
                 if (monster?.Rank != rank) yield return $"puits : {g.Monster} n'est pas un monstre de rang {rank}";
-                if (g.Requires != "decouverte" && content.FindHunt(g.Requires) is null)
+                if (g.Requires != HuntDef.Discovery && content.FindHunt(g.Requires) is null)
                     yield return $"puits : {g.Monster} demande une chasse inconnue {g.Requires}";
             }
         // des tranches avec élites ou boss demandent leurs listes

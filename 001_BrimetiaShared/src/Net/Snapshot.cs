@@ -62,16 +62,15 @@ public sealed class Snapshot
         w.Put((ushort)Entities.Count);
         foreach (EntityState e in Entities)
         {
-            EntityState q = e;
-            w.Put(q.Id);
-            w.Put((byte)q.Kind);
+            w.Put(e.Id);
+            w.Put((byte)e.Kind);
             // Telegraph and Guarded share one bit.
-            w.Put((byte)((q.JustSpawned ? SpawnedFlag : 0)
-                | (!q.Telegraph && !q.Guarded ? 0 : TelegraphFlag) // le bit ne sait pas de quelle sorte : selon le type
-                | (q.ZoneTelegraph ? ZoneFlag : 0)));
-            w.Put(Protocol.QPos(q.Position.X));
-            w.Put(Protocol.QPos(q.Position.Y));
-            w.Put(q.HealthFraction);
+            w.Put((byte)((e.JustSpawned ? SpawnedFlag : 0)
+                | (!e.Telegraph && !e.Guarded ? 0 : TelegraphFlag) // le bit ne sait pas de quelle sorte : selon le type
+                | (e.ZoneTelegraph ? ZoneFlag : 0)));
+            w.Put(Protocol.QPos(e.Position.X));
+            w.Put(Protocol.QPos(e.Position.Y));
+            w.Put(e.HealthFraction);
         }
     }
 
