@@ -79,7 +79,7 @@ public static class Loadout
         if (body.AutoAttack is { } primary) attacks.Insert(0, primary); // l'hérité d'abord (voie principale)
         // Réduction MULTIPLICATIVE (deux gilets ne font pas 60 %).
         var keep = list.Aggregate(1f, (k, a) => k * (1f - Math.Clamp(a.Reduction, 0f, 1f)));
-        var list_atk = attacks.Select(a => a with { Range = a.Range * rangeFactor }).ToArray();
+        var scaled = attacks.Select(a => a with { Range = a.Range * rangeFactor }).ToArray();
         // Each artifact's cooldown reduction is clamped to [0, 0.9] and the factors are
         // multiplied, so the result stays above zero. Two artifacts at 0.5 give ×0.25. A negative
         // value counts as 0.
@@ -96,8 +96,8 @@ public static class Loadout
             MaxHp = body.MaxHp + list.Sum(a => a.HpBonus),
             Speed = body.Speed * (1f + list.Sum(a => a.SpeedBonus)), // bruit sommé, amortissement multiplicatif
             Volume = body.Volume + list.Sum(a => a.VolumeBonus),
-            Attacks = list_atk,
-            AutoAttack = list_atk.FirstOrDefault(),                 // l'héritée reste la voie principale
+            Attacks = scaled,
+            AutoAttack = scaled.FirstOrDefault(),                 // l'héritée reste la voie principale
             Power = power is { } p ? p with { Cooldown = p.Cooldown * cd } : null,
             Reduction = 1f - keep,
             Regen = list.Sum(a => a.Regen),

@@ -105,13 +105,13 @@ public sealed class TiledMap
                     float ww = o.TryGetProperty("width", out var ow) ? ow.GetSingle() : 0;
                     float hh = o.TryGetProperty("height", out var oh) ? oh.GetSingle() : 0;
                     // "class" (Tiled 1.9+) où "type" selon les versions
-                    var type2 = o.TryGetProperty("class", out var cl2) && cl2.GetString() is { Length: > 0 } cls
+                    var objectType = o.TryGetProperty("class", out var cl2) && cl2.GetString() is { Length: > 0 } cls
                         ? cls
                         : o.TryGetProperty("type", out var ty) ? ty.GetString() ?? "" : "";
                     // Tiled gives the top-left corner in pixels, but center and size are stored in
                     // tiles. For example, with tile 32, x 32, y 64 and size 32×16 give center
                     // (1.5, 2.25) and size (1, 0.5).
-                    objects.Add(new MapObject(o.GetProperty("id").GetInt32(), type2,
+                    objects.Add(new MapObject(o.GetProperty("id").GetInt32(), objectType,
                         o.TryGetProperty("name", out var on) ? on.GetString() ?? "" : "",
                         new Vector2(px + ww / 2f, py + hh / 2f) / tile, new Vector2(ww, hh) / tile,
                         ReadProps(o)));
