@@ -335,10 +335,10 @@ public sealed class GameClient : IDisposable
     /// <summary>Manipule un objet de la salle (interaction manuelle) ; sans effet si rien n'est à portée serveur.</summary>
     public void Interact(int objectId) => SendMain(w => { w.Put((byte)MsgType.Interact); w.Put(objectId); });
 
-    /// <summary>Carte des énigmes, serveur seul ; la même que la barre de vie affiche en permanence.</summary>
+    /// <summary>Demande la carte des couronnes ; elle revient par <see cref="CrownMapReceived"/>.</summary>
     public void RequestCrownMap() => SendMain(w => w.Put((byte)MsgType.CrownMapRequest));
 
-    /// <summary>Monte le puits visé sur la carte ; le serveur refuse tout seul hors de portée.</summary>
+    /// <summary>Construit sur l'emplacement visé (tour, réparation, épave) ; le serveur refuse tout seul hors de portée.</summary>
     public void Build(int entityId) => SendMain(w => { w.Put((byte)MsgType.Build); w.Put(entityId); });
 
     public void Say(string text)

@@ -25,8 +25,8 @@ public sealed class PredictedMover
     public Vector2 Position { get; private set; }
 
     /// <summary>
-    /// Last applied reconciliation error in pixels. Zero on a normal frame;
-    /// anything persistently above 1px means the client and server
+    /// Last applied reconciliation error in tiles. Zero on a normal frame;
+    /// anything persistently above one tile means the client and server
     /// simulations have diverged (different dt, map, or speed).
     /// </summary>
     public Vector2 LastCorrection { get; private set; }

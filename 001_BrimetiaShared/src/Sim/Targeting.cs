@@ -7,7 +7,7 @@ namespace Brimetia.Shared.Sim;
 /// <param name="Position">Current world position.</param>
 /// <param name="Health">Current health.</param>
 /// <param name="MaxHealth">Maximum health; 0 or less ranks as full health.</param>
-/// <param name="Speed">Current movement speed in px/s.</param>
+/// <param name="Speed">Current movement speed in tiles per second.</param>
 /// <param name="IsRanged">Whether this enemy archetype attacks from a distance (shooter/caster) rather than in melee.</param>
 public readonly record struct TargetCandidate(int Id, Vector2 Position, float Health, float MaxHealth, float Speed, bool IsRanged);
 
@@ -38,8 +38,8 @@ public static class Targeting
         float bestScore = float.MaxValue;
         float bestDist = float.MaxValue;
         bool bestRanged = false;
-        // Distances are compared squared throughout, so dist and the Nearest score are in px², and
-        // the 0.0001 tie tolerance applies to px² for those priorities.
+        // Distances are compared squared throughout, so dist and the Nearest score are in tiles², and
+        // the 0.0001 tie tolerance applies to tiles² for those priorities.
         float rangeSq = range * range;
 
         for (int i = 0; i < candidates.Count; i++)
