@@ -1,7 +1,7 @@
 namespace Brimetia.Shared.Content;
 
 /// <summary>
-/// A building type, defined in content <c>buildings/*.toml</c> (catalogue <c>buildings</c>) — the building
+/// A building type, defined in <c>couronnes.json</c> (<c>production.buildings</c>) — the building
 /// stock machine form: the recipes of <see cref="BuildConditions"/> (every building is a station), the
 /// level-up edge <see cref="Replaces"/> and the tech lock <see cref="Requires"/> (a gate like a recipe's: id
 /// in <c>knowledge.known</c> / book <c>knowledge.taught</c>).

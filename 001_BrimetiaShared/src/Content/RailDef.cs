@@ -1,7 +1,7 @@
 namespace Brimetia.Shared.Content;
 
 /// <summary>
-/// The rail logistics, defined in content <c>rail.toml</c>. Every field is null by default and the getters
+/// The rail logistics, defined in <c>couronnes.json</c> (<c>rails</c>). Every field is null by default and the getters
 /// carry the value. <see cref="Cost"/>, <see cref="Departures"/>, <see cref="Threats"/>,
 /// <see cref="FrontValues"/> read them.
 /// </summary>

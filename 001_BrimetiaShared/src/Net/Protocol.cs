@@ -8,13 +8,13 @@ public static class Protocol
     /// <summary>Bump à chaque changement incompatible d'octets.</summary>
     public const int Version = 21;
 
+    public const byte ChannelMain = 0;
+
+    public const byte ChannelEffects = 1;
     /// <summary>
     /// Must stay one more than the highest channel number here (currently 1) when channels are
     /// added.
     /// </summary>
-    public const byte ChannelMain = 0;
-
-    public const byte ChannelEffects = 1;
     public const int ChannelCount = 2;
 
     public const string ConnectionKey = "brimetia";
