@@ -10,7 +10,7 @@ namespace Brimetia.Client;
 /// <summary>
 /// Le coffre à corps. Un corps n'est pas un corps tant que ce coffre
 /// n'existe pas : c'est lui qui porte les PV au-delà de la mort du
-/// corps précédent (DEFIS D.6). Le serveur tient l'inventaire, jamais
+/// corps précédent. Le serveur tient l'inventaire, jamais
 /// le client : chaque déplacement passe par son autorité, qui vérifie
 /// les poids, refuse l'impossible et réévalue les cassures.
 /// </summary>
@@ -94,7 +94,7 @@ public partial class BodyPanel : PanelContainer
                 + (_spirit ? "" : $" · sac {_state.BagUsed} / {_state.BagCapacity}")));
         // Déposer le propre corps investi tue : il est venu seul, sac
         // vide s'il vient du coffre. Le geste reste possible — l'autorité
-        // refuse un sac non vide — mais il est signé, comme en D.8.
+        // refuse un sac non vide — mais il est signé.
         WelcomeMsg me = _client?.Welcome;
         if (me != null && !me.Spirit && !me.Rescue && _state != null)
         {
@@ -162,7 +162,7 @@ public partial class BodyPanel : PanelContainer
         if (rows.Count == 0)
             _list.AddChild(new Label { Text = "Ton coffre à corps est vide." });
         // Ce que tu portes en ce moment : le ranger au coffre, le seul
-        // moyen de grossir les places (DEFIS D.6).
+        // moyen de grossir les places.
         if (_state != null && _state.Carried is { Length: > 0 } && _client != null)
         {
             _list.AddChild(new Label

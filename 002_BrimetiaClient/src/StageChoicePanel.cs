@@ -5,8 +5,8 @@ using Godot;
 namespace Brimetia.Client;
 
 /// <summary>
-/// Après une élite d'étape, partir avec le coffre ou le jouer sur le prochain boss (#70).
-/// Réduisible (UI-2, #138).
+/// Après une élite d'étape, partir avec le coffre ou le jouer sur le prochain boss.
+/// Réduisible.
 /// </summary>
 public partial class StageChoicePanel : PanelContainer
 {
