@@ -505,9 +505,9 @@ public partial class InventoryPanel : PanelContainer
     private void TransferWhole(string fromSide, string key)
     {
         if (_inv is not { } inv) return;
-        var reward = Local(Reward);
-        var from = fromSide == "bag" ? inv.Bag : reward;
-        var to = fromSide == "bag" ? reward : _deposit ? null : inv.Bag;
+        var local = Local(Reward);
+        var from = fromSide == "bag" ? inv.Bag : local;
+        var to = fromSide == "bag" ? local : _deposit ? null : inv.Bag;
         if (from is null || to is null || from.Items.FirstOrDefault(i => InvUi.Key(i) == key) is not { } line) return;
         // The selection moves to the destination side before the call. After the refresh, Render
         // keeps it if the same key exists there.
@@ -519,9 +519,9 @@ public partial class InventoryPanel : PanelContainer
     private void TransferOne(string fromSide, string key)
     {
         if (_busy || _inv is not { } inv) return;
-        var reward = Local(Reward);
-        var from = fromSide == "bag" ? inv.Bag : reward;
-        var to = fromSide == "bag" ? (reward is { Kind: not "reward" } ? reward : null)
+        var local = Local(Reward);
+        var from = fromSide == "bag" ? inv.Bag : local;
+        var to = fromSide == "bag" ? (local is { Kind: not "reward" } ? local : null)
                                    : _deposit ? null : inv.Bag;
         if (from is null || to is null
             || from.Items.FirstOrDefault(i => InvUi.Key(i) == key) is not { } line || line.BodyId is not null) return;
