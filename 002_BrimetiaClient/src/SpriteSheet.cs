@@ -8,7 +8,7 @@ public sealed class SpriteSheet
 {
     private readonly Texture2D _body;
     private readonly Texture2D? _shadow;
-    private readonly int _frame;
+    private readonly int _frameSize;
     private readonly int _frames;
     private readonly int _rows;
     private readonly float _frameSeconds;
@@ -17,19 +17,19 @@ public sealed class SpriteSheet
 
     /// <param name="feet">Hauteur de l'ancre en pixels depuis le haut de la frame ;
     /// null = milieu de la frame + 2 px.</param>
-    public SpriteSheet(string name, float frameSeconds = 0.2f, int frame = 32, int? feet = null)
+    public SpriteSheet(string name, float frameSeconds = 0.2f, int frameSize = 32, int? feet = null)
     {
         _body = GD.Load<Texture2D>("res://assets/sprites/" + name + ".png");
         _shadow = ResourceLoader.Exists("res://assets/sprites/" + name + "_shadow.png")
             ? GD.Load<Texture2D>("res://assets/sprites/" + name + "_shadow.png") : null;
-        _frame = frame;
+        _frameSize = frameSize;
         // At least one frame and one row even if the texture is smaller than a frame, so the
         // modulo in Draw never divides by zero.
-        _frames = Mathf.Max(1, _body.GetWidth() / frame);
-        _rows = Mathf.Max(1, _body.GetHeight() / frame);
+        _frames = Mathf.Max(1, _body.GetWidth() / frameSize);
+        _rows = Mathf.Max(1, _body.GetHeight() / frameSize);
         _frameSeconds = frameSeconds;
         // Default anchor for a 32 px frame: (16, 18).
-        _anchor = new Vector2(frame / 2f, feet ?? frame / 2f + 2);
+        _anchor = new Vector2(frameSize / 2f, feet ?? frameSize / 2f + 2);
     }
 
     /// facing vecteur écran (−y = nord) → ligne de la feuille.
@@ -56,9 +56,9 @@ public sealed class SpriteSheet
         // facing.
         row = Mathf.Min(row, _rows - 1);
         frame = Mathf.Clamp(frame, 0, _frames - 1);
-        var src = new Rect2(frame * _frame, row * _frame, _frame, _frame);
+        var src = new Rect2(frame * _frameSize, row * _frameSize, _frameSize, _frameSize);
         // Offsets the destination so the anchor lands on position at any scale.
-        var dst = new Rect2(position - _anchor * scale, new Vector2(_frame, _frame) * scale);
+        var dst = new Rect2(position - _anchor * scale, new Vector2(_frameSize, _frameSize) * scale);
         if (shadow && _shadow != null)
             canvas.DrawTextureRectRegion(_shadow, dst, src, new Color(1, 1, 1, 0.8f * modulate.A));
         canvas.DrawTextureRectRegion(_body, dst, src, modulate);
