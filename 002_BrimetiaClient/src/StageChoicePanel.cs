@@ -80,11 +80,11 @@ public partial class StageChoicePanel : PanelContainer
         );
         var grid = new GridContainer { Columns = 2 };
         grid.AddThemeConstantOverride("h_separation", 18);
-        foreach (var (path, name, count) in _msg.Items)
+        foreach (var (item, name, count) in _msg.Items)
         {
             var row = new HBoxContainer();
             // An item without an icon shows only its label.
-            if (InventoryPanel.Icon(path) is { } ic)
+            if (InventoryPanel.Icon(item) is { } ic)
                 row.AddChild(ic);
             row.AddChild(
                 new Label
