@@ -83,9 +83,9 @@ internal static class InvUi
 		};
 		status.AddThemeFontSizeOverride("font_size", 16);
 		row.AddChild(status);
-		var close_ = new Button { Text = "Fermer", CustomMinimumSize = new Vector2(120, 44), FocusMode = Control.FocusModeEnum.None };
-		close_.Pressed += close;
-		row.AddChild(close_);
+		var closeButton = new Button { Text = "Fermer", CustomMinimumSize = new Vector2(120, 44), FocusMode = Control.FocusModeEnum.None };
+		closeButton.Pressed += close;
+		row.AddChild(closeButton);
 		return (row, status);
 	}
 
