@@ -528,10 +528,8 @@ public partial class InventoryPanel : PanelContainer
         // With more than one unit, the line stays on its side, so the selection stays too. Moving
         // the last unit makes the selection follow it to the other side. Example: 3 units in the
         // bag leave 2 there and the bag stays selected.
-        var moved = line.Quantity > 1 ? fromSide : (fromSide == "bag" ? "local" : "bag");
-        var movedKey = key;
-        _side = moved;
-        _key = movedKey;
+        _side = line.Quantity > 1 ? fromSide : (fromSide == "bag" ? "local" : "bag");
+        _key = key;
         Run(() => _client.TransferAsync(from.Id, to.Id, line, 1), "item_move");
     }
 

@@ -48,8 +48,7 @@ public sealed class TiledRenderer
                 {
                     continue;
                 }
-                var found = Find(gid);
-                if (found is not var (set, tex))
+                if (Find(gid) is not var (set, tex))
                 {
                     continue;
                 }
