@@ -120,7 +120,7 @@ public partial class ItemGrid : VBoxContainer
         for (int i = shown.Count; i < rows; i++)
         {
             // Pass lets padding slots take drops and still let clicks reach the scroll container.
-            var slot = new Panel { CustomMinimumSize = new Vector2(60, 60), MouseFilter = MouseFilterEnum.Pass };
+            var slot = new Panel { CustomMinimumSize = new Vector2(InvUi.Cell, InvUi.Cell), MouseFilter = MouseFilterEnum.Pass };
             DropTarget(slot);
             slot.AddThemeStyleboxOverride("panel", InvUi.CellStyle(new Color(0.09f, 0.09f, 0.12f), new Color(1, 1, 1, 0.08f), 4));
             _grid.AddChild(slot);
@@ -134,9 +134,9 @@ public partial class ItemGrid : VBoxContainer
     private Control Cell(GridEntry e)
     {
         bool selected = e.Key == _selected;
-        var b = new Button { CustomMinimumSize = new Vector2(60, 60), FocusMode = FocusModeEnum.None, TooltipText = e.Name };
+        var b = new Button { CustomMinimumSize = new Vector2(InvUi.Cell, InvUi.Cell), FocusMode = FocusModeEnum.None, TooltipText = e.Name };
         InvUi.Style(b, new Color(0.12f, 0.12f, 0.16f), selected ? InvUi.Gold : e.Border with { A = 0.55f });
-        Control? art = (Control?)InvUi.Icon(e.DefId, 40) ?? (e.Body ? new Portrait(Portrait.Look.Body, e.DefId) { CustomMinimumSize = new Vector2(52, 52), Still = true } : null);
+        Control? art = (Control?)InvUi.Icon(e.DefId, InvUi.IconSize) ?? (e.Body ? new Portrait(Portrait.Look.Body, e.DefId) { CustomMinimumSize = new Vector2(52, 52), Still = true } : null);
         if (art != null)
         {
             if (e.Dim) art.Modulate = new Color(1, 1, 1, 0.4f);

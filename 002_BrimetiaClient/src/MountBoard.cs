@@ -158,7 +158,7 @@ public partial class MountBoard : VBoxContainer
 
         // Without an icon, an empty slot shows its slot name and a filled one shows the artefact's
         // initials.
-        if (artifact is not null && InvUi.Icon(artifact.DefId, 40) is { } icon)
+        if (artifact is not null && InvUi.Icon(artifact.DefId, InvUi.IconSize) is { } icon)
             InvUi.Center(cell, icon);
         else
         {

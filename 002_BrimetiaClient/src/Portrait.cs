@@ -59,7 +59,7 @@ public partial class Portrait : Control
         }
         // At least 2; a 200x300 area gives min(11.1, 15) -> 11, so tile = 8 * floor(11 / 2) = 40.
         var pixel = Mathf.Max(2f, Mathf.Floor(Mathf.Min(area.X / 18f, area.Y / 20f)));
-        var tile = 8f * Mathf.Max(1f, Mathf.Floor(pixel / 2f));
+        var tile = DungeonTiles.Tile * Mathf.Max(1f, Mathf.Floor(pixel / 2f));
         var cols = (int)Mathf.Ceil(area.X / tile);
         var rows = (int)Mathf.Ceil(area.Y / tile);
         // The grid is rounded up, so origin is zero or negative and the overhang is split evenly;

@@ -16,7 +16,7 @@ public partial class Sfx : Node
     private const int UiVoices = 8;
     private const int WorldVoices = 24;
     /// Au-delà de cette distance un son 2D est inaudible.
-    private const float Hearing = 22f * 16f;
+    private const float Hearing = 22f * WorldView.Px;
 
     private static Sfx? _instance;
 

@@ -181,7 +181,7 @@ public partial class WorkshopPanel : PanelContainer
         };
         icon.AddThemeStyleboxOverride("panel", InvUi.CellStyle(
             new Color(0.12f, 0.12f, 0.16f), enough ? new Color(0.5f, 0.8f, 0.5f, 0.7f) : new Color(1f, 0.5f, 0.45f, 0.8f)));
-        if (InvUi.Icon(ing.DefId, 40) is { } tex) InvUi.Center(icon, tex);
+        if (InvUi.Icon(ing.DefId, InvUi.IconSize) is { } tex) InvUi.Center(icon, tex);
         cell.AddChild(icon);
         var count = InvUi.Small($"{ing.Have}/{ing.Need}", enough ? Colors.White : new Color(1f, 0.65f, 0.55f));
         count.HorizontalAlignment = HorizontalAlignment.Center;

@@ -14,7 +14,7 @@ public sealed record StandingProp(DecorProp Item, int X, int Y) { public int Foo
 public sealed class HuntDecor
 {
     /// <summary>
-    /// Tile size in pixels. Place also uses the literal 8, so the two must stay equal.
+    /// Tile size in pixels.
     /// </summary>
     public const int T = 8;
 
@@ -202,9 +202,9 @@ public sealed class HuntDecor
         // The bottom edge sits on the tile's bottom edge, so only the top can leave the map.
         int top = (y + 1) * T - h;
         // pas de sortie hors de la map
-        if (top < 0 || px < 0 || px + w > _w * 8) return false;
+        if (top < 0 || px < 0 || px + w > _w * T) return false;
         
-        int cx1 = px / 8, cx2 = (px + w - 1) / 8, cy1 = top / 8, cy2 = (top + h - 1) / 8;
+        int cx1 = px / T, cx2 = (px + w - 1) / T, cy1 = top / T, cy2 = (top + h - 1) / T;
         for (int cx = cx1; cx <= cx2; cx++)
         {
             // The bottom row must be floor.
