@@ -218,7 +218,7 @@ public partial class CrownDisk : Control
             var (inner, outer) = Ring(crown);
             Color bg = art
                 // Encre translucide par-dessus l'œuvre.
-                ? crown <= Map.Held ? new Color(0.35f, 0.55f, 0.9f, CityShare)
+                ? crown <= Map.Held ? new Color(0.35f, 0.55f, 0.9f, 0.12f)
                 : crown == Map.Contested ? new Color(0.55f, 0.2f, 0.75f, 0.35f + 0.15f * Mathf.Sin(t * 2.5f))
                 : new Color(0.04f, 0.02f, 0.06f, 0.62f)
                 : crown <= Map.Held ? new Color(0.16f, 0.24f, 0.38f)
