@@ -1,7 +1,0 @@
-using Godot;
-
-namespace Brimetia.Client;
-
-public partial class WorldView : Node2D
-{
-}
