@@ -361,7 +361,7 @@ public partial class WorldView : Node2D
         // The locally predicted position replaces the frame's one for the own entity.
         if (_client.Mover is not null)
             positions[w.YourEntityId] = _ownPx;
-        // Le pseudo de chaque joueur au-dessus de son corps (§14.9).
+        // Le pseudo de chaque joueur au-dessus de son corps.
         foreach (var (id, p) in positions)
             if (id != w.YourEntityId && _client.Names.TryGetValue(id, out var pseudo))
                 DrawName(c, font, ToScreen(p + new Vector2(0, -Px * 1.25f)), pseudo,
@@ -381,7 +381,7 @@ public partial class WorldView : Node2D
                         DrawName(c, font, ToScreen(ToPx(o.Center) + new Vector2(0, -22f)),
                             o.Prop("nom") ?? o.Name, new Color(1f, 0.88f, 0.6f));
                 }
-                // Le libellé du passage : il dit où l'on va (§8).
+                // Le libellé du passage : il dit où l'on va.
                 if (o.Type == "passage")
                 {
                     var bt = ToPx(o.Center);
@@ -397,7 +397,7 @@ public partial class WorldView : Node2D
                             libelle, new Color(1f, 0.9f, 0.65f));
                     }
                 }
-                // Une porte d'arrivée de couronne (§39) : libellé + état.
+                // Une porte d'arrivée de couronne : libellé + état.
                 if (PortalKey(o) is { } pk)
                 {
                     var dt = ToPx(o.Center);
@@ -447,7 +447,7 @@ public partial class WorldView : Node2D
         c.DrawString(font, origin, name, fontSize: 15, modulate: color);
     }
 
-    // La bulle d'un message (§14.6) : 17 px / 21 px en criée. Le chagrin (« … ») reste dans la bulle.
+    // La bulle d'un message : 17 px / 21 px en criée. Le chagrin (« … ») reste dans la bulle.
     private static void DrawBubble(Control c, Font font, Vector2 anchor, string text, bool shout,
         Vector2 screen, float alpha)
     {
