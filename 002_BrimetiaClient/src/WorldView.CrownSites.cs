@@ -430,7 +430,7 @@ public partial class WorldView : Node2D
             }
 
         // Le noir du bord de seuil : 0,6 s, la porte ne s'ouvre pas d'un coup.
-        float fade = 1f - Mathf.Clamp((float)((_clock - _fadeFrom) / 0.6), 0f, 1f);
+        float fade = 1f - Mathf.Clamp((float)((_clock - _fadeFrom) / FadeSeconds), 0f, 1f);
         // Fade is 1 at _fadeFrom and 0 after 0.6 s; 0.3 s in, the alpha is 0.5.
         if (fade > 0f)
             c.DrawRect(new Rect2(Vector2.Zero, sz), new Color(0, 0, 0, fade));

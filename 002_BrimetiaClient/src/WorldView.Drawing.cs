@@ -96,7 +96,7 @@ public partial class WorldView
         // The PNJs too.
         foreach (var npc in map.Objects)
             if (npc.Type == "pnj")
-                entityRows.Add((NpcId(npc), (EntityKind)200, ToPx(npc.Center), SlowMotion, 1f));
+                entityRows.Add((NpcId(npc), NpcKind, ToPx(npc.Center), SlowMotion, 1f));
 
         // Painter's order by feet.
         entityRows.Sort((a, b) => a.Pos.Y.CompareTo(b.Pos.Y));
@@ -142,7 +142,7 @@ public partial class WorldView
         if (absent != null) foreach (var id in absent) { _lastSeen.Remove(id); _hurtAt.Remove(id); _attackFacing.Remove(id); }
         // Played once through; then dropped.
         _dying.RemoveAll(d => (_clock - d.Born) * d.Speed
-            > _hurtDie[d.Kind].Die.Duration + 0.6);
+            > _hurtDie[d.Kind].Die.Duration + DeathFade);
         foreach (var d in _dying) DrawDeath(d.Kind, d.Pos, d.Facing, d.Born, d.Speed);
         DrawStageGhosts();
         if (_ownDiedAt is { } ownDiedAt) DrawDeath(
@@ -165,7 +165,7 @@ public partial class WorldView
             // burnOwn is still null before that.
             if (burnOwn != null && !ownBuried && id != welcome.YourEntityId && Covers(kind, p, _ownPx)) ownBuried = true;
             // A PNJ draws itself.
-            if (kind == (EntityKind)200) { DrawNpc(map, id, p); continue; }
+            if (kind == NpcKind) { DrawNpc(map, id, p); continue; }
             var (track, moving) = Track(id, p);
             // Your own body faces its target, not where you last stepped.
             if (id == welcome.YourEntityId && targetPx is { } target && (target - p).LengthSquared() > 0.01f)
@@ -240,7 +240,7 @@ public partial class WorldView
                 // Drawn after the bodies, so the smoke sits over the mob it hides.
                 int f = (int)((_clock - born) / _spawnSmoke.FrameSeconds);
                 if (f < _spawnSmoke.Frames)
-                    _spawnSmoke.DrawFrame(this, new Vector2(e.Position.X, e.Position.Y) * Px, 0, f, 2f, new Color(0.85f, 0.8f, 1f, 0.95f));
+                    _spawnSmoke.DrawFrame(this, new Vector2(e.Position.X, e.Position.Y) * Px, 0, f, SpriteScale, new Color(0.85f, 0.8f, 1f, 0.95f));
             }
 
         // Hunt FX - a burst where an objective goes away.
@@ -334,7 +334,7 @@ public partial class WorldView
         double played = (_clock - born) * speed;
         // Full opacity while the sheet plays, then a fade to nothing over 0.6 s.
         float fade = played <= dieSheet.Duration ? 1f
-            : Mathf.Clamp(1f - (float)((played - dieSheet.Duration) / 0.6), 0f, 1f);
+            : Mathf.Clamp(1f - (float)((played - dieSheet.Duration) / DeathFade), 0f, 1f);
         dieSheet.DrawFrame(this, p, SpriteSheet.Row(facing),
             (int)(played / dieSheet.FrameSeconds), ScaleOf(kind), new Color(1f, 1f, 1f, fade));
     }

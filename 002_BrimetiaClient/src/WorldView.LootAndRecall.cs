@@ -312,7 +312,7 @@ public partial class WorldView : Node2D
         {
             Shader = new Shader { Code = FloodShader },
         };
-        _recallFloodMaterial.SetShaderParameter("cell", 2f);
+        _recallFloodMaterial.SetShaderParameter("cell", FloodCell);
         _recallFloodMaterial.SetShaderParameter("edge_col", new Vector3(0.3f, 0.58f, 1f));
         _recallFloodMaterial.SetShaderParameter("core_col", new Vector3(0.84f, 0.94f, 1f));
         _recallFloodMaterial.SetShaderParameter("rim_col", new Vector3(0.62f, 0.86f, 1f));
@@ -411,7 +411,7 @@ public partial class WorldView : Node2D
         // The wave grows only during the last part of the chant, at most 0.8 s and at most half
         // the chant. For a 3 s chant it grows from 2.2 s to 3.0 s. At 2.6 s, f = 0.5 and the
         // radius is 1/8 of full.
-        double growth = Math.Min(0.8, _recallSeconds * 0.5);
+        double growth = Math.Min(RecallFloodLead, _recallSeconds * 0.5);
         double f = Math.Clamp((_clock - at - (_recallSeconds - growth)) / growth, 0, 1);
         return (float)(rFull * f * f * f);
     }
@@ -435,7 +435,7 @@ public partial class WorldView : Node2D
 
         // Same formula as in RecallRadius, so the sound fires exactly when the wave starts
         // growing. Keep the two in step.
-        double growAt = Math.Min(0.8, _recallSeconds * 0.5);
+        double growAt = Math.Min(RecallFloodLead, _recallSeconds * 0.5);
         if (!_recallFloodSounded && _recallCancelAt is null && _clock - at >= _recallSeconds - growAt)
         { _recallFloodSounded = true; Sfx.Play("incarnate"); }
 
@@ -446,7 +446,7 @@ public partial class WorldView : Node2D
         _recallFloodMaterial.SetShaderParameter("radius", radius);
         // La vague s'efface après l'arrivée.
         _recallFloodMaterial.SetShaderParameter("fade",
-            _recallArrivedAt is { } a ? 1 - (float)Math.Clamp((_clock - a) / 1.0, 0, 1) : 1f);
+            _recallArrivedAt is { } a ? 1 - (float)Math.Clamp((_clock - a) / RecallArrivalFade, 0, 1) : 1f);
         _recallFloodMaterial.SetShaderParameter("time", (float)(_clock - at));
         _recallFlood.QueueRedraw();
         _recallGlow!.QueueRedraw();
@@ -530,7 +530,7 @@ public partial class WorldView : Node2D
         }
 
         // Le rayon monte du cœur en fin de chant.
-        double growth = Math.Min(0.8, _recallSeconds * 0.5);
+        double growth = Math.Min(RecallFloodLead, _recallSeconds * 0.5);
         // The ray starts 0.3 s before the wave and reaches full strength at the end of the chant.
         // For a 3 s chant it ramps from 1.9 s to 3.0 s.
         float ray = (float)Math.Clamp((elapsed - (_recallSeconds - growth - 0.3)) / (growth + 0.3), 0, 1) * fade;
@@ -621,7 +621,7 @@ public partial class WorldView : Node2D
         {
             Shader = new Shader { Code = FloodShader },
         };
-        _floodMaterial.SetShaderParameter("cell", 2f);
+        _floodMaterial.SetShaderParameter("cell", FloodCell);
         _stageFlood = new FxNode { ZIndex = 3, Drawer = DrawStageFlood,
             Material = _floodMaterial, Visible = false };
         AddChild(_stageFlood);

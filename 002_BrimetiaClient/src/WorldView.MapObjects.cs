@@ -176,7 +176,7 @@ public partial class WorldView : Node2D
         MapObject best = null;
         // Strict < keeps the first object in list order on an exact tie. Objects at 2.2 tiles or
         // more are never picked.
-        float bestDist = 2.2f;  // tuiles : toucher, sinon il faut avancer
+        float bestDist = InteractReach;  // tuiles : toucher, sinon il faut avancer
         foreach (MapObject o in map.Objects)
         {
             if (ActionLabel(o) == null) continue;
@@ -317,7 +317,7 @@ public partial class WorldView : Node2D
         Color tint = hex is { Length: 6 } ? Color.FromHtml(hex.AsSpan()) : Colors.White;
         int facing = _ownPx.X < p.X ? 1 : 0;                      // PNJ tourné vers la porteuse
         // Offsetting the clock by 0.31 s per id keeps NPCs from animating in step.
-        _golem.Draw(this, p, facing, _clock + id * 0.31, 2f, tint);  // phase décalée par PNJ
+        _golem.Draw(this, p, facing, _clock + id * 0.31, SpriteScale, tint);  // phase décalée par PNJ
     }
 
     void DrawChest(GV at, float t, Color glow)

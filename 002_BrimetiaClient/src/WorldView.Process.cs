@@ -45,13 +45,13 @@ public partial class WorldView : Node2D
         switch (p.Spawn.Kind)
         {
             case ProjectileKind.PlayerAuto:
-                _effects.Add((_etherCast!, 5, 7, 0.04f, at, _clock, new Color(1f, 0.95f, 0.7f), 2f));
+                _effects.Add((_etherCast!, 5, 7, 0.04f, at, _clock, new Color(1f, 0.95f, 0.7f), SpriteScale));
                 break;
             case ProjectileKind.PlayerPower:
-                _effects.Add((_etherCast!, 2, 8, 0.04f, at, _clock, Colors.White, 2f));
+                _effects.Add((_etherCast!, 2, 8, 0.04f, at, _clock, Colors.White, SpriteScale));
                 break;
             default:
-                _effects.Add((_etherCast!, 2, 8, 0.05f, at, _clock, ChaosTint, 2f));
+                _effects.Add((_etherCast!, 2, 8, 0.05f, at, _clock, ChaosTint, SpriteScale));
                 break;
         }
 
@@ -71,13 +71,13 @@ public partial class WorldView : Node2D
         switch (p.Spawn.Kind)
         {
             case ProjectileKind.PlayerAuto:
-                _effects.Add((_arrowHit!, 0, _arrowHit!.Frames - 1, 0.06f, at, _clock, Colors.White, 2f));
+                _effects.Add((_arrowHit!, 0, _arrowHit!.Frames - 1, 0.06f, at, _clock, Colors.White, SpriteScale));
                 break;
             case ProjectileKind.PlayerPower:
-                _effects.Add((_etherImpact!, 0, _etherImpact!.Frames - 1, 0.05f, at, _clock, Colors.White, 2f));
+                _effects.Add((_etherImpact!, 0, _etherImpact!.Frames - 1, 0.05f, at, _clock, Colors.White, SpriteScale));
                 break;
             default:
-                _effects.Add((_chaosImpact!, 0, _chaosImpact!.Frames - 1, 0.07f, at, _clock, Colors.White, 2f));
+                _effects.Add((_chaosImpact!, 0, _chaosImpact!.Frames - 1, 0.07f, at, _clock, Colors.White, SpriteScale));
                 break;
         }
 

@@ -242,7 +242,7 @@ public partial class WorldView : Node2D
         EntityKind.MonsterMatriarch => 3.2f,
         EntityKind.ElfOracle => 3.6f,
         _ when IsBossKind(kind) => 2.8f,  // les patrons de chasse
-        _ => 2f,
+        _ => SpriteScale,
     };
 
     /// <summary>Les patrons de chasse.</summary>

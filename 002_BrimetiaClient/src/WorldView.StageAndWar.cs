@@ -79,7 +79,7 @@ public partial class WorldView : Node2D
         _floodMaterial.SetShaderParameter("center", _stageCenter);
         _floodMaterial.SetShaderParameter("radius", FloodRadius(t));
         // Full until the panel moment, then linear to zero over the same 0.8 s as the zoom.
-        _floodMaterial.SetShaderParameter("fade", 1f - (float)Math.Clamp(((_clock - (_stagePanelAt ?? _clock)) / 0.8), 0d, 1d));
+        _floodMaterial.SetShaderParameter("fade", 1f - (float)Math.Clamp(((_clock - (_stagePanelAt ?? _clock)) / FloodFade), 0d, 1d));
         _floodMaterial.SetShaderParameter("time", (float)t);
         _stageGlow.QueueRedraw();
         _stageFlood.QueueRedraw();
@@ -376,7 +376,7 @@ public partial class WorldView : Node2D
         (int, EntityKind, Vector2)? best = null;
         // Reach in px. It shrinks to each closer slot, so the nearest wins, a tie keeps the first
         // one found, and a slot at exactly 35.2 is out.
-        float range = 35.2f;
+        float range = BuildReach * Px;
         foreach (var slot in _buildSlots)
         {
             float d = slot.Item3.DistanceTo(_ownPx);
