@@ -96,7 +96,7 @@ public partial class WorldView
         // The PNJs too.
         foreach (var npc in map.Objects)
             if (npc.Type == "pnj")
-                entityRows.Add((NpcId(npc), NpcKind, ToPx(npc.Center), SlowMotion, 1f));
+                entityRows.Add((NpcId(npc), NpcKind, ToPx(npc.Center), 0.4f, 1f));
 
         // Painter's order by feet.
         entityRows.Sort((a, b) => a.Pos.Y.CompareTo(b.Pos.Y));
@@ -248,7 +248,7 @@ public partial class WorldView
         foreach (var (p, radius, born) in _bursts)
         {
             float age = (float)(_clock - born);
-            float t = Mathf.Clamp(age / 0.35f, 0f, 1f), fade = 1f - Mathf.Clamp((age - 0.2f) / SlowMotion, 0f, 1f);
+            float t = Mathf.Clamp(age / 0.35f, 0f, 1f), fade = 1f - Mathf.Clamp((age - 0.2f) / 0.4f, 0f, 1f);
             // Eases out: full radius at 0.35 s; at t = 0.5 the ring is 0.75 of it.
             float size = radius * (1f - (1f - t) * (1f - t));
             DrawCircle(p, size, new Color(0.55f, 0.85f, 1f, 0.18f * fade));
@@ -370,7 +370,7 @@ public partial class WorldView
         var topLeft = center - new Vector2(6f, 2f);
         DrawRect(new Rect2(topLeft, new Vector2(12f, 2f)), new Color(0f, 0f, 0f, 0.6f));
         DrawRect(new Rect2(topLeft, new Vector2(12f * Mathf.Clamp(fraction, 0f, 1f), 2f)),
-            new Color(SlowMotion, 0.95f, 0.45f, 1f));
+            new Color(0.4f, 0.95f, 0.45f, 1f));
     }
 
     // ---- Loot & puits. ----
@@ -410,7 +410,7 @@ public partial class WorldView
     private static Color RarityColor(string rarity) => rarity switch
     {
         "rare" => new Color(1f, 0.72f, 0.25f),
-        "peu courante" => new Color(SlowMotion, 0.75f, 1f),
+        "peu courante" => new Color(0.4f, 0.75f, 1f),
         _ => new Color(0.92f, 0.9f, 0.82f),
     };
 

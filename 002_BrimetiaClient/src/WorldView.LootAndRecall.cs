@@ -238,7 +238,7 @@ public partial class WorldView : Node2D
         if (_client.Puits is { StairsOpen: true } ps)
         {
             var l = ToPx(ps.Stairs);
-            c.DrawCircle(l, 26f + 4f * pulse, new Color(1f, 0.8f, SlowMotion, 0.1f));
+            c.DrawCircle(l, 26f + 4f * pulse, new Color(1f, 0.8f, 0.4f, 0.1f));
             c.DrawArc(l, 20f + 3f * pulse, 0, Mathf.Tau, 40,
                 new Color(1f, 0.85f, 0.45f, 0.6f), 1.5f);
         }
@@ -511,7 +511,7 @@ public partial class WorldView : Node2D
             int count = 6 + (int)(18 * p);
             for (int i = 0; i < count; i++)
             {
-                double period = RegenSparkle + FloodFullBefore * Hash01(i, 1);
+                double period = 0.9 + 0.35 * Hash01(i, 1);
                 // Each particle loops through life 0..1 with its own period and offset, so
                 // particles never move in sync.
                 double life = (elapsed + period * Hash01(i, 2)) % period / period;
@@ -561,9 +561,9 @@ public partial class WorldView : Node2D
         }
         for (int k = 0; k < 2; k++)
         {
-            // Two rings start at 0.3 s and 0.5 s, each spanning HealBurst. The first widens to 6
+            // Two rings start at 0.3 s and 0.5 s, each spanning 0.7 s. The first widens to 6
             // Px with width 4, the second to 4 Px with width 2.
-            double g = (age - 0.3 - k * 0.2) / HealBurst;
+            double g = (age - 0.3 - k * 0.2) / 0.7;
             bool bad2 = g < 0 || g > 1;
             if (bad2) continue;
             // Cubic ease-out: fast at first, settling at the end.

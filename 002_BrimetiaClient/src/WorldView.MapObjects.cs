@@ -423,9 +423,9 @@ public partial class WorldView : Node2D
         }
         for (int i = 0; i < 8; i++)                                          // habitations radiales
         {
-            // All houses share the SlowMotion offset and turn as one ring, while the six towers
-            // stay fixed.
-            GV h = k + GV.FromAngle(i * Mathf.Tau / 8 + SlowMotion) * r * 0.55f;
+            // All houses share the 0.4 rad offset, so their ring sits turned against the six
+            // towers.
+            GV h = k + GV.FromAngle(i * Mathf.Tau / 8 + 0.4f) * r * 0.55f;
             DrawRect(new(h - new GV(2, 1.5f), new(4, 3)), i % 2 == 0 ? new(0.68f, 0.24f, 0.18f) : new(0.55f, 0.2f, 0.16f));
         }
         DrawRect(new(k - new GV(2, 3), new(4, 5)), new(0.6f, 0.56f, 0.52f));  // donjon

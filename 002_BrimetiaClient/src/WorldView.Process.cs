@@ -324,7 +324,7 @@ public partial class WorldView : Node2D
             anchor.Value + new Vector2(GD.RandRange(-4, 4), -10),
             hit.Amount.ToString(),
             _clock,
-            self ? new Color(1f, SlowMotion, SlowMotion) : new Color(1f, 0.95f, 0.6f)));
+            self ? new Color(1f, 0.4f, 0.4f) : new Color(1f, 0.95f, 0.6f)));
     }
 
     void OnHeal(HealMsg heal)

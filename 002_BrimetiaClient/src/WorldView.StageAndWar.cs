@@ -31,10 +31,10 @@ public partial class WorldView : Node2D
                 : (ToPx(at), Vector2.One);
             // Measured in cells rather than pixels.
             var fromC = from.DistanceTo(_stageCenter) / Px;
-            // Ghosts 14 cells or more from the centre all wait the full RecallCancelFade, and one
+            // Ghosts 14 cells or more from the centre all wait the full 0.55 s more, and one
             // 7 cells away waits half of it. The order % 3 term staggers neighbours by 0, 0.04 or
             // 0.08 s.
-            var releaseAt = FloodFullBefore + RecallCancelFade * Mathf.Clamp(fromC / 14f, 0f, 1f) + 0.04 * (order % 3);
+            var releaseAt = FloodFullBefore + 0.55 * Mathf.Clamp(fromC / 14f, 0f, 1f) + 0.04 * (order % 3);
             // order is incremented here, so seeds run 7919, 15838 and so on, one per ghost.
             _ghosts.Add(new(id, kind, from, color, releaseAt, (++order) * 7919));
         }
@@ -433,7 +433,7 @@ public partial class WorldView : Node2D
                 // A crown on its pedestal, glowing while it stands; hurt or
                 // nearly down it flashes red, and down it goes grey and cracked.
                 var down = hp <= 0;
-                float size = LootTapRadius;
+                float size = 22f;
                 var color = down ? new Color(0.25f, 0.27f, 0.3f) : new Color(0.35f, 0.75f, 1f);
                 var glow = down ? new Color(0.4f, 0.4f, .45f) : new Color(0.6f, 0.9f, 1f);
                 // Below 0.3 a standing crown flashes red only near the top of each pulse.

@@ -98,10 +98,10 @@ public partial class WorldView : Node2D
                 // Each of the three puffs runs a 0 to 1 phase, spaced a third apart, so one is
                 // always near the start while another fades.
                 float f = Mathf.PosMod(t * 0.6f + i / 3f, 1);
-                // As its phase runs from 0 to 1, a puff rises by LootTapRadius, grows from radius
+                // As its phase runs from 0 to 1, a puff rises by 22 px, grows from radius
                 // 3 to 7 and fades from alpha 0.5 to 0. At phase 0.5 it is radius 5 and alpha
                 // 0.25.
-                DrawCircle(p + new Vector2(2 + 4 * Mathf.Sin(t + i), -14 - LootTapRadius * f), 3 + 4 * f,
+                DrawCircle(p + new Vector2(2 + 4 * Mathf.Sin(t + i), -14 - 22f * f), 3 + 4 * f,
                     new(0.35f, 0.35f, 0.38f, 0.5f * (1 - f)));
             }
         }

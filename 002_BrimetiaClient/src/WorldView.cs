@@ -499,9 +499,9 @@ public partial class WorldView : Node2D
         stage.TreeExited += () => { if (_stage == stage) _stage = null; };
         _hudRoot.AddChild(_stage);
         RevealStagePanel(_stage);
-        // The scripted choice comes after RecallDoneTimeout (2.5 s). "boss" picks FaceBoss and any
+        // The scripted choice comes after 2.5 s. "boss" picks FaceBoss and any
         // other value picks TakeChest.
-        if (_autoStage is { } auto) GetTree().CreateTimer(RecallDoneTimeout, true).Timeout += () =>
+        if (_autoStage is { } auto) GetTree().CreateTimer(2.5, true).Timeout += () =>
         {
             _client.DecideStage(auto == "boss" ? StageDecision.FaceBoss : StageDecision.TakeChest);
             _stage?.QueueFree();
