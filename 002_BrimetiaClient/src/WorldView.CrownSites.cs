@@ -66,7 +66,7 @@ public partial class WorldView : Node2D
         // |X| equals |Y| the vertical axis wins. A passage exactly at the centre gives a zero
         // direction, and both arrows shrink to a point.
         var dir = MathF.Abs(from.X) > MathF.Abs(from.Y)
-            ? new Vector2((float)MathF.Sign(from.X), 0) : new Vector2(0, (float)MathF.Sign(from.Y));
+            ? new Vector2(MathF.Sign(from.X), 0) : new Vector2(0, MathF.Sign(from.Y));
         var side = new Vector2(-dir.Y, dir.X);
         for (int k = 0; k < 2; k++)
         {

@@ -564,8 +564,7 @@ public partial class WorldView : Node2D
             // Two rings start at 0.3 s and 0.5 s, each spanning 0.7 s. The first widens to 6
             // Px with width 4, the second to 4 Px with width 2.
             double g = (age - 0.3 - k * 0.2) / 0.7;
-            bool bad2 = g < 0 || g > 1;
-            if (bad2) continue;
+            if (g < 0 || g > 1) continue;
             // Cubic ease-out: fast at first, settling at the end.
             double eased = 1 - Math.Pow(1 - g, 3);
             c.DrawArc(feet, (float)(eased * (6 - 2 * k) * Px), 0, Mathf.Tau, 64,
@@ -599,7 +598,7 @@ public partial class WorldView : Node2D
             h = h ^ (int)((uint)h >> 15);
             // Keeps the low 24 bits and divides by 2^24, so the result lies in [0, 1) and never
             // reaches 1. The largest mask value, 16777215, gives about 0.99999994.
-            return (uint)(h & 0xFFFFFF) / 16777216.0;
+            return (h & 0xFFFFFF) / 16777216.0;
         }
     }
 

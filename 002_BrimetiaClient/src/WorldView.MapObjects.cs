@@ -330,8 +330,8 @@ public partial class WorldView : Node2D
             new(0.25f, 0.25f, 0.28f), 2f);
         DrawRect(new(at.X - 2, at.Y - 3.2f, 4, 5), new(0.85f, 0.75f, 0.35f));      // serrure
         // The outline alpha swings between 0.10 and 0.40.
-        Rect2 g = r.Grow(2f); Color gc = glow; gc.A = 0.25f + 0.15f * Mathf.Sin(t * 2);
-        DrawRect(g, gc, false, 1f);
+        Color gc = glow; gc.A = 0.25f + 0.15f * Mathf.Sin(t * 2);
+        DrawRect(r.Grow(2f), gc, false, 1f);
     }
 
     /// <summary>Dépouille : coffre-maniquin bleuté.</summary>
@@ -479,13 +479,12 @@ public partial class WorldView : Node2D
         float t = (float)_clock;
         GV at = ToPx(o.Center);
         Color theme = new(1f, 0.85f, 0.35f);
-        var ring = c;
         // The 0.5 vertical scale flattens the ring into an ellipse about 28.8 px wide and 14.4 px
         // tall at the target's feet.
-        ring.DrawSetTransform(at + new GV(0, 4), 0, new GV(1f, 0.5f));
-        ring.DrawArc(GV.Zero, 14.4f, 0, Mathf.Tau, 32, theme with { A = 0.6f + 0.3f * Mathf.Sin(t * 5) }, 1.5f);
+        c.DrawSetTransform(at + new GV(0, 4), 0, new GV(1f, 0.5f));
+        c.DrawArc(GV.Zero, 14.4f, 0, Mathf.Tau, 32, theme with { A = 0.6f + 0.3f * Mathf.Sin(t * 5) }, 1.5f);
         // Reset the transform before the arrow, or it would be squashed and offset too.
-        ring.DrawSetTransform(GV.Zero, 0, GV.One);
+        c.DrawSetTransform(GV.Zero, 0, GV.One);
         // The arrow bobs 2 px around a point 25.6 px above the target.
         GV pos = at + new GV(0, -25.6f + 2 * Mathf.Sin(t * 4));            // balancement doux
         c.DrawColoredPolygon(new[] { pos + new GV(-4, -5), pos + new GV(4, -5), pos + new GV(0, 1) }, theme); // flèche

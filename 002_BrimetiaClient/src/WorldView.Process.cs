@@ -185,12 +185,11 @@ public partial class WorldView : Node2D
     /// <summary>Combat motion vector, fire state and facing.</summary>
     (System.Numerics.Vector2 Move, bool Attack, System.Numerics.Vector2 Aim) ReadControls()
     {
-        System.Numerics.Vector2 mo = AutoMove();
+        System.Numerics.Vector2 m = AutoMove();
 
         // While busy, no input reaches the character.
         if (Busy) return (System.Numerics.Vector2.Zero, false, System.Numerics.Vector2.UnitX);
 
-        System.Numerics.Vector2 m = mo;
         if (Godot.Input.IsPhysicalKeyPressed(Key.W) || Godot.Input.IsPhysicalKeyPressed(Key.Up)) m.Y--;
         if (Godot.Input.IsPhysicalKeyPressed(Key.S) || Godot.Input.IsPhysicalKeyPressed(Key.Down)) m.Y++;
         if (Godot.Input.IsPhysicalKeyPressed(Key.A) || Godot.Input.IsPhysicalKeyPressed(Key.Left)) m.X--;

@@ -155,7 +155,7 @@ public partial class WorldView : Node2D
             // The button index doubles as the priority value, so the array length must match the
             // priority options in order. The value is declared inside the loop so each button's
             // handler keeps its own priority.
-            var p = (TargetPriority)(byte)i;
+            var p = (TargetPriority)i;
             var b = new Button { Text = ShortLabel(p), ToggleMode = true, ButtonGroup = group,
                 FocusMode = Control.FocusModeEnum.None,
                 CustomMinimumSize = new Vector2(150, 48), TooltipText = p.Label() + " (E ou Tab : priorité suivante)" };
