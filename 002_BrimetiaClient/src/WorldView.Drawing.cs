@@ -16,7 +16,7 @@ public partial class WorldView
         int targetId = _client.Latest?.CurrentTargetId ?? -1;
         bool hunt = welcome.InHunt;
 
-        var entityRows = new List<(int Id, EntityKind Kind, Vector2 Pos, float Row, float Fraction)>();
+        var entityRows = new List<(int Id, EntityKind Kind, Vector2 Pos, float Radius, float Fraction)>();
         var telegraphing = new HashSet<int>();
         _zoneTelegraphs.Clear();
         _heals.RemoveAll(h => _clock - h.Born > (h.Regen ? RegenSparkle : HealBurst));
@@ -60,8 +60,8 @@ public partial class WorldView
             }
             if (_spawnedAt.TryGetValue(e.Id, out double spawned) && _clock - spawned < SpawnHidden) continue;
 
-            // Also the half-width of the leap warning line, drawn at row * Px * 2 pixels.
-            float row = e.Kind switch
+            // Also the half-width of the leap warning line, drawn at radius * Px * 2 pixels.
+            float radius = e.Kind switch
             {
                 EntityKind.MonsterMelee => 0.38f,
                 EntityKind.MonsterFast => 0.3f,
@@ -74,7 +74,7 @@ public partial class WorldView
                 _ => 0.35f,
             };
             // Health arrives as a byte: 255 is full, 128 about half.
-            entityRows.Add((e.Id, e.Kind, new Vector2(e.Position.X, e.Position.Y) * Px, row, e.HealthFraction / 255f));
+            entityRows.Add((e.Id, e.Kind, new Vector2(e.Position.X, e.Position.Y) * Px, radius, e.HealthFraction / 255f));
             if (e.Kind is EntityKind.TowerSlot or EntityKind.RepairSlot or EntityKind.Wreck)
                 _buildSlots.Add((e.Id, e.Kind, new Vector2(e.Position.X, e.Position.Y) * Px));
         }
@@ -156,7 +156,7 @@ public partial class WorldView
         // The inverse canvas transform maps the viewport rectangle into world coordinates, giving
         // the visible area.
         _huntDecor?.BeginStanding(GetViewport().GetCanvasTransform().AffineInverse() * GetViewportRect());
-        foreach (var (id, kind, p, row, fraction) in entityRows)
+        foreach (var (id, kind, p, radius, fraction) in entityRows)
         {
             // Decor standing above this body's feet is drawn first, so decor and bodies share one
             // depth order.
@@ -202,7 +202,7 @@ public partial class WorldView
             {
                 float pulse = 0.35f + 0.25f * Mathf.Sin((float)_clock * 18f);
                 var tip = p + leapDir * LeapLength(kind) * Px;
-                DrawLine(p, tip, new Color(1f, 0.15f, 0.1f, pulse * 0.6f), row * Px * 2f);
+                DrawLine(p, tip, new Color(1f, 0.15f, 0.1f, pulse * 0.6f), radius * Px * 2f);
                 DrawLine(p, tip, new Color(1f, 0.3f, 0.2f, pulse + 0.2f), 1.5f);
                 tint = new Color(1f, 0.55f, 0.5f, 1f);
                 animationRow = SpriteSheet.Row(leapDir);
@@ -269,10 +269,10 @@ public partial class WorldView
         }
 
         // Combat FX: slashes, impacts, flashes.
-        _effects.RemoveAll(e => (_clock - e.Born) / e.Frame > e.To - e.From + 1);
+        _effects.RemoveAll(e => (_clock - e.Born) / e.FrameSeconds > e.To - e.From + 1);
         foreach (var e in _effects)
         {
-            int fi = e.From + (int)((_clock - e.Born) / e.Frame);
+            int fi = e.From + (int)((_clock - e.Born) / e.FrameSeconds);
             // This guard skips the frame exactly at the end, which the removal above still keeps.
             if (fi <= e.To) e.Sheet.DrawFrame(this, e.Pos, fi, e.Scale, e.Tint);
         }

@@ -38,7 +38,7 @@ public partial class WorldView : Node2D
         _alpha = new("alpha_walk", 0.12f, 32);
         _matriarch = new("matriarche_walk", 0.15f, 40);
         // Les bêtes d'expédition : chaque page a ses lignes de marche, de coup et de mort.
-        foreach (var (kind, page, size) in new (EntityKind K, string Page, int Px)[]
+        foreach (var (kind, page, size) in new (EntityKind Kind, string Page, int Size)[]
         {
             (EntityKind.OrkScout, "fouineur", 32), (EntityKind.OrkBreaker, "briseur", 32),
             (EntityKind.OrkIronbearer, "porte_fer", 32), (EntityKind.OrkChief, "brise_roc", 48),

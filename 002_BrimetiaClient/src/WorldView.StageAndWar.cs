@@ -379,7 +379,7 @@ public partial class WorldView : Node2D
         float range = BuildReach * Px;
         foreach (var slot in _buildSlots)
         {
-            float d = slot.Item3.DistanceTo(_ownPx);
+            float d = slot.Pos.DistanceTo(_ownPx);
             if (d >= range) continue;
             range = d;
             best = slot;
@@ -405,7 +405,7 @@ public partial class WorldView : Node2D
     {
         if (_nearBuild is not { } near || Busy) return;
         Sfx.Play("ui_select");
-        _client.Build(near.Item1);
+        _client.Build(near.Id);
     }
 
     /// The bar goes above whatever is tallest; kinds without a bar get none.
@@ -483,7 +483,7 @@ public partial class WorldView : Node2D
             }
             default:
             {
-                var building = _nearBuild is { } near && near.Item1 == id;
+                var building = _nearBuild is { } near && near.Id == id;
                 // The workshop's slot is gold, every other slot pale blue; the
                 // one in reach is drawn solid.
                 var color = kind == EntityKind.RepairSlot

@@ -12,9 +12,9 @@ public partial class WorldView : Node2D
 
     private readonly List<Button> _inventoryButtons = [];
 
-    // World-anchored speech: entity id -> (line, party chat, timestamp).
+    // World-anchored speech: entity id -> (line, shout, end time).
     private double _fadeFrom = -10;
-    private readonly Dictionary<int, (string Line, bool Party, double At)> _bubbles = [];
+    private readonly Dictionary<int, (string Line, bool Shout, double Until)> _bubbles = [];
 
     private readonly Queue<string> _route = new();
 
@@ -53,7 +53,7 @@ public partial class WorldView : Node2D
     private readonly Dictionary<int, double> _spawnedAt = [];
 
     // One-shot animations at a fixed world point.
-    private readonly List<(FxSheet Sheet, int From, int To, float Frame, Vector2 Pos, double Born, Color Tint, float Scale)> _effects = [];
+    private readonly List<(FxSheet Sheet, int From, int To, float FrameSeconds, Vector2 Pos, double Born, Color Tint, float Scale)> _effects = [];
 
     private readonly Dictionary<string, Texture2D> _lootIcons = [];
     private readonly Dictionary<int, double> _lootBorn = [];

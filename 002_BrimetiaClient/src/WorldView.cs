@@ -103,7 +103,7 @@ public partial class WorldView : Node2D
     private const double LootBounce = 0.45;
     /// <summary>L'étage en cours, et si son escalier est déjà passé à l'écran.</summary>
     private (int Floor, bool Seen) _stairsSeen;
-    private (int EntityId, System.Numerics.Vector2 At, string Item, string Place)? _lastPicked;
+    private (int Id, System.Numerics.Vector2 At, string Name, string Rarity)? _lastPicked;
     private FxNode _recallGlow;
     private const double RecallFloodLead = 0.8;
     private const double RecallArrivalFade = 1.0;
