@@ -18,7 +18,7 @@ public partial class WorldView : Node2D
     /// Expired only when the stored time is strictly earlier than _clock; one equal to _clock stays
     /// live.
     /// </summary>
-    bool go(KeyValuePair<int, (string, bool, double)> b) => b.Value.Item3 < _clock;
+    bool BubbleExpired(KeyValuePair<int, (string Line, bool Shout, double Until)> b) => b.Value.Until < _clock;
 
     sealed record StageGhost(int Id, EntityKind Kind, Vector2 Pos, Vector2 Facing, double Delay, int Seed)
     {

@@ -159,7 +159,7 @@ public partial class WorldView : Node2D
         if (_toast.Visible && _clock >= _toastUntil) _toast.Visible = false;
         // The banner holds until _bannerUntil, then fades out over FadeSeconds.
         _banner.Modulate = _banner.Modulate with { A = Mathf.Clamp((float)((_bannerUntil - _clock) / FadeSeconds) + 1f, 0f, 1f) };
-        foreach (var bubble in _bubbles) if (go(bubble)) _bubbles.Remove(bubble.Key);
+        foreach (var bubble in _bubbles) if (BubbleExpired(bubble)) _bubbles.Remove(bubble.Key);
         UpdateWarPanel();
         _overlay.QueueRedraw();
         _markers.QueueRedraw();
