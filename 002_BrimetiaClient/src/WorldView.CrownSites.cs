@@ -161,12 +161,12 @@ public partial class WorldView : Node2D
         float dx = -Px * 0.9f * (info.Buildings.Length - 1) / 2f;
         // The row is centred on the site: three buildings land at -0.9 Px, 0 and +0.9 Px. An empty
         // list draws nothing. Unknown building names are skipped.
-        foreach (var pack in info.Buildings)
+        foreach (var building in info.Buildings)
         {
             var b = p + new Vector2(dx, -Px * 1.1f);
             dx += Px * 0.9f;
             var wood = new Color(0.5f, 0.35f, 0.2f);
-            switch (pack)
+            switch (building)
             {
                 case "pionnier":
                     // Deux jambes et un reliquat lumineux au sommet.
@@ -384,8 +384,8 @@ public partial class WorldView : Node2D
                 // Le libellé du passage : il dit où l'on va.
                 if (o.Type == "passage")
                 {
-                    var bt = ToPx(o.Center);
-                    if (bt.DistanceTo(_ownPx) < Px * 10)
+                    var at = ToPx(o.Center);
+                    if (at.DistanceTo(_ownPx) < Px * 10)
                     {
                         // Seule la partie après le dernier « · » est affichée.
                         var libelle = o.Prop("libelle") ?? o.Name;
@@ -400,8 +400,8 @@ public partial class WorldView : Node2D
                 // Une porte d'arrivée de couronne : libellé + état.
                 if (PortalKey(o) is { } pk)
                 {
-                    var dt = ToPx(o.Center);
-                    if (dt.DistanceTo(_ownPx) < Px * 12)
+                    var at = ToPx(o.Center);
+                    if (at.DistanceTo(_ownPx) < Px * 12)
                     {
                         // Only an explicit false greys the label.
                         bool open = PortalOpen(o) != false;
@@ -411,10 +411,10 @@ public partial class WorldView : Node2D
                             o.Prop("libelle") ?? o.Name,
                             open ? new Color(1f, 0.9f, 0.65f) : new Color(0.65f, 0.65f, 0.7f));
                         // The note only shows for a closed portal within 4 Px.
-                        if (!open && _client.Portals.TryGetValue(pk, out var p2)
-                            && dt.DistanceTo(_ownPx) < Px * 4)
+                        if (!open && _client.Portals.TryGetValue(pk, out var portal)
+                            && at.DistanceTo(_ownPx) < Px * 4)
                             DrawName(c, font, ToScreen(ToPx(o.Center) + new Vector2(0, Px * 1.9f)),
-                                p2.Note, new Color(1f, 0.75f, 0.6f));
+                                portal.Note, new Color(1f, 0.75f, 0.6f));
                     }
                 }
             }

@@ -151,7 +151,7 @@ public partial class WorldView
         Vector2? targetPx = null;
         // Stays null when the target is not among the drawn bodies.
         foreach (var entry in entityRows) if (entry.Id == targetId) targetPx = entry.Pos;
-        Action? burnOwn = null;
+        Action? drawOwnGhost = null;
         bool ownBuried = false;
         // The inverse canvas transform maps the viewport rectangle into world coordinates, giving
         // the visible area.
@@ -162,8 +162,8 @@ public partial class WorldView
             // depth order.
             _huntDecor?.DrawStandingUpTo(this, p.Y);
             // Only bodies drawn after your own (lower on screen, so in front) can bury it, because
-            // burnOwn is still null before that.
-            if (burnOwn != null && !ownBuried && id != welcome.YourEntityId && Covers(kind, p, _ownPx)) ownBuried = true;
+            // drawOwnGhost is still null before that.
+            if (drawOwnGhost != null && !ownBuried && id != welcome.YourEntityId && Covers(kind, p, _ownPx)) ownBuried = true;
             // A PNJ draws itself.
             if (kind == NpcKind) { DrawNpc(map, id, p); continue; }
             var (track, moving) = Track(id, p);
@@ -216,7 +216,7 @@ public partial class WorldView
                 int df = (int)((_clock - hitAt) / hurtSheet.FrameSeconds);
                 hurtSheet.DrawFrame(this, p, animationRow, df, ScaleOf(kind), tint);
                 // Captured so your body can be redrawn as a ghost after the decor has covered it.
-                if (id == welcome.YourEntityId) burnOwn = () => hurtSheet.DrawFrame(this, p, animationRow, df, ScaleOf(kind), GhostTint, false);
+                if (id == welcome.YourEntityId) drawOwnGhost = () => hurtSheet.DrawFrame(this, p, animationRow, df, ScaleOf(kind), GhostTint, false);
             }
             else
             {
@@ -225,14 +225,14 @@ public partial class WorldView
                 double t = _clock + id * 0.37;
                 sheet.Draw(this, p, animationRow, t, ScaleOf(kind), tint);
                 if (id == welcome.YourEntityId)
-                    burnOwn = () => sheet.Draw(this, p, animationRow, t, ScaleOf(kind), GhostTint, false);
+                    drawOwnGhost = () => sheet.Draw(this, p, animationRow, t, ScaleOf(kind), GhostTint, false);
             }
             if (IsPlayerKind(kind)) DrawSupportFx(id, p);
             if (hunt) DrawHealthBar(p + new Vector2(0f, HealthBarY(kind)), fraction);
         }
         _huntDecor?.DrawStandingUpTo(this, float.MaxValue);
         // A covered player shows through as a ghost over what covers it.
-        if (ownBuried) burnOwn!();
+        if (ownBuried) drawOwnGhost!();
 
         foreach (var e in _frame)
             if (_spawnedAt.TryGetValue(e.Id, out double born))

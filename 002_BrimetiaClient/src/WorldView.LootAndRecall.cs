@@ -279,9 +279,9 @@ public partial class WorldView : Node2D
         }
 
         // The arrow shows only on the floor where the stairs were sighted.
-        if (_client.Puits is { } puitsNode && _stairsSeen.Seen &&
-            _stairsSeen.Floor == puitsNode.Floor)
-            Arrow(ToPx(puitsNode.Stairs), puitsNode.StairsOpen
+        if (_client.Puits is { } puits && _stairsSeen.Seen &&
+            _stairsSeen.Floor == puits.Floor)
+            Arrow(ToPx(puits.Stairs), puits.StairsOpen
                 ? new Color(1f, 0.85f, 0.45f) : new Color(0.6f, 0.6f, 0.62f));
     }
 

@@ -44,9 +44,9 @@ public partial class WorldView : Node2D
                 hunts.TreeExited += () => { if (_hunts == hunts) _hunts = null; };
                 _hudRoot.AddChild(_hunts);
                 // vérificateur : choix délibéré décalé — l'ouverture s'affiche d'abord
-                if (_autoHunt is { } ah)
+                if (_autoHunt is { } hunt)
                     GetTree().CreateTimer(1.5)
-                        .Timeout += () => _client.ChooseHunt(ah);
+                        .Timeout += () => _client.ChooseHunt(hunt);
                 break;
             case PanelKind.Workshop:
                 // Returning before Sfx.Play means a repeated open message plays no sound and keeps
@@ -388,9 +388,9 @@ public partial class WorldView : Node2D
     void DrawCityModel(MapData map, MapObject o, GV p, float t)
     {
         // socle
-        GV half = new(o.Size.X, o.Size.Y);
-        half *= Px;
-        Rect2 tray = new(p - half / 2, half);
+        GV size = new(o.Size.X, o.Size.Y);
+        size *= Px;
+        Rect2 tray = new(p - size / 2, size);
         DrawRect(tray.Grow(1), new(0.12f, 0.1f, 0.1f));
         DrawRect(tray, new(0.42f, 0.38f, 0.36f));
         DrawRect(tray.Grow(-2), new(0.3f, 0.42f, 0.24f));
@@ -398,7 +398,7 @@ public partial class WorldView : Node2D
         // la ville miniature : enceinte ronde tuilée + donjon, dessinés au centre
         GV k = p + new GV(0, -1);
         // The town ring radius is 40% of the tray's smaller side, so it fits either orientation.
-        float r = MathF.Min(half.X, half.Y) * 0.4f;
+        float r = MathF.Min(size.X, size.Y) * 0.4f;
 
         // traînées lumineuses vers chaque passage
         float cyc = 0.5f + 0.5f * Mathf.Sin(t * 2.2f);
@@ -478,16 +478,16 @@ public partial class WorldView : Node2D
         if (o == null) return;
         float t = (float)_clock;
         GV at = ToPx(o.Center);
-        Color theme = new(1f, 0.85f, 0.35f);
+        Color color = new(1f, 0.85f, 0.35f);
         // The 0.5 vertical scale flattens the ring into an ellipse about 28.8 px wide and 14.4 px
         // tall at the target's feet.
         c.DrawSetTransform(at + new GV(0, 4), 0, new GV(1f, 0.5f));
-        c.DrawArc(GV.Zero, 14.4f, 0, Mathf.Tau, 32, theme with { A = 0.6f + 0.3f * Mathf.Sin(t * 5) }, 1.5f);
+        c.DrawArc(GV.Zero, 14.4f, 0, Mathf.Tau, 32, color with { A = 0.6f + 0.3f * Mathf.Sin(t * 5) }, 1.5f);
         // Reset the transform before the arrow, or it would be squashed and offset too.
         c.DrawSetTransform(GV.Zero, 0, GV.One);
         // The arrow bobs 2 px around a point 25.6 px above the target.
         GV pos = at + new GV(0, -25.6f + 2 * Mathf.Sin(t * 4));            // balancement doux
-        c.DrawColoredPolygon(new[] { pos + new GV(-4, -5), pos + new GV(4, -5), pos + new GV(0, 1) }, theme); // flèche
+        c.DrawColoredPolygon(new[] { pos + new GV(-4, -5), pos + new GV(4, -5), pos + new GV(0, 1) }, color); // flèche
     }
 
     /// <summary>

@@ -55,11 +55,11 @@ public partial class WorldView : Node2D
                 break;
         }
 
-        string c = p.Spawn.Kind switch {
+        string sound = p.Spawn.Kind switch {
             ProjectileKind.PlayerAuto => "shot_auto",
             ProjectileKind.PlayerPower => "shot_power",
             _ => "shot_chaos" };
-        Sfx.PlayAt(c, at);
+        Sfx.PlayAt(sound, at);
     }
 
     void OnProjectileEnded(GameClient.ProjectileView p, System.Numerics.Vector2 position)
@@ -81,11 +81,11 @@ public partial class WorldView : Node2D
                 break;
         }
 
-        string c = p.Spawn.Kind switch {
+        string sound = p.Spawn.Kind switch {
             ProjectileKind.PlayerAuto => "hit_auto",
             ProjectileKind.PlayerPower => "hit_power",
             _ => "hit_chaos" };
-        Sfx.PlayAt(c, at);
+        Sfx.PlayAt(sound, at);
     }
 
     public override void _UnhandledInput(InputEvent e)
@@ -271,16 +271,16 @@ public partial class WorldView : Node2D
             _lighting.UpdateLamps(_ownPx, true, torches);
         }
 
-        if (_client.Latest is { } own2)
+        if (_client.Latest is { } latest)
         {
-            _hp.MaxValue = own2.MaxHealth;
-            _hp.Value = own2.Health;
+            _hp.MaxValue = latest.MaxHealth;
+            _hp.Value = latest.Health;
             string? powerName = _client.Welcome?.PowerName;
-            string aptxt = powerName is { Length: > 0 }
-                ? " · " + powerName + " : " + (own2.PowerCooldown > 0 ? $"{own2.PowerCooldown:F1} s" : "prêt")
+            string powerText = powerName is { Length: > 0 }
+                ? " · " + powerName + " : " + (latest.PowerCooldown > 0 ? $"{latest.PowerCooldown:F1} s" : "prêt")
                 : "";
-            _info.Text = $"{own2.Health:F0}/{own2.MaxHealth:F0} PV{aptxt} · {_client.RoundTripMs} ms";
-            UpdateSupportButtons(own2);
+            _info.Text = $"{latest.Health:F0}/{latest.MaxHealth:F0} PV{powerText} · {_client.RoundTripMs} ms";
+            UpdateSupportButtons(latest);
         }
 
         _objective.Text = _client.Objective ?? "";
@@ -349,11 +349,11 @@ public partial class WorldView : Node2D
     {
         float t = (float)_clock;
 
-        if (_guarded.TryGetValue(id, out var gu))
+        if (_guarded.TryGetValue(id, out var guardedAt))
         {
             // fade goes from 0 to 1 over the first 0.25 s of guard. Over that time the radius
             // shrinks from 14 to 11 and the extra alpha fades out.
-            float fade = Mathf.Clamp((float)(_clock - gu) / 0.25f, 0, 1);
+            float fade = Mathf.Clamp((float)(_clock - guardedAt) / 0.25f, 0, 1);
             float breathe = 0.5f + 0.5f * Mathf.Sin(t * 4);
             var c = p + new Vector2(0, -6);
             float radius = 11 + 3 * (1 - fade);

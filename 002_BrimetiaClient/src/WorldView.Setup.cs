@@ -47,10 +47,10 @@ public partial class WorldView : Node2D
         {
             // The 48 px page passes 32 as the fourth sheet argument, and 32 px pages pass nothing.
             // The walk, hurt and die sheets of one kind always share the same size and argument.
-            int? step = size == 48 ? 32 : null;
-            _familyWalk[kind] = new SpriteSheet(page + "_walk", 0.12f, size, step);
-            _hurtDie[kind] = (new SpriteSheet(page + "_dmg", 0.08f, size, step),
-                new SpriteSheet(page + "_die", 0.07f, size, step));
+            int? feet = size == 48 ? 32 : null;
+            _familyWalk[kind] = new SpriteSheet(page + "_walk", 0.12f, size, feet);
+            _hurtDie[kind] = (new SpriteSheet(page + "_dmg", 0.08f, size, feet),
+                new SpriteSheet(page + "_die", 0.07f, size, feet));
         }
         _rescueIdle = new SpriteSheet("rescue_idle", 0.2f, 32);
         _rescueWalk = new SpriteSheet("rescue_walk", 0.12f, 32);

@@ -26,17 +26,17 @@ public partial class WorldView : Node2D
             _dissipated.Add(id);
             // Each one starts from where it was last seen, and lets go later
             // the farther it stood from the centre.
-            var (from, color) = _lastSeen.TryGetValue(id, out var seen)
+            var (from, facing) = _lastSeen.TryGetValue(id, out var seen)
                 ? (seen.Pos, seen.Facing)
                 : (ToPx(at), Vector2.One);
             // Measured in cells rather than pixels.
-            var fromC = from.DistanceTo(_stageCenter) / Px;
+            var cellsAway = from.DistanceTo(_stageCenter) / Px;
             // Ghosts 14 cells or more from the centre all wait the full 0.55 s more, and one
             // 7 cells away waits half of it. The order % 3 term staggers neighbours by 0, 0.04 or
             // 0.08 s.
-            var releaseAt = FloodFullBefore + 0.55 * Mathf.Clamp(fromC / 14f, 0f, 1f) + 0.04 * (order % 3);
+            var releaseAt = FloodFullBefore + 0.55 * Mathf.Clamp(cellsAway / 14f, 0f, 1f) + 0.04 * (order % 3);
             // order is incremented here, so seeds run 7919, 15838 and so on, one per ghost.
-            _ghosts.Add(new(id, kind, from, color, releaseAt, (++order) * 7919));
+            _ghosts.Add(new(id, kind, from, facing, releaseAt, (++order) * 7919));
         }
         _stageFlood.Visible = true;
         Sfx.PlayAt("portal", _stageCenter);
@@ -184,10 +184,10 @@ public partial class WorldView : Node2D
             if (local < 0)
             {
                 // A pale copy that grows stronger while the stage is gathered.
-                var own = (float)Math.Pow(t / g.Delay, 2);
+                var strength = (float)Math.Pow(t / g.Delay, 2);
                 // The squared strength is a quarter at half the wait. The phase matches the body
                 // drawn before release, so both show the same frame.
-                sheet.Draw(c, g.Pos, row, _clock * 0.5 + g.Id * 0.37, scale, Pale * 0.9f * own);
+                sheet.Draw(c, g.Pos, row, _clock * 0.5 + g.Id * 0.37, scale, Pale * 0.9f * strength);
             }
             else
             {
