@@ -309,7 +309,7 @@ public partial class WorldView : Node2D
 
     void DrawNpc(MapData map, int id, GV p)
     {
-        // NPC objects are stored under negative ids: NPC 3 is looked up as object -1003.
+        // NPCs are drawn under NpcId's negative id: id -1003 is looked up as object 3.
         MapObject npc = map.FindObject(-1000 - id);
         if (npc == null) return;
         string hex = npc.Prop("teinte");
