@@ -138,8 +138,7 @@ public partial class WorldView : Node2D
         _nearestLoot = near?.Id;
 
         // The button hides while Busy, but _nearestLoot stays set, so the glow ring still shows.
-        var show = near is not null && !Busy;
-        _pickupButton.Visible = show;
+        _pickupButton.Visible = near is not null && !Busy;
         if (near is null) return;
         var what = near.Quantity > 1 ? $"{near.Name} ×{near.Quantity}" : near.Name;
         // Au clavier, le libellé nomme la touche ; au tactile, le geste suffit.
