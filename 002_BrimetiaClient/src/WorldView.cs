@@ -107,7 +107,6 @@ public partial class WorldView : Node2D
     private FxNode _recallGlow;
     private const double RecallFloodLead = 0.8;
     private const double RecallArrivalFade = 1.0;
-    private const double RecallCancelFade = 0.55;
     private const double RecallDoneTimeout = 2.5;
     private FxNode _recallFlood;
     private ShaderMaterial _recallFloodMaterial;
